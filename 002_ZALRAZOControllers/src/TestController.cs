@@ -1,0 +1,93 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using ZALRAZO.Common;
+using ZALRAZO.Models;
+using NLog;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
+using ZALRAZO.Extensions;
+using ZALRAZO.Models.Enums;
+using ZALRAZO.Models.Workflow.Outbound.Http;
+using Newtonsoft.Json;
+using ZALRAZO.Workflow.Common;
+
+namespace ZALRAZO.Controllers
+{
+    /// <summary>
+    /// 测试接口控制器
+    /// </summary>
+    public class TestController : ControllerBase
+    {
+        private LogFactory _LF;
+        public TestController(LogFactory loggerFactory)
+        {
+            _LF = loggerFactory;
+        }
+
+        #region 测试服务
+
+        /// <summary>
+        /// 测试数据库查询
+        /// </summary>
+        [Route("Test/Test")]
+        public IActionResult Test()
+        {
+            try
+            {
+                Type[] types = new Type[] { typeof(Oracle.ManagedDataAccess.Types.OracleTimeStamp) };
+                if (AppDomain.CurrentDomain.GetData("System.Data.DataSetDefaultAllowedTypes") == null)
+                    AppDomain.CurrentDomain.SetData("System.Data.DataSetDefaultAllowedTypes", types);
+
+                DbDto db = new DbDto();
+                db.DbType = "Oracle";
+                db.ConnectionString = "Data Source=(DESCRIPTION=(ADDRESS =(PROTOCOL=TCP)(HOST=203.0.113.10)(PORT=1521))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=srm)));User ID=<db-user>;Password=<db-password>;Persist Security Info=True";
+
+                
+                DbConnection oraConn = DbHelper.GetDbConnection(db);
+
+                var dt = oraConn.GetTableData(@"
+select
+'' as whgid,
+'' as transactionId,
+'' as token,
+ 
+'' as TEMP_OWNER_ID,
+'PI01' AS TEMP_RECEIPT_TYPE_SC
+from srm.srm_wms_delivery_bill SDB
+");
+                
+
+            }
+            catch (Exception)
+            {
+
+            }
+
+            return Ok();
+        }
+
+
+        /// <summary>
+        /// 测试日志
+        /// </summary>
+        [Route("Test/TestLog")]
+        public IActionResult TestLog()
+        {
+            var aa = _LF.GetLoggerEx("Api.cccc", "", "", "ZALRAZO");
+            for (int i = 0; i < 2; i++)
+            {
+                aa.Error(new Exception("测试测试"), "我是中国人" + i.ToString());
+            }
+
+            return Ok();
+        }
+        #endregion
+
+
+
+
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+
+namespace ZALRAZO.Extensions
+{
+    /// <summary>
+    /// datetime扩展函数库
+    /// </summary>
+    public static class DateTimeExtHelper
+    {
+        /// <summary>
+        /// 返回C#的完整时间格式【yyyy-MM-dd HH:mm:ss】
+        /// </summary>
+        /// <param name="dt"></param>
+        /// <returns></returns>
+        public static string ToFullString(this DateTime dt)
+        {
+            return dt.ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        /// <summary>
+        /// 返回C#日期格式【yyyy-MM-dd】
+        /// </summary>
+        /// <param name="dt"></param>
+        /// <returns></returns>
+        public static string ToDateString(this DateTime dt)
+        {
+            return dt.ToString("yyyy-MM-dd");
+        }
+
+        /// <summary>
+        /// ToDate
+        /// </summary>
+        /// <param name="dt"></param>
+        /// <returns></returns>
+        public static DateTime ToDate(this DateTime dt)
+        {
+            return new DateTime(dt.Year, dt.Month, dt.Day);
+        }
+
+        /// <summary>
+        /// ToDateTime【yyyy-MM-dd HH:mm:ss】
+        /// </summary>
+        /// <param name="dt"></param>
+        /// <returns></returns>
+        public static DateTime ToDateTime(this DateTime dt)
+        {
+            return new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second);
+        }
+
+        /// <summary>
+        /// 日期转换为时间戳
+        /// </summary>
+        /// <param name="date"></param>
+        /// <returns></returns>
+        public static string ToUnixTimeStamp(this DateTime date)
+        {
+            // ConvertTimeToUtc treats this unspecified-kind value as local time, so the epoch is
+            // local midnight on 1970-01-01 expressed in UTC.
+            DateTime dt = TimeZoneInfo.ConvertTimeToUtc(new DateTime(1970, 1, 1)); // 当地时区
+            string timeStamp = date.Subtract(dt).Ticks.ToString();
+            // Ticks are 100 ns, so dropping the last seven digits truncates to whole seconds:
+            // 17000000000000000 ticks gives "1700000000".
+            return timeStamp.Substring(0, timeStamp.Length - 7);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace ZALRAZO.Extensions
+{
+    /// <summary>
+    /// decimal扩展函数库
+    /// </summary>
+    public static class DecimalExtHelper
+    {
+        /// <summary>
+        /// 返回去掉末尾0的字符串【2.50→2.5】
+        /// </summary>
+        /// <param name="x"></param>
+        /// <returns></returns>
+        public static string ToString2(this decimal x)
+        {
+            // Going through double drops trailing zeros: 2.50m gives "2.5".
+            return Convert.ToDouble(x).ToString();
+        }
+    }
+}

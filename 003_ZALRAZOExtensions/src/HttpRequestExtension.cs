@@ -1,0 +1,154 @@
+using ZALRAZO.Models.Enums;
+using ZALRAZO.Models.Inbound.Http;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Xml;
+
+namespace ZALRAZO.Extensions
+{
+    /// <summary>
+    /// Http请求扩展类
+    /// </summary>
+    public static class HttpRequestExtension
+    {
+        /// <summary>
+        /// 获取请求Body JToken
+        /// </summary>
+        /// <param name="request"></param>
+        /// <returns></returns>
+        public static JToken Body2JToken(this InboundHttpRequest request)
+        {
+            // Returns null instead of throwing when the request is missing, the body is blank or
+            // the kind is not Json, so callers must check for null.
+            if (request?.Body == null || request.Body.IsEmptyTrim() || request.ContentType != ContentTypeEnum.Json)
+            {
+                return null;
+            }
+
+            // A malformed body makes JToken.Parse throw a JsonReaderException.
+            return JToken.Parse(request.Body);
+        }
+
+        /// <summary>
+        /// 获取请求Body XmlDocument
+        /// </summary>
+        /// <param name="request"></param>
+        /// <returns></returns>
+        public static XmlDocument Body2XmlDoc(this InboundHttpRequest request)
+        {
+            // Both Xml and FormXml bodies are parsed as XML.
+            if (request?.Body == null || request.Body.IsEmptyTrim() ||
+                (request.ContentType != ContentTypeEnum.Xml && request.ContentType != ContentTypeEnum.FormXml))
+            {
+                return null;
+            }
+
+            var xmldoc = new XmlDocument();
+            xmldoc.LoadXmlStr(request.Body, true);
+            return xmldoc;
+        }
+
+        /// <summary>
+        /// 解析ContentType类型
+        /// </summary>
+        /// <param name="dto"></param>
+        /// <returns></returns>
+        public static ContentTypeEnum GetContentType(this InboundHttpStringRequest dto)
+        {
+            return GetContentType(dto.StrContentType);
+        }
+
+        /// <summary>
+        /// 解析ContentType类型
+        /// </summary>
+        /// <param name="strContentType"></param>
+        /// <returns></returns>
+        public static ContentTypeEnum GetContentType(string strContentType)
+        {
+            // Rules are checked in order and the first match wins. Anything unmatched falls back
+            // to Json, so this never yields FormXml, Text or Page.
+            if (strContentType.CompareEx("xml") || strContentType.ContainsEx("application/xml", StringComparison.OrdinalIgnoreCase))
+            {
+                return ContentTypeEnum.Xml;
+            }
+
+            if (strContentType.ContainsEx("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
+            {
+                return ContentTypeEnum.Form;
+            }
+
+            if (strContentType.CompareEx("fromData") || strContentType.CompareEx("keyvalue"))
+            {
+                return ContentTypeEnum.KeyValue;
+            }
+
+            return ContentTypeEnum.Json;
+        }
+
+        /// <summary>
+        /// ContentType 内容解析
+        /// </summary>
+        /// <param name="contentType"></param>
+        /// <returns></returns>
+        public static string ContentTypeStringEx(this ContentTypeEnum contentType)
+        {
+            // Xml and FormXml share one header value, and unlisted values get the JSON header.
+            switch (contentType)
+            {
+                case ContentTypeEnum.Xml:
+                    return "application/xml;charset=UTF-8";
+                case ContentTypeEnum.FormXml:
+                    return "application/xml;charset=UTF-8";
+                case ContentTypeEnum.KeyValue:
+                    return "multipart/form-data;charset=UTF-8";
+                case ContentTypeEnum.Form:
+                    return "application/x-www-form-urlencoded;charset=UTF-8";
+                case ContentTypeEnum.Text:
+                    return "text/plain;charset=UTF-8";
+                case ContentTypeEnum.Page:
+                    return "text/html;charset=UTF-8";
+                case ContentTypeEnum.Json:
+                default:
+                    return "application/json;charset=UTF-8";
+            }
+        }
+        /// <summary>
+        /// ContentType 参数名称
+        /// </summary>
+        /// <param name="contentType"></param>
+        /// <param name="defaultParameterName"></param>
+        /// <returns></returns>
+        public static string ToParameterNameEx(this ContentTypeEnum contentType, string defaultParameterName = "Data")
+        {
+            // For body kinds, the header string itself is used as the name. For example, Json
+            // gives "application/json;charset=UTF-8", while Form and KeyValue get
+            // defaultParameterName.
+            if (contentType.IsParameterBodyEx())
+            {
+                return contentType.ContentTypeStringEx();
+            }
+
+            return defaultParameterName;
+        }
+        /// <summary>
+        /// ContentType 是参数类型
+        /// </summary>
+        /// <param name="contentType"></param>
+        /// <returns></returns>
+        public static bool IsParameterBodyEx(this ContentTypeEnum contentType)
+        {
+            // Form, KeyValue and any unlisted value are treated as non-body kinds.
+            switch (contentType)
+            {
+                case ContentTypeEnum.Json:
+                case ContentTypeEnum.Xml:
+                case ContentTypeEnum.FormXml:
+                case ContentTypeEnum.Text:
+                case ContentTypeEnum.Page:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    }
+}

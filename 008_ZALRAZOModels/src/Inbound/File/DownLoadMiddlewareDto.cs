@@ -1,0 +1,10 @@
+using ZALRAZO.Models.Interface;
+
+namespace ZALRAZO.Models.Inbound.File
+{
+    /// <summary> 下载对象</summary>
+    public record DownLoadMiddlewareDto : MiddlewareBaseDto
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+using ZALRAZO.Models.Interface;
+
+namespace ZALRAZO.Models.Inbound.Http
+{
+    ///<summary>获取Token</summary>
+    public record GetTokenMiddlewareDto : MiddlewareBaseDto
+    {
+
+    }
+}

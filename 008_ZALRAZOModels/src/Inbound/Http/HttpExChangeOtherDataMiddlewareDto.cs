@@ -1,0 +1,11 @@
+using ZALRAZO.Models.Interface;
+
+namespace ZALRAZO.Models.Inbound.Http
+{
+    /// <summary>转换其他数据</summary>
+    public record HttpExChangeOtherDataMiddlewareDto : MiddlewareBaseDto
+    {
+
+
+    }
+}

@@ -1,0 +1,11 @@
+using ZALRAZO.Models.Interface;
+
+namespace ZALRAZO.Models.Inbound.Http
+{
+    ///<summary>Http请求OpenApi</summary>
+    public record HttpRequestOpenApiMiddlewareDto : MiddlewareBaseDto
+    {
+
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALRAZO.Models.Outbound.Db
+{
+    /// <summary>
+    /// <inheritdoc/>
+    /// </summary>
+    public record UpdateTargetMiddlewareDto : MiddlewareBaseDto
+    {}
+}
