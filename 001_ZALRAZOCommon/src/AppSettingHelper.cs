@@ -19,7 +19,8 @@ namespace ZALRAZO.Common
                 RoleManageConnectionString = configuration["ConnectionStrings:RoleManage"],
                 ScmCloudConnectionString = configuration["ConnectionStrings:ScmCloud"],
                 LogConnectionString = configuration["ConnectionStrings:Log"],
-                TmsConnectionString = configuration["ConnectionStrings:TMS"]
+                TmsConnectionString = configuration["ConnectionStrings:TMS"],
+                ScmConfigrationConnectionString = configuration["ConnectionStrings:ScmConfigration"]
             };
             appSettingUtility.Db = dto;
             appSettingUtility.Redis = configuration["ConnectionStrings:Redis"];

@@ -1,4 +1,3 @@
-using Aspose.Cells;
 using ZALRAZO.Common.Edi;
 using ZALRAZO.Extensions;
 using ZALRAZO.Models;
@@ -1128,7 +1127,7 @@ public static class InboundHelper
                 // Returns every segment of the group, one per line, ignoring all other settings.
                 return string.Join('\n', dtoItem.Items);
             }
-            if (mappingItem.SegmentType != SegmentEnum.Undefine)
+            if (mappingItem.SegmentType != SegmentEnum.DEFAULT)
             {
                 // Segments are matched by tag against the enum name, and then optionally by the
                 // element at the type indices. Only the first match is used.
@@ -1268,7 +1267,7 @@ where T1 : FieldMappingDtoItem
     /// <param name="result"></param>
     /// <param name="transactionId"></param>
     /// <returns></returns>
-    public static ApiResultDto<List<ApiResultSCM>> GetResultByListStr(ApiResultDto<List<string>?>? result, string? transactionId)
+    public static ApiResultDto<List<ApiResultSCM>> GetResultByListStr(this ApiResultDto<List<string>?>? result, string? transactionId)
     {
         try
         {
@@ -1308,7 +1307,7 @@ where T1 : FieldMappingDtoItem
             }
             else
             {
-                rs.ResultCode = rs.Success ? ResultCodeEnum.Success : ResultCodeEnum.Error;
+                rs.ResultCode = rs.Success ? ResultCodeEnum.Success : ResultCodeEnum.Fail;
             }
             return rs;
         }
@@ -1381,7 +1380,7 @@ where T1 : FieldMappingDtoItem
                 {
                     // A scalar "v" is appended to "msg", not substituted for it.
                     result.msg += jt.Value<string>();
-                    result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Error.ToInt();
+                    result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Fail.ToInt();
                 }
                 else
                 {
@@ -1419,19 +1418,19 @@ where T1 : FieldMappingDtoItem
                             }
                             else
                             {
-                                result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Error.ToInt();
+                                result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Fail.ToInt();
                             }
                         }
                         else
                         {
-                            result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Error.ToInt();
+                            result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Fail.ToInt();
                         }
                     }
                 }
             }
             else
             {
-                result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Error.ToInt();
+                result.resultCode = success ? ResultCodeEnum.Success.ToInt() : ResultCodeEnum.Fail.ToInt();
             }
         }
         catch (Exception ex)

@@ -706,8 +706,8 @@ public static class OutboundHelper
         }
         switch (contentType)
         {
-            case ContentTypeEnum.Xml:
-            case ContentTypeEnum.Soap:
+            case ContentTypeEnum.XmlApplication:
+            case ContentTypeEnum.XmlText:
                 return CheckXmlResult(apiResult, flagNodeName, flagValue, msgNodeName, DataNodeName);
             default:
                 return CheckJsonResult(apiResult, flagNodeName, flagValue, msgNodeName, DataNodeName);

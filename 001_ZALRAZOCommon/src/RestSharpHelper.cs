@@ -17,9 +17,13 @@ namespace ZALRAZO.Common
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        public static IRestResponse GetResponse(string url, int timeOut = 3000, Method method = GET, IDictionary<string, string> dicParameter = null, IDictionary<string, string> dicHeader = null, bool IsParameterBody = true)
+        public static IRestResponse GetResponse(string url, int timeOut = 3000, Method method = GET, IDictionary<string, string> dicParameter = null, IDictionary<string, string> dicHeader = null, bool IsParameterBody = true, bool isIgnoreServerCertificateValidation = false)
         {
             var client = new RestClient(url);
+            if (isIgnoreServerCertificateValidation)
+            {
+                client.RemoteCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            }
             var request = new RestRequest(method);
             if (dicHeader != null && dicHeader.Count > 0)
             {
@@ -47,9 +51,9 @@ namespace ZALRAZO.Common
             return client.Execute(request);
         }
 
-        public static string GetResponseStr(string url, int timeOut = 3000, Method method = GET, IDictionary<string, string> dicParameter = null, IDictionary<string, string> dicHeader = null, bool IsParameterBody = true)
+        public static string GetResponseStr(string url, int timeOut = 3000, Method method = GET, IDictionary<string, string> requestBodyDic = null, IDictionary<string, string> headersDic = null, bool IsParameterBody = true, bool isIgnoreServerCertificateValidation = false)
         {
-            var response = GetResponse(url, timeOut, method, dicParameter, dicHeader, IsParameterBody);
+            var response = GetResponse(url, timeOut, method, requestBodyDic, headersDic, IsParameterBody, isIgnoreServerCertificateValidation);
             if (response.ResponseStatus != ResponseStatus.Completed
                  || response.StatusCode != HttpStatusCode.OK
                  || !response.IsSuccessful)

@@ -99,7 +99,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SUCCESS.ToInt(),
+                    resultCode = ResultCodeEnum.Success.ToInt(),
                     msg = ard.Msg.IsEmptyTrim() ? "调用成功!" : ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId
@@ -109,7 +109,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SERVERERROR.ToInt(),
+                    resultCode = ResultCodeEnum.Fail.ToInt(),
                     msg = ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId

@@ -78,7 +78,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SUCCESS.ToInt(),
+                    resultCode = ResultCodeEnum.Success.ToInt(),
                     msg = ard.Msg.IsEmptyTrim() ? "调用成功!" : ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId
@@ -88,7 +88,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SERVERERROR.ToInt(),
+                    resultCode = ResultCodeEnum.Fail.ToInt(),
                     msg = ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId
@@ -161,7 +161,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SUCCESS.ToInt(),
+                    resultCode = ResultCodeEnum.Success.ToInt(),
                     msg = ard.Msg.IsEmptyTrim() ? "调用成功!" : ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId
@@ -171,7 +171,7 @@ namespace ZALRAZO.Controllers
             {
                 ar = new ApiResultSCM
                 {
-                    resultCode = ResultCodeEnum.SERVERERROR.ToInt(),
+                    resultCode = ResultCodeEnum.Fail.ToInt(),
                     msg = ard.Msg,
                     data = ard.Result,
                     transactionId = logger.TransactionId

@@ -7,6 +7,7 @@ using NLog;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 
 using ZALRAZO.Extensions;
 using ZALRAZO.Models.Enums;
@@ -22,9 +23,11 @@ namespace ZALRAZO.Controllers
     public class TestController : ControllerBase
     {
         private LogFactory _LF;
-        public TestController(LogFactory loggerFactory)
+        private IConfiguration _Configuration;
+        public TestController(LogFactory loggerFactory, IConfiguration configuration)
         {
             _LF = loggerFactory;
+            _Configuration = configuration;
         }
 
         #region 测试服务
@@ -42,8 +45,8 @@ namespace ZALRAZO.Controllers
                     AppDomain.CurrentDomain.SetData("System.Data.DataSetDefaultAllowedTypes", types);
 
                 DbDto db = new DbDto();
-                db.DbType = "Oracle";
-                db.ConnectionString = "Data Source=(DESCRIPTION=(ADDRESS =(PROTOCOL=TCP)(HOST=203.0.113.10)(PORT=1521))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=srm)));User ID=<db-user>;Password=<db-password>;Persist Security Info=True";
+                db.DbType = _Configuration["TestDb:DbType"];
+                db.ConnectionString = _Configuration["TestDb:ConnectionString"];
 
                 
                 DbConnection oraConn = DbHelper.GetDbConnection(db);

@@ -68,7 +68,7 @@ namespace ZALRAZO.Controllers
 
                 return new ContentResult
                 {
-                    ContentType = ContentTypeEnum.XML.ContentTypeStringEx(),
+                    ContentType = ContentTypeEnum.XmlApplication.ContentTypeStringEx(),
                     Content = postData.Json2XML()
                 };
             }
@@ -76,7 +76,7 @@ namespace ZALRAZO.Controllers
             {
                 return new ContentResult
                 {
-                    ContentType = ContentTypeEnum.XML.ContentTypeStringEx(),
+                    ContentType = ContentTypeEnum.XmlApplication.ContentTypeStringEx(),
                     Content = ex.ToXmlStrEx()
                 };
             }

@@ -71,8 +71,8 @@ namespace ZALRAZO.Extensions
             // type; every other value falls back to JSON.
             switch (contentType)
             {
-                case ContentTypeEnum.Xml:
-                case ContentTypeEnum.XmlSoap:
+                case ContentTypeEnum.XmlApplication:
+                case ContentTypeEnum.XmlText:
                     result = new ContentResult
                     {
                         Content = resultDto.ToXmlStrEx(),

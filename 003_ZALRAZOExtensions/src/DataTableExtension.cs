@@ -25,6 +25,22 @@ namespace ZALRAZO.Extensions
         }
 
         /// <summary>
+        /// 判断DataSet对象是否为空
+        /// </summary>
+        public static bool IsEmpty(this DataSet ds)
+        {
+            return ds == null || ds.Tables.Count == 0;
+        }
+
+        /// <summary>
+        /// 判断Type是否为Nullable
+        /// </summary>
+        public static bool IsNullable(this Type type)
+        {
+            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>);
+        }
+
+        /// <summary>
         /// 判断是否包含相应列名
         /// </summary>
         public static bool IsHasColumn(this DataTable dt, params string[] colNames)

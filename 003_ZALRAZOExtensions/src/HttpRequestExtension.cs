@@ -38,7 +38,7 @@ namespace ZALRAZO.Extensions
         {
             // Both Xml and FormXml bodies are parsed as XML.
             if (request?.Body == null || request.Body.IsEmptyTrim() ||
-                (request.ContentType != ContentTypeEnum.Xml && request.ContentType != ContentTypeEnum.FormXml))
+                (request.ContentType != ContentTypeEnum.XmlApplication && request.ContentType != ContentTypeEnum.FormXml))
             {
                 return null;
             }
@@ -63,23 +63,23 @@ namespace ZALRAZO.Extensions
         /// </summary>
         /// <param name="strContentType"></param>
         /// <returns></returns>
-        public static ContentTypeEnum GetContentType(string strContentType)
+        public static ContentTypeEnum GetContentType(this string strContentType)
         {
             // Rules are checked in order and the first match wins. Anything unmatched falls back
             // to Json, so this never yields FormXml, Text or Page.
             if (strContentType.CompareEx("xml") || strContentType.ContainsEx("application/xml", StringComparison.OrdinalIgnoreCase))
             {
-                return ContentTypeEnum.Xml;
+                return ContentTypeEnum.XmlApplication;
             }
 
             if (strContentType.ContainsEx("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
             {
-                return ContentTypeEnum.Form;
+                return ContentTypeEnum.FormUrlencoded;
             }
 
             if (strContentType.CompareEx("fromData") || strContentType.CompareEx("keyvalue"))
             {
-                return ContentTypeEnum.KeyValue;
+                return ContentTypeEnum.Formdata;
             }
 
             return ContentTypeEnum.Json;
@@ -95,17 +95,19 @@ namespace ZALRAZO.Extensions
             // Xml and FormXml share one header value, and unlisted values get the JSON header.
             switch (contentType)
             {
-                case ContentTypeEnum.Xml:
+                case ContentTypeEnum.XmlApplication:
                     return "application/xml;charset=UTF-8";
                 case ContentTypeEnum.FormXml:
                     return "application/xml;charset=UTF-8";
-                case ContentTypeEnum.KeyValue:
+                case ContentTypeEnum.XmlText:
+                    return "text/xml;charset=UTF-8";
+                case ContentTypeEnum.Formdata:
                     return "multipart/form-data;charset=UTF-8";
-                case ContentTypeEnum.Form:
+                case ContentTypeEnum.FormUrlencoded:
                     return "application/x-www-form-urlencoded;charset=UTF-8";
                 case ContentTypeEnum.Text:
                     return "text/plain;charset=UTF-8";
-                case ContentTypeEnum.Page:
+                case ContentTypeEnum.TextHtml:
                     return "text/html;charset=UTF-8";
                 case ContentTypeEnum.Json:
                 default:
@@ -141,10 +143,10 @@ namespace ZALRAZO.Extensions
             switch (contentType)
             {
                 case ContentTypeEnum.Json:
-                case ContentTypeEnum.Xml:
+                case ContentTypeEnum.XmlApplication:
                 case ContentTypeEnum.FormXml:
                 case ContentTypeEnum.Text:
-                case ContentTypeEnum.Page:
+                case ContentTypeEnum.TextHtml:
                     return true;
                 default:
                     return false;

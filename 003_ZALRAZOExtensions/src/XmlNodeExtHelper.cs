@@ -23,6 +23,14 @@ namespace ZALRAZO.Extensions
         }
 
         /// <summary>
+        /// 获取第一级子节点的值
+        /// </summary>
+        public static string GetChildNodeValue(this XmlNode node, bool isTrim)
+        {
+            return node.GetChildNodeValue("", isTrim);
+        }
+
+        /// <summary>
         /// 获取子节点的值，如果节点不存在或者没有子节点，那么返回String.Empty
         /// </summary>
         public static string GetChildNodeValue(this XmlNode node, string childNodeName = "", bool isTrim = true)

@@ -69,7 +69,7 @@ namespace ZALRAZO.Middleware.Inbound.File
                             return ApiResultDto<List<object>>.CreateFailResult($"(txt)未解析出Dto对象!");
                         }
                         return ApiResultDto<List<object>>.CreateSuccessResult(lstDtosTxt);
-                    case FileTypeEnum.Edi:
+                    case FileTypeEnum.Edi_X12:
                         List<object> ediDtosTxt = InboundHelper.EdiToDto(config.Mapping.EdiMapping, fileContent, config.DtoJsonStr, logger);
                         if (ediDtosTxt.IsEmpty())
                         {

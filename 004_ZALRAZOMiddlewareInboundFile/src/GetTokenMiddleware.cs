@@ -62,7 +62,7 @@ namespace ZALRAZO.Middleware.Inbound.File
                 foreach (var item in data)
                 {
                     // 设置token
-                    InboundHelper.SetScmToken(jsonToken: item as JToken, scmToken: scmResult, apiKey: config.ApiKey,
+                    InboundHelper.SetScmToken(jt: item as JToken, apiResultSCMToken: scmResult, apiKey: config.ApiKey,
                         transactionId: request.TransactionId.IsEmptyTrim() ? logger.TransactionId : request.TransactionId);
                 }
 

@@ -44,9 +44,9 @@ namespace ZALRAZO.Middleware.Inbound.Http
                             return ApiResultDto<List<object>>.CreateFailResult("(json)未解析出Dto对象!");
                         }
                         return ApiResultDto<List<object>>.CreateSuccessResult(listJson);
-                    case Models.Enums.ContentTypeEnum.Xml:
+                    case Models.Enums.ContentTypeEnum.XmlApplication:
                     // SOAP bodies go through the same XML path as plain XML.
-                    case Models.Enums.ContentTypeEnum.Soap:
+                    case Models.Enums.ContentTypeEnum.XmlText:
                         var listXml = InboundHelper.XmlToDto(config.InboundMapping.XmlJsonMapping,
                             request.Body2XmlDoc(),
                              config.DtoJsonStr);

@@ -1,3 +1,4 @@
+using ZALRAZO.Extensions;
 using ZALRAZO.Middleware.Interface.Inbound.Http;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Inbound.Http;

@@ -47,8 +47,8 @@ namespace ZALRAZO.Middleware.Inbound.Http
                             actionResult = result.ToJsonResult();
                         }
                         break;
-                    case Models.Enums.ContentTypeEnum.Xml://xml
-                    case Models.Enums.ContentTypeEnum.Soap://soap
+                    case Models.Enums.ContentTypeEnum.XmlApplication://xml
+                    case Models.Enums.ContentTypeEnum.XmlText://soap
                         if (result is ApiResultDto<List<string>> resultDto1)
                         {
                             // XML and SOAP replies always use status 200 and echo the request's

@@ -109,7 +109,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
             // value gets JSON payloads unless it is listed here.
             switch (config.ContentType)
             {
-                case ContentTypeEnum.XML:
+                case ContentTypeEnum.XmlApplication:
                 case ContentTypeEnum.XMLwithCDATA:
                     ZALRAZO.Common.OutboundHelper.CreateXmlString(request, dbTms, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
                     break;

@@ -97,7 +97,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
             // Unlisted content types are built as JSON.
             switch (config.ContentType)
             {
-                case ContentTypeEnum.XML:
+                case ContentTypeEnum.XmlApplication:
                 case ContentTypeEnum.XMLwithCDATA:
                     ZALRAZO.Common.OutboundHelper.CreateXmlString(request, dbTms, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
                     break;

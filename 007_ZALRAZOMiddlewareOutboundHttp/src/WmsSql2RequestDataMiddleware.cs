@@ -118,7 +118,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
 
                 switch (config.ContentType)
                 {
-                    case ContentTypeEnum.XML:
+                    case ContentTypeEnum.XmlApplication:
                     case ContentTypeEnum.XMLwithCDATA:
                         ZALRAZO.Common.OutboundHelper.CreateXmlString(request, dbWh, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
                         break;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZALRAZO.Models.DataCenter;
 using ZALRAZO.Models.Enums;
 
 namespace ZALRAZO.Common.Edi
@@ -56,14 +55,14 @@ namespace ZALRAZO.Common.Edi
             #region 没有指定
             // With no structure given, the whole message becomes the header and Details stays
             // empty.
-            if (_builderArgs.Structure == EdiMessageStructure.None)
+            if (_builderArgs.Structure == EdiMessageStructure.OnlyHeader)
             {
                 result.Header = _segments;
                 return result;
             }
             #endregion
             #region BGM 标签 fix mqm 格式不一致
-            if (_builderArgs.HeadPart != SegmentEnum.NULL)
+            if (_builderArgs.HeadPart != SegmentEnum.DEFAULT)
             {
                 int bgmEndIndex = _segments.Items.FindIndex(f => f.Tag == _builderArgs.HeadPart.ToString());
                 result.Header.Items = _segments.Items.Skip(0).Take(bgmEndIndex).ToList();
@@ -162,7 +161,7 @@ namespace ZALRAZO.Common.Edi
         /// <summary>
         /// Defaults to Normal, so header/detail splitting runs unless None is set explicitly.
         /// </summary>
-        public EdiMessageStructure Structure { get; set; } = EdiMessageStructure.Normal;
+        public EdiMessageStructure Structure { get; set; } = EdiMessageStructure.IncludeDetail;
 
     }
 

@@ -44,6 +44,7 @@ namespace ZALRAZO.Controllers.Common
                 app.UseDeveloperExceptionPage();
             }
 
+            app.UseMiddleware<LogRequestAndResponsMiddleware>();
             app.UseStaticFiles();
             app.UseCors(config =>
             {

@@ -16,13 +16,13 @@ namespace ZALRAZO.Controllers.Common
 
     public class LogRequestAndResponsMiddleware : IMiddleware
     {
-        public Task InvokeAsync(HttpContext context, RequestDelegate next)
+        public async Task InvokeAsync(HttpContext context, RequestDelegate next)
         {
             LoggerEx logger = null;
             // AOP 扩展实现
             try
             {
-                if (context?.Request == null) return Task.CompletedTask;
+                if (context?.Request == null) return;
 
                 var logFactory = context.RequestServices.GetService<LogFactory>();
                 logger = logFactory.GetLoggerEx("Global.RequestAndResponse");
@@ -155,10 +155,8 @@ namespace ZALRAZO.Controllers.Common
             finally
             {
                 //把重构造好的 request和response传给下一个环节
-                next(context);
+                await next(context);
             }
-
-            return Task.CompletedTask;
         }
     }
 }

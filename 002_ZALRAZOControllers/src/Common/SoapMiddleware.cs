@@ -65,7 +65,7 @@ namespace ZALRAZO.Controllers.Common
                 // later.
                 context.Request.EnableBuffering();
                 //默认xml 返回
-                context.Response.ContentType = ContentTypeEnum.TextXml.ContentTypeStringEx();
+                context.Response.ContentType = ContentTypeEnum.XmlText.ContentTypeStringEx();
 
 
                 try

@@ -1,4 +1,3 @@
-using ZALRAZO.Common.CacheModel;
 using ZALRAZO.Extensions;
 using ZALRAZO.Models;
 using Microsoft.AspNetCore.Mvc;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.ServiceModel;
 using System.Text;
-using ZALRAZO.Common.StaticConfig;
 using ZALRAZO.Extensions;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Inbound.Http;

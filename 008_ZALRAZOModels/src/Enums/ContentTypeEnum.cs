@@ -32,6 +32,26 @@ namespace ZALRAZO.Models.Enums
         /// <summary>
         /// 网页接口Head头要求
         /// </summary>
-        TextHtml = 6
+        TextHtml = 6,
+        /// <summary>
+        /// 表单中的Xml
+        /// </summary>
+        FormXml = 7,
+        /// <summary>
+        /// Text/Plain
+        /// </summary>
+        Text = 8,
+        /// <summary>
+        /// Xml,值带CDATA
+        /// </summary>
+        XMLwithCDATA = 9,
+        /// <summary>
+        /// B2b Json
+        /// </summary>
+        B2bJson = 10,
+        /// <summary>
+        /// 无
+        /// </summary>
+        None = 11
     }
 }

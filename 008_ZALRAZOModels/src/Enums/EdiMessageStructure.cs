@@ -12,6 +12,10 @@ namespace ZALRAZO.Models.Enums
         /// <summary>
         /// 含报文头、详情
         /// </summary>
-        IncludeDetail = 1
+        IncludeDetail = 1,
+        /// <summary>
+        /// 按TDT段落分组
+        /// </summary>
+        TDT = 2
     }
 }

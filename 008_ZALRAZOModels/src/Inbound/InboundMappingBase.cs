@@ -1,4 +1,3 @@
-using ZALRAZO.Models.BaseModels;
 
 namespace ZALRAZO.Models.Inbound
 {

@@ -16,6 +16,10 @@ namespace ZALRAZO.Models.MsgRobot
         /// <summary>
         /// markdown消息类型
         /// </summary>
-        markdown = 2
+        markdown = 2,
+        /// <summary>
+        /// para消息类型
+        /// </summary>
+        para = 3
     }
 }

@@ -1,4 +1,3 @@
-using ZALRAZO.Models.Interface;
 
 namespace ZALRAZO.Models.Inbound.File
 {

@@ -1,4 +1,3 @@
-using ZALRAZO.Models.Interface;
 namespace ZALRAZO.Models.Inbound.File
 {
     ///<summary>获取文件内容</summary>

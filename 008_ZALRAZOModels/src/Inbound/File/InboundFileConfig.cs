@@ -1,4 +1,3 @@
-using ZALRAZO.Models.Common;
 using ZALRAZO.Models.Enums;
 
 namespace ZALRAZO.Models.Inbound.File

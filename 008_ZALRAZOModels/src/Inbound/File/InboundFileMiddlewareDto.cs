@@ -1,4 +1,3 @@
-using ZALRAZO.Models.Interface;
 using ZALRAZO.Models.Inbound.Http;
 
 namespace ZALRAZO.Models.Inbound.File

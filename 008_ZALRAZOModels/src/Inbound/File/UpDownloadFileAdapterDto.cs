@@ -59,6 +59,10 @@ namespace ZALRAZO.Models.Inbound.File
         /// <summary>
         /// 阿里OSS存储
         /// </summary>
-        AliyunOss = 2
+        AliyunOss = 2,
+        /// <summary>
+        /// Windows认证的Http
+        /// </summary>
+        WinAuthHttp = 3
     }
 }

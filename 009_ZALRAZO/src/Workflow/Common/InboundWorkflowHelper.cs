@@ -233,7 +233,7 @@ namespace ZALRAZO.Workflow.Common
         /// <param name="nodeParent"></param>
         /// <param name="defaultMiddlewareDto"></param>
         /// <returns></returns>
-        internal static InboundFileMiddlewareDto GetInboundFileMiddlewareDto(XmlNode nodeParent, InboundFileMiddlewareDto defaultMiddlewareDto = null)
+        internal static InboundFileMiddlewareDto GetInboundFileMiddlewareDto(this XmlNode nodeParent, InboundFileMiddlewareDto defaultMiddlewareDto = null)
         {
             InboundFileMiddlewareDto middleware = new InboundFileMiddlewareDto();
             string downLoadClass = GetInboundMiddlewareClassValue(nodeParent.SelectSingleNodeEx("DownLoadMiddleware"));
@@ -407,7 +407,7 @@ namespace ZALRAZO.Workflow.Common
         /// </summary>
         /// <param name="rootNode"></param>
         /// <returns></returns>
-        internal static InboundXmlJsonMapping LoadXmlJsonMapping(XmlNode rootNode)
+        internal static InboundXmlJsonMapping LoadXmlJsonMapping(this XmlNode rootNode)
         {
             XmlNode node = rootNode.SelectSingleNodeEx("Mapping");
             if (node == null || !node.HasChildNodes) return null;
@@ -609,7 +609,7 @@ namespace ZALRAZO.Workflow.Common
         /// </summary>
         /// <param name="rootNode"></param>
         /// <returns></returns>
-        internal static InboundTxtMapping LoadTxtMapping(XmlNode rootNode)
+        internal static InboundTxtMapping LoadTxtMapping(this XmlNode rootNode)
         {
             XmlNode node = rootNode.SelectSingleNodeEx("Mapping");
             if (node == null || !node.HasChildNodes) return null;
@@ -766,7 +766,7 @@ namespace ZALRAZO.Workflow.Common
         /// </summary>
         /// <param name="rootNode"></param>
         /// <returns></returns>
-        internal static InboundEdiMapping LoadEdiMapping(XmlNode rootNode)
+        internal static InboundEdiMapping LoadEdiMapping(this XmlNode rootNode)
         {
             XmlNode node = rootNode.SelectSingleNodeEx("Mapping");
             if (node == null || !node.HasChildNodes) return null;

@@ -2,7 +2,6 @@ using ZALRAZO.Extensions;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Inbound.File;
 using ZALRAZO.Models.Inbound.Http;
-using ZALRAZO.Models.Inbound.Message;
 using ZALRAZO.Models.Outbound.Db;
 using ZALRAZO.Models.Outbound.Http;
 using System;

@@ -47,7 +47,7 @@ namespace ZALRAZO.Workflow.Common
         /// A step DTO is created only when its node has a non-blank Class, so a node with an empty
         /// Class behaves as if absent and takes the default.
         /// </summary>
-        internal static OutboundHttpMiddlewareDto GetOutboundHttpMiddlewareDto(XmlNode node, OutboundHttpMiddlewareDto defaultMiddlewareDto = null)
+        internal static OutboundHttpMiddlewareDto GetOutboundHttpMiddlewareDto(this XmlNode node, OutboundHttpMiddlewareDto defaultMiddlewareDto = null)
         {
             OutboundHttpMiddlewareDto outdto = new OutboundHttpMiddlewareDto();
 

@@ -33,7 +33,7 @@ namespace ZALRAZO.Workflow.Common
         /// <summary>
         /// 获取工作流机器人发送消息设置
         /// </summary>
-        internal static RobotMsgSetting GetMsgRobotSetting(XmlNode node)
+        internal static RobotMsgSetting GetMsgRobotSetting(this XmlNode node)
         {
             // A missing RobotMsg node yields null, meaning no robot alerts are configured.
             XmlNode nodeMsgRobot = node.SelectSingleNodeEx("RobotMsg");

@@ -11,6 +11,7 @@ using ZALRAZO.Models.MsgRobot;
 using ZALRAZO.Workflow.Common;
 using ZALRAZO.Workflow.Inbound.File;
 using ZALRAZO.Workflow.Inbound.Http;
+using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json.Linq;
 namespace ZALRAZO.Workflow.Inbound {
 
@@ -398,11 +399,11 @@ public  class InboundConfigHelper
                     }
                     else if (typeStr.CompareEx("sftp", true))
                     {
-                        dto.UpDownloadFileAdapterDto.Type = UpDownloadFileAdapterTypeEnum.Sftp;
+                        dto.UpDownloadFileAdapterDto.Type = UpDownloadFileAdapterTypeEnum.SFTP;
                     }
                     else
                     {
-                        dto.UpDownloadFileAdapterDto.Type = UpDownloadFileAdapterTypeEnum.Ftp;
+                        dto.UpDownloadFileAdapterDto.Type = UpDownloadFileAdapterTypeEnum.FTP;
                     }
 
                     foreach (var apiNode in apiNodes)

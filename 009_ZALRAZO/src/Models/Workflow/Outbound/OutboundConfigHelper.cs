@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using ZALRAZO.Common;
 using ZALRAZO.Extensions;
-using ZALRAZO.Middleware.Enums;
 using ZALRAZO.Models;
 using ZALRAZO.Models.MsgRobot;
 using ZALRAZO.Models.Outbound.Db;

@@ -183,10 +183,10 @@ namespace ZALRAZO.Workflow.Inbound.File
             // it was, possibly null.
             switch (FileConfig.UpDownloadFileAdapterDto.Type)
             {
-                case UpDownloadFileAdapterTypeEnum.Ftp:
+                case UpDownloadFileAdapterTypeEnum.FTP:
                     DownloadFileAdapter = new FtpUpDownloadFileAdapter();
                     break;
-                case UpDownloadFileAdapterTypeEnum.Sftp:
+                case UpDownloadFileAdapterTypeEnum.SFTP:
                     DownloadFileAdapter = new SftpUpDownloadFileAdapter();
                     break;
                 case UpDownloadFileAdapterTypeEnum.WinAuthHttp:
@@ -224,7 +224,7 @@ namespace ZALRAZO.Workflow.Inbound.File
                 case FileTypeEnum.Txt:
                     inboundFileMapping.TxtMapping = mappingNode.LoadTxtMapping();
                     break;
-                case FileTypeEnum.Edi:
+                case FileTypeEnum.Edi_X12:
                     inboundFileMapping.EdiMapping = mappingNode.LoadEdiMapping();
                     break;
                 default:

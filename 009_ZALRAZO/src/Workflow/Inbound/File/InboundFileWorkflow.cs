@@ -1,5 +1,6 @@
 using ZALRAZO.Extensions;
 using ZALRAZO.Models;
+using ZALRAZO.Models.Inbound;
 using ZALRAZO.Models.Inbound.File;
 using Microsoft.Extensions.Caching.Memory;
 using System;
@@ -294,7 +295,10 @@ namespace ZALRAZO.Workflow.Inbound.File
                 {
                     // ClearTemp always runs after the optional mapping steps and receives the
                     // field mapping, so it sees the data in its final shape.
-                    var r = InboundHelper.ClearTemp(config.Mapping.GetFeildMapping(), data, logger);
+                    var fieldMapping = config.Mapping.GetFeildMapping();
+                    var r = fieldMapping is InboundTxtMapping txtMapping ? InboundHelper.ClearTemp(txtMapping, data, logger)
+                        : fieldMapping is InboundEdiMapping ediMapping ? InboundHelper.ClearTemp(ediMapping, data, logger)
+                        : InboundHelper.ClearTemp(fieldMapping as InboundXmlJsonMapping, data, logger);
                     if (r.Success == false)
                     {
                         FllowWork(request, impl, fileContent, logger, config, null,

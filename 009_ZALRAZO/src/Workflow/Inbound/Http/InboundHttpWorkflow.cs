@@ -1,7 +1,6 @@
 using ZALRAZO.Common;
 using ZALRAZO.Extensions;
 using ZALRAZO.Middleware.Inbound.Http;
-using ZALRAZO.Middleware.Inbound.Http.Helper;
 using ZALRAZO.Middleware.Interface.Inbound.Http;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Enums;
@@ -199,7 +198,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                     {
                         request.ApiKey = impl.InboundHttpConfig.ApiKey;
                     }
-                    request.ContentType = ContentTypeEnum.Xml;
+                    request.ContentType = ContentTypeEnum.XmlApplication;
                     request.IsHttpPost = true;//当做POST请求
                     request.TransactionId = logger.TransactionId;
                     request.DicQuery = new Dictionary<string, string>
@@ -242,7 +241,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                         // A ResultCode of -1 from field mapping ends the call at once with the
                         // mapping output as the reply; token retrieval and the open API request
                         // are skipped.
-                        if (fmr.ResultCode == -1)
+                        if (fmr.ResultCode == ResultCodeEnum.Stop)
                         {
                             return InboundWorkflowHelper.GetSoapRetrunResult(resultMiddleware, request, config, fmr.ToApiResultDtoListString(), fmr.Result, logger, method);
                         }
@@ -445,11 +444,11 @@ namespace ZALRAZO.Workflow.Inbound.Http
                 }
                 else if (request.StrContentType.Contains("multipart/form-data", StringComparison.OrdinalIgnoreCase))
                 {
-                    request.ContentType = ContentTypeEnum.FormData;
+                    request.ContentType = ContentTypeEnum.Formdata;
                 }
                 else if (request.StrContentType.Contains("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
                 {
-                    request.ContentType = ContentTypeEnum.UrlEncoded;
+                    request.ContentType = ContentTypeEnum.FormUrlencoded;
                 }
                 else if (request.StrContentType.Contains("application/json", StringComparison.OrdinalIgnoreCase))
                 {
@@ -457,15 +456,15 @@ namespace ZALRAZO.Workflow.Inbound.Http
                 }
                 else if (request.StrContentType.Contains("application/octet-stream", StringComparison.OrdinalIgnoreCase))
                 {
-                    request.ContentType = ContentTypeEnum.File;
+                    request.ContentType = ContentTypeEnum.Steam;
                 }
                 else if (request.StrContentType.Contains("application/xml", StringComparison.OrdinalIgnoreCase))
                 {
-                    request.ContentType = ContentTypeEnum.Xml;
+                    request.ContentType = ContentTypeEnum.XmlApplication;
                 }
                 else if (request.StrContentType.Contains("text/xml", StringComparison.OrdinalIgnoreCase))
                 {
-                    request.ContentType = ContentTypeEnum.XmlString;
+                    request.ContentType = ContentTypeEnum.XmlText;
                 }
                 else
                 {
@@ -492,7 +491,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                 }
                 // The form collection is read only for form-data and url-encoded bodies; reading
                 // it for other content types would throw.
-                if (request.ContentType == ContentTypeEnum.FormData || request.ContentType == ContentTypeEnum.UrlEncoded)
+                if (request.ContentType == ContentTypeEnum.Formdata || request.ContentType == ContentTypeEnum.FormUrlencoded)
                 {
                     if (!httpRequest.Form.IsEmpty())
                     {
@@ -587,7 +586,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                             return ApiResultDtoStr.CreateSuccessResult(config.ApiKey);
                         }
                     }
-                    else if (request.ContentType == ContentTypeEnum.Xml || request.ContentType == ContentTypeEnum.XmlString)
+                    else if (request.ContentType == ContentTypeEnum.XmlApplication || request.ContentType == ContentTypeEnum.XmlText)
                     {
                         var xmlDoc = request.Body2XmlDoc();
 
@@ -685,7 +684,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                             return ApiResultDto<InboundHttpConfigImpl>.CreateSuccessResult(impl);
                         }
                     }
-                    else if (request.ContentType == ContentTypeEnum.Xml || request.ContentType == ContentTypeEnum.XmlString)
+                    else if (request.ContentType == ContentTypeEnum.XmlApplication || request.ContentType == ContentTypeEnum.XmlText)
                     {
                         var xmlDoc = request.Body2XmlDoc();
                         // Method resolution for XML mirrors the ApiKey resolution: root child or

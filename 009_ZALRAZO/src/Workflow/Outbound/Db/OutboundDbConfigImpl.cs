@@ -2,6 +2,7 @@ using ZALRAZO.Extensions;
 using ZALRAZO.Middleware.Interface.Outbound.Db;
 using ZALRAZO.Middleware.Outbound.Db;
 using ZALRAZO.Models;
+using ZALRAZO.Models.Outbound;
 using ZALRAZO.Models.Outbound.Db;
 using ZALRAZO.Workflow.Common;
 using System;

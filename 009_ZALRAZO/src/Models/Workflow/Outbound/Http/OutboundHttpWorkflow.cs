@@ -1,11 +1,9 @@
 using ZALRAZO.Common;
 using ZALRAZO.Extensions;
-using ZALRAZO.Middleware.Interface.Inbound.Db;
 using ZALRAZO.Middleware.Interface.Inbound.Http;
-using ZALRAZO.Middleware.Interface.Inbound.Http.Dto;
 using ZALRAZO.Middleware.Interface.Outbound.Db;
 using ZALRAZO.Middleware.Interface.Outbound.Http;
-using ZALRAZO.Middleware.Interface.Outbound.Http.Dto;
+using ZALRAZO.Models.Enums;
 using ZALRAZO.Models.Inbound.Http;
 using ZALRAZO.Models.Outbound;
 using ZALRAZO.Models.Outbound.Http;
@@ -398,7 +396,7 @@ namespace ZALRAZO.Models.Workflow.Outbound.Http
 
                     // A NextApi failure or ResultCode -1 returns early, so UpdateFlag is skipped
                     // and the record stays unmarked.
-                    if(!resNextApi.Success || resNextApi.ResultCode == -1)
+                    if(!resNextApi.Success || resNextApi.ResultCode == ResultCodeEnum.Stop)
                     {
                         return resNextApi;
                     }
