@@ -41,6 +41,9 @@ namespace ZALRAZO.Tests
                 Assert.Contains($"Index of /{folder}/", _fx.App.GetStringAsync(folder + "/").Result);
             }
             Assert.Equal("served", _fx.App.GetStringAsync("ftpfiles/browse.txt").Result);
+            Assert.Contains("Info", _fx.App.GetStringAsync("nlog/internal-nlog.txt").Result);
+            var log = _fx.App.GetAsync($"log/{DateTime.Now:yyyy-MM-dd}/ZALRAZO.Global.RequestAndResponse.txt").Result;
+            Assert.Equal("utf-8", log.Content.Headers.ContentType!.CharSet);
         }
 
         [Fact]
