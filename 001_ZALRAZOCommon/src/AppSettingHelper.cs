@@ -44,7 +44,7 @@ namespace ZALRAZO.Common
             urls.ConsulUrl = configuration["ConsulUrl"];
             appSettingUtility.Urls = urls;
             appSettingUtility.HostIpPort = configuration["HostIpPort"];
-            if (appSettingUtility.HostIpPort.IsNotEmptyTrim() && !appSettingUtility.HostIpPort.ContainsEx(":", System.StringComparison.OrdinalIgnoreCase))
+            if (appSettingUtility.HostIpPort.IsNotEmptyTrim() && !appSettingUtility.HostIpPort.ContainsEx(":"))
             {
                 appSettingUtility.HostIpPort += $":{Consts.ConstPort.DefaultZalrazoPort}";
             }
