@@ -36,9 +36,9 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static XmlDocument Body2XmlDoc(this InboundHttpRequest request)
         {
-            // Both Xml and FormXml bodies are parsed as XML.
+            // Xml, text/xml (SOAP) and FormXml bodies are parsed as XML.
             if (request?.Body == null || request.Body.IsEmptyTrim() ||
-                (request.ContentType != ContentTypeEnum.XmlApplication && request.ContentType != ContentTypeEnum.FormXml))
+                (request.ContentType != ContentTypeEnum.XmlApplication && request.ContentType != ContentTypeEnum.XmlText && request.ContentType != ContentTypeEnum.FormXml))
             {
                 return null;
             }

@@ -20,6 +20,7 @@ namespace ZALRAZO.Models.Inbound.Http
         /// </summary>
         public override string StrContentType { get; set; } = "xml";
     }
+    [DataContract]
     public abstract class InboundHttpRequestBase
     {
         [DataMember] public string Method { get; set; }

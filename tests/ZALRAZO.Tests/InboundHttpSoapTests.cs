@@ -1,0 +1,154 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using CSRedis;
+using Newtonsoft.Json.Linq;
+using NLog;
+using Xunit;
+using ZALRAZO.Common;
+using ZALRAZO.Extensions;
+using ZALRAZO.Middleware.Inbound;
+using ZALRAZO.Models;
+using ZALRAZO.Models.Inbound;
+
+namespace ZALRAZO.Tests
+{
+    /// <summary>
+    /// Jobs 7 (inbound HTTP API) and 8 (inbound SOAP) of shared/JOBS.md, on Config/ZT01/Inbound.
+    /// </summary>
+    [Collection("app")]
+    public class InboundHttpSoapTests
+    {
+        private const string OrderApi = "/api/ZT01/OrderCreate";
+        private const string ShipmentApi = "/api/ZT01/ShipmentCreate";
+        private readonly ZalrazoFixture _fx;
+
+        public InboundHttpSoapTests(ZalrazoFixture fx)
+        {
+            _fx = fx;
+        }
+
+        private string PostText(string url, string body, string contentType = "application/json")
+        {
+            return _fx.Post(url, body, contentType).Content.ReadAsStringAsync().Result;
+        }
+
+        private HttpResponseMessage PostSoap(string url, string body, string action, string apiKey = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            {
+                Content = new StringContent($"<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>{body}</s:Body></s:Envelope>",
+                    System.Text.Encoding.UTF8, "text/xml")
+            };
+            request.Headers.Add("SOAPAction", action);
+            if (apiKey != null)
+            {
+                request.Headers.Add("ApiKey", apiKey);
+            }
+            return _fx.App.SendAsync(request).Result;
+        }
+
+        private List<JObject> KeptBodies(string path)
+        {
+            return _fx.Kept(path).Select(k => JObject.Parse(k["body"]!.ToString())).ToList();
+        }
+
+        [Fact]
+        public void ApiMapsJsonAndXmlBodiesToDtosCarryingTheToken()
+        {
+            _fx.ClearKept();
+            var reply = JObject.Parse(PostText("Inbound/Api/OrderCreate/ZT01KEY", "{\"order\":{\"no\":\"A1\",\"cust\":\"C1\",\"qty\":\"3\"}}"));
+            Assert.True((bool)reply["success"]);
+            Assert.Equal("ok", (string)reply["result"]![0]!["msg"]);
+            Assert.Contains("<Success>true</Success>", PostText("Inbound/Api/OrderCreate/ZT01KEY", "<order><no>X1</no><cust>02</cust><qty>5</qty></order>", "text/xml"));
+
+            var kept = KeptBodies(OrderApi);
+            Assert.Equal(2, kept.Count);
+            Assert.Equal("{\"orderNo\":\"A1\",\"customer\":\"CUST-0001\",\"qty\":3}", kept[0]["order"]!.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("token-ZT01KEY", (string)kept[0]["token"]);
+            Assert.Equal("CUST-0002", (string)kept[1]["order"]!["customer"]);
+        }
+
+        [Fact]
+        public void SoapBodiesReachTheOpenApiAndWsdlListsTheOperations()
+        {
+            _fx.ClearKept();
+            var asmx = PostSoap("WebService.asmx", "<tns:Shipment xmlns:tns=\"http://zalrazo.SoapService\"><tns:ShipmentArg><tns:shipment><tns:shipNo>S1</tns:shipNo>"
+                + "<tns:carrier>SF</tns:carrier><tns:weight>1.5</tns:weight></tns:shipment></tns:ShipmentArg></tns:Shipment>", "http://zalrazo.SoapService/SoapService", "ZT01KEY");
+            Assert.Contains("<Success>true</Success>", asmx.Content.ReadAsStringAsync().Result);
+            const string invoke = "<Invoke xmlns=\"http://tempuri.org/\"><request{0}><{1}ApiKey>ZT01KEY</{1}ApiKey><{1}Method>Shipment</{1}Method><{1}RequestData>{2}</{1}RequestData></request></Invoke>";
+            var xmlData = WebUtility.HtmlEncode("<shipment><shipNo>S2</shipNo><carrier>EMS</carrier></shipment>");
+            var svcNs = " xmlns:a=\"http://schemas.datacontract.org/2004/07/ZALRAZO.Models.Inbound.Http\"";
+            Assert.Contains("<Success>true</Success>", PostSoap("soapservice.asmx", string.Format(invoke, "", "", xmlData), "http://tempuri.org/SoapService/Invoke").Content.ReadAsStringAsync().Result);
+            Assert.Contains(":Success>true<", PostSoap("soapservice.svc", string.Format(invoke, svcNs, "a:", "{\"shipment\":{\"shipNo\":\"S3\"}}"), "http://tempuri.org/SoapService/Invoke").Content.ReadAsStringAsync().Result);
+            foreach (var endpoint in new[] { "soapservice.asmx", "soapservice.svc" })
+            {
+                Assert.Contains("欢迎使用", PostSoap(endpoint, "<Hello xmlns=\"http://tempuri.org/\"/>", "http://tempuri.org/SoapService/Hello").Content.ReadAsStringAsync().Result);
+            }
+
+            var kept = KeptBodies(ShipmentApi);
+            Assert.Equal(new[] { "S1", "S2", "S3" }, kept.Select(k => (string)k["shipment"]!["shipNo"]).ToArray());
+            Assert.Equal(1.5, (double)kept[0]["shipment"]!["weight"]);
+            Assert.All(kept, k => Assert.Equal("token-ZT01KEY", (string)k["token"]));
+            var wsdl = _fx.App.GetStringAsync("wsdl/ZT01").Result;
+            Assert.Contains("<wsdl:operation name='Shipment'>", wsdl);
+            Assert.Contains("<xsd:element name='shipNo' type='xsd:string'", wsdl);
+        }
+
+        [Fact]
+        public void ApiKeyAndMethodAreFoundInTheBody()
+        {
+            _fx.ClearKept();
+            Assert.Contains("\"success\":true", PostText("Inbound/Api", "{\"head\":{\"ApiKey\":\"ZT01KEY\",\"Method\":\"OrderCreate\"},\"order\":{\"no\":\"J1\"}}"));
+            Assert.Contains("<Success>true</Success>", PostText("Inbound/Api", "<order ApiKey=\"ZT01KEY\"><head><Method>OrderCreate</Method></head><no>X3</no></order>", "application/xml"));
+            Assert.Equal(new[] { "J1", "X3" }, KeptBodies(OrderApi).Select(k => (string)k["order"]!["orderNo"]).ToArray());
+        }
+
+        [Fact]
+        public void WrongKeyMethodOrMissingFieldGetTheErrorReplyAndSendNothing()
+        {
+            _fx.ClearKept();
+            const string order = "{\"order\":{\"no\":\"E1\"}}";
+            Assert.Contains("没有匹配到配置文件中的ApiKey", JObject.Parse(PostText("Inbound/Api/OrderCreate/WRONG", order))["msg"]!.ToString());
+            Assert.Contains("<Success>false</Success><ResultCode>99</ResultCode><Msg>没有匹配到配置文件中的ApiKey", PostText("Inbound/Api/OrderCreate/WRONG", "<order><no>E2</no></order>", "application/xml"));
+            Assert.Contains("没有匹配到配置文件中的Api!", PostText("Inbound/Api/OrderDelete/ZT01KEY", order));
+            var missing = JObject.Parse(PostText("Inbound/Api/OrderCreate/ZT01KEY", "{\"order\":{\"cust\":\"C1\"}}"));
+            Assert.False((bool)missing["success"]);
+            Assert.Contains("orderNo", (string)missing["msg"]);
+            Assert.Contains("<Success>false</Success>", PostSoap("WebService.asmx", "<Shipment><shipment><shipNo>E3</shipNo></shipment></Shipment>", "x", "WRONG").Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NotFound, PostSoap("WebService.asmx", "<Shipment><shipment><shipNo>E4</shipNo></shipment></Shipment>", "x").StatusCode);
+            Assert.Contains("参数不正确", PostSoap("soapservice.asmx", "<Invoke xmlns=\"http://tempuri.org/\"><request><Method>Shipment</Method><ApiKey>ZT01KEY</ApiKey></request></Invoke>",
+                "http://tempuri.org/SoapService/Invoke").Content.ReadAsStringAsync().Result);
+            Assert.Contains("DirectoryNotFoundException", _fx.App.GetStringAsync("wsdl/ZT01_NONE").Result);
+            Assert.Empty(_fx.Kept("/ZT01/"));
+        }
+
+        [Fact]
+        public void FieldMappingKeepsUnknownCodesAndFailsOnUnknownCategoryOrProperty()
+        {
+            // Reads the tables the started program loaded from Config/ZT01/Inbound/Mapping.xml.
+            RedisHelper.Initialization(new CSRedisClient("127.0.0.1:6379,defaultDatabase=0"));
+            var logger = new LogFactory().GetLoggerEx("Test.FieldMapping");
+            var data = new List<object> { JObject.Parse("{\"o\":{\"customer\":\"C1\"}}"), JObject.Parse("{\"o\":{\"customer\":\"ZZ\"}}") };
+            InboundFieldMappingMiddlewareDto Dto(string pname, string category) => new() { Mappings = new() { new() { PName = pname, Category = category } } };
+
+            var mapped = new FieldMappingMiddleware().Change(Dto("customer", "Customer"), "ZT01", "ZT01KEY", data, logger);
+            Assert.True(mapped.Success);
+            Assert.Equal(new[] { "CUST-0001", "ZZ" }, mapped.Result.Select(d => (string)((JObject)d)["o"]!["customer"]).ToArray());
+            Assert.Contains("Nope", new FieldMappingMiddleware().Change(Dto("customer", "Nope"), "ZT01", "ZT01KEY", data, logger).Msg);
+            Assert.False(new FieldMappingMiddleware().Change(Dto("missing", "Customer"), "ZT01", "ZT01KEY", data, logger).Success);
+        }
+
+        [Fact]
+        public void OpenApiRepliesFailTheReplyWhenAnyIsNotZero()
+        {
+            ApiResultDto<List<ApiResultSCM>> Combine(params string[] replies) => ApiResultDto<List<string>>.CreateSuccessResult(replies.ToList()).GetResultByListStr("t");
+            var ok = Combine("{\"resultCode\":0,\"msg\":\"ok\"}", "{\"resultCode\":0,\"msg\":\"fine\"}");
+            Assert.True(ok.Success);
+            Assert.Equal("ok;fine", ok.Msg);
+            Assert.False(Combine("{\"resultCode\":0,\"msg\":\"ok\"}", "{\"resultCode\":5,\"msg\":\"rejected\"}").Success);
+            Assert.False(Combine().Success);
+        }
+    }
+}
