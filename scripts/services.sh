@@ -19,3 +19,15 @@ GRANT ALL PRIVILEGES ON *.* TO 'zalrazo'@'127.0.0.1';
 SQL
 mysql -uroot zalrazo < 009_ZALRAZO/Sql/schema.mysql.sql
 redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 >/dev/null
+# Inbound file job (9): FTP (python3-pyftpdlib, user zalrazo/zalrazo, root /tmp/zalrazo-ftp),
+# SMTP (python3-aiosmtpd, each mail a file in /tmp/zalrazo-mail/new) and SFTP (a second sshd,
+# scripts/sshd_zalrazo.conf, local user zalrazo/zalrazo, files in /tmp/zalrazo-sftp).
+up() { (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+mkdir -p /tmp/zalrazo-ftp /tmp/zalrazo-mail/new /tmp/zalrazo-mail/cur /tmp/zalrazo-mail/tmp /tmp/zalrazo-sftp /run/sshd
+up 2121 || (setsid /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -d /tmp/zalrazo-ftp -u zalrazo -P zalrazo >/dev/null 2>&1 &)
+up 2525 || (setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/zalrazo-mail >/dev/null 2>&1 &)
+id zalrazo >/dev/null 2>&1 || useradd -M -d /tmp/zalrazo-sftp -s /usr/sbin/nologin zalrazo
+echo zalrazo:zalrazo | chpasswd && chown zalrazo /tmp/zalrazo-sftp
+ssh-keygen -A >/dev/null
+up 2222 || /usr/sbin/sshd -f "$PWD/scripts/sshd_zalrazo.conf"
+for i in $(seq 1 20); do up 2121 && up 2525 && up 2222 && break; sleep 0.5; done

@@ -207,9 +207,10 @@ namespace ZALRAZO.Common
                 {
                     return ApiResultDtoStr.CreateFailResult($"key为空");
                 }
-                if (kVPair.Value.Length < 1)
+                if (kVPair.Value.IsEmpty())
                 {
-                    return ApiResultDtoStr.CreateFailResult($"Value不能为空");
+                    // A folder key (ending with "/") has no value and nothing to write, so it counts as saved.
+                    return kVPair.Key.EndsWith("/") ? ApiResultDtoStr.CreateSuccessResult($"{kVPair.Key}是文件夹") : ApiResultDtoStr.CreateFailResult($"Value不能为空");
                 }
                 if (configDir.IsEmptyTrim())
                 {

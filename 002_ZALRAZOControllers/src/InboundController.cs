@@ -67,8 +67,8 @@ namespace ZALRAZO.Controllers
             ApiResultDto<ApiResultSCM> ardsr = WorkflowHelper.CheckWebworkRequest(apiRequest);
             if (!ardsr.Success)
             {
-                logger.Error(ardsr.Result.msg);
-                return ardsr.Result.ToJsonResult();
+                logger.Error(ardsr.Msg);
+                return ardsr.ToJsonResult();
             }
 
             ApiResultDto<string> ard;

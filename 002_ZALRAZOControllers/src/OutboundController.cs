@@ -50,8 +50,8 @@ namespace ZALRAZO.Controllers
             ApiResultDto<ApiResultSCM> ardsr = WorkflowHelper.CheckWebworkRequest(apiRequest);
             if (!ardsr.Success)
             {
-                logger.Error(ardsr.Result.msg);
-                return ardsr.Result.ToJsonResult();
+                logger.Error(ardsr.Msg);
+                return ardsr.ToJsonResult();
             }
 
             ApiResultDto<string> ard;
@@ -129,8 +129,8 @@ namespace ZALRAZO.Controllers
             ApiResultDto<ApiResultSCM> ardsr = WorkflowHelper.CheckWebworkRequest(apiRequest);
             if (!ardsr.Success)
             {
-                logger.Error(ardsr.Result.msg);
-                return ardsr.Result.ToJsonResult();
+                logger.Error(ardsr.Msg);
+                return ardsr.ToJsonResult();
             }
 
             ApiResultDto<string> ard;

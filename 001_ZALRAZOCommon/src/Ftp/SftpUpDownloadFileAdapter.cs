@@ -281,7 +281,7 @@ namespace ZALRAZO.Common.Ftp
         /// <summary>
         /// Returns true when any name in ftpDir matches syncFlag. A flag starting with "." matches
         /// as a suffix (".lock" matches "a.lock"); any other flag matches as a substring. An empty
-        /// flag matches every file. A failed listing returns null, which throws inside the loop and
+        /// flag matches nothing. A failed listing returns null, which throws inside the loop and
         /// is logged, and the method returns false.
         /// </summary>
         public bool CheckFileExist(LoggerEx logger, Models.Inbound.File.UpDownloadFileAdapterDto ftpInfo, string ftpDir, string syncFlag = "")
@@ -305,8 +305,8 @@ namespace ZALRAZO.Common.Ftp
                 foreach (var file in files)
                 {
 
-                    if ((syncFlag.StartsWith(".") && file.EndsWith(syncFlag))
-                        || (!syncFlag.StartsWith(".") && file.Contains(syncFlag)))
+                    if (syncFlag.IsNotEmptyTrim() && ((syncFlag.StartsWith(".") && file.EndsWith(syncFlag))
+                        || (!syncFlag.StartsWith(".") && file.Contains(syncFlag))))
                     {
                         result = true;
                         break;

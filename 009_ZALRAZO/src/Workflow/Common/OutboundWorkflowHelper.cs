@@ -195,12 +195,12 @@ namespace ZALRAZO.Workflow.Common
                 dbTuble.db2 = dbDto;
             }
 
-            // With no TargetDb, the target becomes a deep copy of the source, so source and target
+            // With no TargetDb, the target becomes a clone of the source, so source and target
             // point at the same database without sharing the object; if SourceDb is also missing,
             // the target stays null.
             if (dbTuble.db2 == null)
             {
-                dbTuble.db2 = dbTuble.db1.DeepCopy();
+                dbTuble.db2 = dbTuble.db1?.Clone();
             }
 
             return dbTuble;

@@ -188,7 +188,7 @@ namespace ZALRAZO.Models.Workflow.Outbound.Db
                                         resList.Add(updateSourceFlagRes);
                                         continue;
                                     }
-                                    resList.Add(updateSourceFlagRes);
+                                    resList.Add(runRes);
                                     if (updateSourceFlagRes.Success)
                                     {
                                         //结束则回写db的datatime
