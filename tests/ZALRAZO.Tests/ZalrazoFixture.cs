@@ -17,7 +17,7 @@ namespace ZALRAZO.Tests
     /// </summary>
     public class ZalrazoFixture : IDisposable
     {
-        public static readonly int AppPort = int.Parse(Environment.GetEnvironmentVariable("ZALRAZO_TEST_PORT") ?? "20132");
+        public static readonly int AppPort = int.Parse(Environment.GetEnvironmentVariable("ZALRAZO_TEST_PORT") ?? "20032");
         public static readonly int StandinPort = AppPort + 8;
         public const string Db = "server=127.0.0.1;port=3306;database=zalrazo;user=zalrazo;password=zalrazo;SslMode=None;AllowPublicKeyRetrieval=true";
 
