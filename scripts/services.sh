@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the local services ZALRAZO talks to (README: "Services"): MariaDB, Redis,
-# and the stand-in for the target systems (stubs/standin.py). Safe to run twice.
+# FTP, SFTP and SMTP (the stand-in, stubs/standin.py, is started apart). Safe to run twice.
 set -e
 cd "$(dirname "$0")/.."
 if ! mysqladmin ping --silent 2>/dev/null; then
@@ -18,7 +18,7 @@ GRANT ALL PRIVILEGES ON *.* TO 'zalrazo'@'localhost';
 GRANT ALL PRIVILEGES ON *.* TO 'zalrazo'@'127.0.0.1';
 SQL
 mysql -uroot zalrazo < 009_ZALRAZO/Sql/schema.mysql.sql
-redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 >/dev/null
+redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 --dir /tmp >/dev/null
 # Inbound file job (9): FTP (python3-pyftpdlib, user zalrazo/zalrazo, root /tmp/zalrazo-ftp),
 # SMTP (python3-aiosmtpd, each mail a file in /tmp/zalrazo-mail/new) and SFTP (a second sshd,
 # scripts/sshd_zalrazo.conf, local user zalrazo/zalrazo, files in /tmp/zalrazo-sftp).
