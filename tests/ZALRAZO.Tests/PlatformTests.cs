@@ -42,6 +42,7 @@ namespace ZALRAZO.Tests
             }
             Assert.Equal("served", _fx.App.GetStringAsync("ftpfiles/browse.txt").Result);
             Assert.Contains("Info", _fx.App.GetStringAsync("nlog/internal-nlog.txt").Result);
+            Assert.Contains("ZT01KEY", _fx.App.GetStringAsync("config/ZT01/Inbound/InboundSetting.xml").Result);
             var log = _fx.App.GetAsync($"log/{DateTime.Now:yyyy-MM-dd}/ZALRAZO.Global.RequestAndResponse.txt").Result;
             Assert.Equal("utf-8", log.Content.Headers.ContentType!.CharSet);
         }
