@@ -66,19 +66,8 @@ namespace XC.RSAUtil
         public string EncryptBigData(string data, RSAEncryptionPadding padding)
         {
             var rsa = RequirePublic();
-            byte[] plain = _Encoding.GetBytes(data);
-            int blockSize = rsa.KeySize / 8 - PaddingOverhead(padding);
-            using (var output = new MemoryStream())
-            {
-                for (int offset = 0; offset < plain.Length; offset += blockSize)
-                {
-                    byte[] block = new byte[Math.Min(blockSize, plain.Length - offset)];
-                    Array.Copy(plain, offset, block, 0, block.Length);
-                    byte[] cipher = rsa.Encrypt(block, padding);
-                    output.Write(cipher, 0, cipher.Length);
-                }
-                return Convert.ToBase64String(output.ToArray());
-            }
+            byte[] cipher = ByBlocks(_Encoding.GetBytes(data), rsa.KeySize / 8 - PaddingOverhead(padding), block => rsa.Encrypt(block, padding));
+            return Convert.ToBase64String(cipher);
         }
 
         /// <summary>
@@ -95,18 +84,25 @@ namespace XC.RSAUtil
         public string DecryptBigData(string data, RSAEncryptionPadding padding)
         {
             var rsa = RequirePrivate();
-            byte[] cipher = Convert.FromBase64String(data);
-            int blockSize = rsa.KeySize / 8;
+            byte[] plain = ByBlocks(Convert.FromBase64String(data), rsa.KeySize / 8, block => rsa.Decrypt(block, padding));
+            return _Encoding.GetString(plain);
+        }
+
+        /// <summary>
+        /// 将 input 按 blockSize 字节分块, 逐块转换后依次拼接
+        /// </summary>
+        private static byte[] ByBlocks(byte[] input, int blockSize, Func<byte[], byte[]> transform)
+        {
             using (var output = new MemoryStream())
             {
-                for (int offset = 0; offset < cipher.Length; offset += blockSize)
+                for (int offset = 0; offset < input.Length; offset += blockSize)
                 {
-                    byte[] block = new byte[Math.Min(blockSize, cipher.Length - offset)];
-                    Array.Copy(cipher, offset, block, 0, block.Length);
-                    byte[] plain = rsa.Decrypt(block, padding);
-                    output.Write(plain, 0, plain.Length);
+                    byte[] block = new byte[Math.Min(blockSize, input.Length - offset)];
+                    Array.Copy(input, offset, block, 0, block.Length);
+                    byte[] result = transform(block);
+                    output.Write(result, 0, result.Length);
                 }
-                return _Encoding.GetString(output.ToArray());
+                return output.ToArray();
             }
         }
 

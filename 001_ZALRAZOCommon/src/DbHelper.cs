@@ -63,18 +63,12 @@ namespace ZALRAZO.Common
         }
 
         /// <summary>
-        /// 根据WH_CONFIG的一行构建仓库数据库DTO(CONNECTION_STRING, DB_TYPE; an empty DB_TYPE falls
-        /// back to the platform DbType). Null when the row has no connection string or belongs to
-        /// another TTID.
+        /// 根据WH_CONFIG的一行(GetWhs已按TTID筛选)构建仓库数据库DTO(CONNECTION_STRING, DB_TYPE; an
+        /// empty DB_TYPE falls back to the platform DbType). Null when the row has no connection string.
         /// </summary>
         public static DbDto GetWhDbDto(DataRow drWh, string ttid)
         {
             if (drWh == null)
-            {
-                return null;
-            }
-            var rowTtid = drWh.GetStringValue("TTID");
-            if (rowTtid.IsNotEmptyTrim() && ttid.IsNotEmptyTrim() && !rowTtid.Equals(ttid.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

@@ -59,15 +59,6 @@ namespace ZALRAZO.Tests
 
         private JObject FileApi(string body) => JObject.Parse(_fx.Post("Inbound/FileApi", body).Content.ReadAsStringAsync().Result);
 
-        private static void WaitFor(Func<bool> done)
-        {
-            for (var i = 0; i < 100 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
-
         [Fact]
         public void FtpFilesOfEachTypeReachTheOpenApiOnceAndAreBackedUp()
         {
@@ -88,7 +79,7 @@ namespace ZALRAZO.Tests
                 Assert.Equal(Expected(type), Posted(type + "Order"));
                 Assert.Empty(Directory.GetFiles(dir));
                 Assert.Equal(2, Directory.GetFiles(dir + "_bak", $"{stamp}_*").Length);
-                WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", type + "Order_bak"), $"{stamp}_*").Length == 2);
+                Assert.True(ZalrazoFixture.WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", type + "Order_bak"), $"{stamp}_*").Length == 2, 100));
             }
             var log = Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "txtLog"), $"ZALRAZO.ZT02.Outbound.Http.{job}(XmlOrder).txt", SearchOption.AllDirectories).Single();
             Assert.Contains($"锁:ZT02.Outbound.Http.{job}(XmlOrder)获取到了分布式锁", File.ReadAllText(log));
@@ -121,7 +112,7 @@ namespace ZALRAZO.Tests
             Assert.Equal(Expected("Json"), Posted("SftpJsonOrder"));
             Assert.DoesNotContain(sftp.ListDirectory(dir), f => f.Name.StartsWith(stamp.ToString()));
             Assert.Equal(2, sftp.ListDirectory(dir + "_bak").Count(f => f.Name.StartsWith(stamp.ToString())));
-            WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", "SftpJsonOrder_bak"), $"{stamp}_*").Length == 2);
+            Assert.True(ZalrazoFixture.WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", "SftpJsonOrder_bak"), $"{stamp}_*").Length == 2, 100));
         }
 
         [Fact]
@@ -175,8 +166,8 @@ namespace ZALRAZO.Tests
             Assert.False(new InboundFileWorkflow().StartWork(request, new LogFactory().GetInboundFileLogger(request)).Success);
 
             var mail = Convert.ToBase64String(Encoding.UTF8.GetBytes($"File bad{stamp}.xml failed"));
-            WaitFor(() => File.Exists(Path.Combine(mapping.LocalErrDir, $"bad{stamp}.xml")) && _fx.Kept("/robot/zt02").Count == 2
-                && Directory.GetFiles("/tmp/zalrazo-mail/new").Any(f => File.ReadAllText(f).Contains(mail)));
+            Assert.True(ZalrazoFixture.WaitFor(() => File.Exists(Path.Combine(mapping.LocalErrDir, $"bad{stamp}.xml")) && _fx.Kept("/robot/zt02").Count == 2
+                && Directory.GetFiles("/tmp/zalrazo-mail/new").Any(f => File.ReadAllText(f).Contains(mail)), 100));
             var robot = string.Join("\n", _fx.Kept("/robot/zt02").Select(k => (string)JObject.Parse((string)k["body"]!)["text"]!["content"]!));
             Assert.Contains($"bad{stamp}.xml转换失败", robot);
             Assert.Contains($"old{stamp}.xml不在设置的过期时间30之内", robot);

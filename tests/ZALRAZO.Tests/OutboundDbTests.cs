@@ -138,10 +138,7 @@ namespace ZALRAZO.Tests
             Assert.Equal(res.Msg, Scalar("SELECT FLAG_MSG FROM zt04_src.ZT04_ORDER WHERE ORDER_NO = 'O4'"));
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM zt04_tgt.ZT04_ORDER WHERE ORDER_NO = 'O4'"));
             string Robot() => _fx.Kept("/robot/zt04").Select(k => (string)JObject.Parse((string)k["body"])["text"]["content"]).FirstOrDefault(c => c.Contains(res.Msg));
-            for (var i = 0; i < 50 && Robot() == null; i++)
-            {
-                Thread.Sleep(100);
-            }
+            ZalrazoFixture.WaitFor(() => Robot() != null);
             Assert.NotNull(Robot());
         }
 

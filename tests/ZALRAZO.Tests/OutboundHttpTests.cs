@@ -51,15 +51,6 @@ namespace ZALRAZO.Tests
             return ZalrazoFixture.Scalar($"SELECT CONCAT(SEND_FLAG, '|', IFNULL(SEND_MSG, '')) FROM {table} WHERE {(table.EndsWith("ORDER") ? "ORDER_NO" : "ID")}='{id}'").ToString();
         }
 
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 50 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         /// <summary>
         /// Orders A1, A2 in zt03_wh1 and B1, B2 in zt03_wh2, each with lines (A1 and B1 two).
         /// </summary>
@@ -120,7 +111,7 @@ namespace ZALRAZO.Tests
                 Assert.Equal("Y|ok", Flag(db + ".ZT03_ORDER", id));
             }
             Assert.IsType<DateTime>(ZalrazoFixture.Scalar("SELECT LAST_READ_TIME FROM ZALRAZO_LAST_READ_TIME WHERE TTID='ZT03' AND INTERFAC_ID='ZT03_ORDER'"));
-            Assert.True(WaitFor(() => Convert.ToInt32(ZalrazoFixture.Scalar($"SELECT COUNT(*) FROM ZALRAZO_LOG WHERE TRANSACTION_ID='{tid}' AND MESSAGE LIKE '%获取到了分布式锁%'")) == 1));
+            Assert.True(ZalrazoFixture.WaitFor(() => Convert.ToInt32(ZalrazoFixture.Scalar($"SELECT COUNT(*) FROM ZALRAZO_LOG WHERE TRANSACTION_ID='{tid}' AND MESSAGE LIKE '%获取到了分布式锁%'")) == 1));
 
             Assert.Contains("没有数据需要回馈", Feedback("{\"TTID\":\"ZT03\",\"Interface\":\"ZT03_ORDER\"}")["data"].ToString());
             Assert.Equal(4, _fx.Kept("/wms/zt03/order").Count);
@@ -237,7 +228,7 @@ namespace ZALRAZO.Tests
             Assert.Single(_fx.Kept("/wms/reject/zt03/order"));
             Assert.Equal("E|rejected", Flag("zt03_wh2.ZT03_ORDER", "B1"));
             Assert.Equal("N|", Flag("zt03_wh2.ZT03_ORDER", "B2"));
-            Assert.True(WaitFor(() => _fx.Kept("/robot/zt03").Count == 1));
+            Assert.True(ZalrazoFixture.WaitFor(() => _fx.Kept("/robot/zt03").Count == 1));
             Assert.Contains("rejected", _fx.Kept("/robot/zt03")[0]["body"].ToString());
         }
 

@@ -89,6 +89,18 @@ namespace ZALRAZO.Tests
                 .Where(k => k["path"]!.ToString().Contains(pathPart)).ToList();
         }
 
+        /// <summary>
+        /// Polls the condition every 100 ms, at most tries times; its last answer.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int tries = 50)
+        {
+            for (var i = 0; i < tries && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public void ClearKept()
         {
             Standin.DeleteAsync("_kept").Wait();
