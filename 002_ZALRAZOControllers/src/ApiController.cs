@@ -53,7 +53,7 @@ namespace ZALRAZO.Controllers
                 if (!del.Success)
                     return null;
 
-                FileStream fileStream = new FileStream(del.Result.FullName, FileMode.Open);
+                FileStream fileStream = new FileStream(del.Result.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 return new FileStreamResult(fileStream, "application/x-zip-compressed") { FileDownloadName = del.Result.Name };
             }
             catch

@@ -34,10 +34,10 @@ namespace ZALRAZO.Controllers
         public IActionResult Api(string method = "", string apikey = "")
         {
             if (method.IsNotEmptyTrim())
-                base.Request.Headers.Add("Method", method);
+                base.Request.Headers["Method"] = method;
 
             if (apikey.IsNotEmptyTrim())
-                base.Request.Headers.Add("apikey", apikey);
+                base.Request.Headers["apikey"] = apikey;
 
             IActionResult ar = InboundHttpWorkflow.StartWorkApiSync(base.Request, _LogFactory).Result;
             return ar;

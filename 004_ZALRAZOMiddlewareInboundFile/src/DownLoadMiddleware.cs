@@ -36,13 +36,16 @@ namespace ZALRAZO.Middleware.Inbound.File
                 }
 
                 // 使用异步下载文件,防止内存过高+防止文件执行Move时抛出异常
-                Task.Run(() =>
+                if (!Task.Run(() =>
                 {
-                    // Wait gives up after 30 minutes, and success is returned either way; a
-                    // download still running keeps going in the background.
+                    // Wait gives up after 30 minutes and the step fails; a download still
+                    // running keeps going in the background.
                     ftpHelper.DownLoadFile(logger, config.UpDownloadFileAdapterDto, newMapping.FtpDir, newMapping.FtpBakDir,
                         newMapping.LocalDir);
-                }).Wait(TimeSpan.FromMinutes(30));
+                }).Wait(TimeSpan.FromMinutes(30)))
+                {
+                    return ApiResultDtoStr.CreateFailResult("执行失败,原因:下载报文超时.");
+                }
                 return ApiResultDtoStr.CreateSuccessResult("");
             }
             catch (Exception e)

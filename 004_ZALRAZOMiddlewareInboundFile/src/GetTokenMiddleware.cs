@@ -37,7 +37,7 @@ namespace ZALRAZO.Middleware.Inbound.File
 
                 // The api key is sent in the query string, for example TokenUrl?apikey=KEY.
                 var url = $"{config.Mapping.TokenUrl}?apikey={config.ApiKey}";
-                logger.Info($"开始获取Token,{url}");
+                logger.Info($"开始获取Token,{config.Mapping.TokenUrl}");
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
                 // Allows ten seconds.

@@ -64,10 +64,12 @@ namespace ZALRAZO.Middleware.Outbound.Http
                 // Set by indexer, since the copy loop above already added this key.
                 requestDto.HeaderParameter.Parameters["SOAPAction"] = soapAction;
 
-                // Both UserName and Pwd must be present for the Authorization header to be added.
-                // They are also copied through as plain headers by the loop above.
+                // Both UserName and Pwd must be present for the Authorization header to be added;
+                // they are then taken out of the headers the loop above copied.
                 if (config.HttpRequestDto.HeaderParameter.Parameters.TryGetValue("UserName", out string UserName) && config.HttpRequestDto.HeaderParameter.Parameters.TryGetValue("Pwd", out string Pwd))
                 {
+                    requestDto.HeaderParameter.Parameters.Remove("UserName");
+                    requestDto.HeaderParameter.Parameters.Remove("Pwd");
                     // Add throws if config already holds an Authorization header, giving a fail
                     // result.
                     requestDto.HeaderParameter.Parameters.Add("Authorization", SignHelper.BasicAuthentication(UserName, Pwd));

@@ -99,7 +99,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
                 }
                 JToken jsonMsg = JToken.Parse(data.HttRequestStr);
                 var tokenUrl = AppSettingUtility.Instance.Urls.SCMTokenUrl + "?apikey=" + apiKey;
-                logger.Info("开始获取Token," + tokenUrl);
+                logger.Info("开始获取Token," + AppSettingUtility.Instance.Urls.SCMTokenUrl);
                 var watch = new Stopwatch();
                 watch.Start();
                 string strTokenResult = RestSharpHelper.GetResponseStr(tokenUrl, 10000);

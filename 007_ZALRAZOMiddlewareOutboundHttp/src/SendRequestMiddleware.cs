@@ -29,7 +29,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
                 StringBuilder sbUrl = new StringBuilder(config.Url);
                 if (requestDto.QueryParameter != null && requestDto.QueryParameter.Parameters.IsNotEmpty())
                 {
-                    if (!config.Url.EndsWith('?')) sbUrl.Append('?');
+                    if (!config.Url.EndsWith('?')) sbUrl.Append(config.Url.Contains('?') ? '&' : '?');
                     var queryParameter = requestDto.QueryParameter;
                     foreach (var queryKeyValue in queryParameter.Parameters)
                     {

@@ -57,9 +57,11 @@ namespace ZALRAZO.Middleware.Outbound.Http
                     }));
                 }
 
-                // Waits at most two hours; a warehouse still running then is left out of the
-                // result, and the call still reports success.
-                Task.WaitAll(taskLi.ToArray(), TimeSpan.FromHours(2));
+                // Waits at most two hours; a warehouse still running then fails the call.
+                if (!Task.WaitAll(taskLi.ToArray(), TimeSpan.FromHours(2)))
+                {
+                    throw new TimeoutException("循环仓库获取数据超时!");
+                }
 
                 return ApiResultDto<Dictionary<string, List<ZALRAZO.Models.Outbound.OutboundSqlResultHttp>>>.CreateSuccessResult(result);
             }

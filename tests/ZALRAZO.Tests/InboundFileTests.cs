@@ -83,6 +83,7 @@ namespace ZALRAZO.Tests
             }
             var log = Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "txtLog"), $"ZALRAZO.ZT02.Outbound.Http.{job}(XmlOrder).txt", SearchOption.AllDirectories).Single();
             Assert.Contains($"锁:ZT02.Outbound.Http.{job}(XmlOrder)获取到了分布式锁", File.ReadAllText(log));
+            Assert.DoesNotContain("apikey=", File.ReadAllText(log));
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Xml.Linq;
+using System.Xml.Schema;
 using CSRedis;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -149,6 +152,29 @@ namespace ZALRAZO.Tests
             Assert.Equal("ok;fine", ok.Msg);
             Assert.False(Combine("{\"resultCode\":0,\"msg\":\"ok\"}", "{\"resultCode\":5,\"msg\":\"rejected\"}").Success);
             Assert.False(Combine().Success);
+        }
+
+        [Fact]
+        public void WsdlOfASampleWithEmptyAndSameNamedFieldsIsOneValidSchema()
+        {
+            var dir = Path.Combine(ZalrazoFixture.AppDir, "Config", "ZT01_WSDL");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "Inbound", "Dto")).FullName, "Nest.json"),
+                "{\"a\":{\"item\":{\"x\":1}},\"b\":{\"item\":{\"y\":\"\"}},\"rows\":[{}],\"e\":{},\"l\":[]}");
+            try
+            {
+                var wsdl = XDocument.Parse(_fx.App.GetStringAsync("wsdl/ZT01_WSDL").Result);
+                Assert.Contains(wsdl.Descendants(XName.Get("operation", "http://schemas.xmlsoap.org/wsdl/")), o => (string)o.Attribute("name") == "Nest");
+                var schemas = new XmlSchemaSet();
+                foreach (var schema in wsdl.Descendants(XName.Get("schema", XmlSchema.Namespace)))
+                {
+                    schemas.Add(XmlSchema.Read(schema.CreateReader(), null));
+                }
+                schemas.Compile();
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

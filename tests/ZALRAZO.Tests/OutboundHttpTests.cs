@@ -157,6 +157,7 @@ namespace ZALRAZO.Tests
             var sap = _fx.Kept("/wms/zt03/sap").Single();
             Assert.Equal("urn:sap-com:document:sap:rfc:functions:ZT03_DELIVERY", sap["headers"]["SOAPAction"].ToString());
             Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("zt03:zt03pwd")), sap["headers"]["Authorization"].ToString());
+            Assert.DoesNotContain(((JObject)sap["headers"]).Properties(), h => h.Name.ToLower() is "username" or "pwd");
             Assert.StartsWith("text/xml", sap["headers"]["Content-Type"].ToString());
             Assert.Contains("<soapenv:Body><urn:ZT03_DELIVERY><ITEM><ID>P1</ID><CONTENT>c</CONTENT></ITEM></urn:ZT03_DELIVERY>", sap["body"].ToString());
 

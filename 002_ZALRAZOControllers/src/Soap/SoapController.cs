@@ -333,10 +333,11 @@ namespace ZALRAZO.Controllers.Soap
         /// <param name="parentPath">parentPath</param>
         private void GetComplexTypeNew(StringBuilder sb, JToken jt, string parentPath)
         {
-            // Only the last path segment, without "[0]", names the type: "OrderArg.Lines[0].Item"
-            // gives "Item". Nested objects with the same property name therefore emit complex
-            // types with the same name.
+            // The last path segment, without "[0]", names the elements: "OrderArg.Lines[0].Item"
+            // gives "Item". The whole path joined by "_" names the type, "OrderArg_Lines_Item", so
+            // nested objects with the same property name under other parents get types of their own.
             var parentName = parentPath.Replace("[0]", string.Empty).Split('.').Last();
+            var typeName = parentPath.Replace("[0]", string.Empty).Replace('.', '_');
 
             var list = new List<string>();
 
@@ -344,9 +345,10 @@ namespace ZALRAZO.Controllers.Soap
             // defines the item type; later items are ignored.
             var listJtChild = jt.SelectTokens($"$.{parentPath}.*").Where((jtTemp) => jtTemp.Path.IsNotEmptyTrim() && !jtTemp.Path.CompareEx(parentPath)
                                                                                                                    && (!jtTemp.Path.Contains("[") || jtTemp.Path.Contains("[0]"))).ToList();
-            // No children means the token at this path is an array, so an ArrayOf wrapper is
-            // written and the recursion continues with its first element.
-            if (listJtChild.IsEmpty())
+            // No children of an array: an ArrayOf wrapper is written and the recursion continues
+            // with its first element. An empty object (or an empty array's missing first element)
+            // gets a type with an empty sequence.
+            if (listJtChild.IsEmpty() && jt.SelectToken($"$.{parentPath}") is JArray)
             {
                 parentPath = $"{parentPath}[0]";
 
@@ -354,9 +356,9 @@ namespace ZALRAZO.Controllers.Soap
                                                                                             && (!jtTemp.Path.Contains("[") || jtTemp.Path.Contains("[0]"))).ToList();
 
                 sb.Append("\r\n" +
-                             $"<xsd:complexType name='ArrayOf{parentName}'>\r\n" +
+                             $"<xsd:complexType name='ArrayOf{typeName}'>\r\n" +
                              "    <xsd:sequence>\r\n" +
-                             $"        <xsd:element minOccurs='0' maxOccurs='unbounded' nillable='true' name='{parentName}Item' type='tns:{parentName}'/>\r\n" +
+                             $"        <xsd:element minOccurs='0' maxOccurs='unbounded' nillable='true' name='{parentName}Item' type='tns:{typeName}'/>\r\n" +
                              "    </xsd:sequence>\r\n" +
                              "</xsd:complexType>\r\n");
                 GetComplexTypeNew(sb, jt, parentPath);
@@ -364,7 +366,7 @@ namespace ZALRAZO.Controllers.Soap
             }
 
             sb.Append("\r\n" +
-                      $"                <xsd:complexType name='{parentName}'>\r\n" +
+                      $"                <xsd:complexType name='{typeName}'>\r\n" +
                       "                    <xsd:sequence>");
             foreach (var jtChild in listJtChild)
             {
@@ -373,7 +375,7 @@ namespace ZALRAZO.Controllers.Soap
 
                 // Only objects and arrays of objects get their own complex type; primitives and
                 // arrays of primitives are fully described by the element just written.
-                if (!jtChild.IsValueTokenEx() && !jtChild.First.IsValueTokenEx())
+                if (!jtChild.IsValueTokenEx() && !(jtChild.First ?? jtChild).IsValueTokenEx())
                 {
                     list.Add(jtChild.Path);
                 }
@@ -416,9 +418,9 @@ namespace ZALRAZO.Controllers.Soap
                     break;
                 case JTokenType.Array:
                     {
-                        // An empty array has no First element, which this branch does not handle.
+                        // An empty array has no First element and is written as an array of objects.
                         var ja = jpChild.Value as JArray;
-                        if(ja.First.IsValueTokenEx())
+                        if(ja.First != null && ja.First.IsValueTokenEx())
                         {
                             switch(jpChild.Value.First.Type)
                             {
@@ -452,8 +454,8 @@ namespace ZALRAZO.Controllers.Soap
                         }
                         else
                         {
-                            var jpTemp = ja.First.GetParentJPropertyEx();
-                            var name = jpTemp.Name;
+                            var jpTemp = (ja.First ?? ja).GetParentJPropertyEx();
+                            var name = jpTemp.Path.Replace("[0]", string.Empty).Replace('.', '_');
                             // The element name and the ArrayOf suffix both come from the property
                             // that owns the array, matching the ArrayOf type that
                             // GetComplexTypeNew writes for that path.
@@ -464,7 +466,7 @@ namespace ZALRAZO.Controllers.Soap
                 case JTokenType.Object:
                 case JTokenType.Property:
                     {
-                        sb.Append($"<xsd:element name='{jpChild.Name}' type='tns:{jpChild.Name}' maxOccurs='1' minOccurs='0' nillable='true' />");
+                        sb.Append($"<xsd:element name='{jpChild.Name}' type='tns:{jpChild.Path.Replace("[0]", string.Empty).Replace('.', '_')}' maxOccurs='1' minOccurs='0' nillable='true' />");
                     }
                     break;
             }
