@@ -68,7 +68,7 @@ namespace ZALRAZO.Common
             {
                 string domain = robotMsgSetting.LogUrl.IsNotEmptyTrim() ? robotMsgSetting.LogUrl : AppSettingUtility.Instance.Urls.TMSUrl;
                 string redirectUrl = domain + $"/SCM.Log.WebUI/LogData/List?defaultValue={logger.TransactionId}";
-                robotMsgParam.Content = $"接口平台消息通知\\nTTID:{logger.TTID}\\nTransactionId:{logger.TransactionId}\\nName:{logger.Name}\\n{robotMsgParam.Content}\\n日志:{redirectUrl}";
+                robotMsgParam.Content = $"接口平台消息通知\nTTID:{logger.TTID}\nTransactionId:{logger.TransactionId}\nName:{logger.Name}\n{robotMsgParam.Content}\n日志:{redirectUrl}";
                 if (robotMsgParam.MessageUrl.IsEmptyTrim())
                     robotMsgParam.MessageUrl = redirectUrl;
             }

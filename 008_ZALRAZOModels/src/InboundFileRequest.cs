@@ -14,6 +14,6 @@ namespace ZALRAZO.Models
         /// <summary>
         /// 日志KEY
         /// </summary>
-        public override string LogKey => TTID + ".Outbound.Http." + JobName + "(" + Interface + ")";
+        public override string LogKey => TTID + ".Inbound.File." + JobName + "(" + Interface + ")";
     }
 }

@@ -13,6 +13,6 @@ namespace ZALRAZO.Models
         /// <summary>
         /// 日志KEY
         /// </summary>
-        public override string LogKey => TTID + ".Outbound.Http." + JobName + "(" + Interface + ")";
+        public override string LogKey => TTID + ".Outbound.File." + JobName + "(" + Interface + ")";
     }
 }

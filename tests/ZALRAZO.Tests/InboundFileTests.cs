@@ -81,8 +81,8 @@ namespace ZALRAZO.Tests
                 Assert.Equal(2, Directory.GetFiles(dir + "_bak", $"{stamp}_*").Length);
                 Assert.True(ZalrazoFixture.WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", type + "Order_bak"), $"{stamp}_*").Length == 2, 100));
             }
-            var log = Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "txtLog"), $"ZALRAZO.ZT02.Outbound.Http.{job}(XmlOrder).txt", SearchOption.AllDirectories).Single();
-            Assert.Contains($"锁:ZT02.Outbound.Http.{job}(XmlOrder)获取到了分布式锁", File.ReadAllText(log));
+            var log = Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "txtLog"), $"ZALRAZO.ZT02.Inbound.File.{job}(XmlOrder).txt", SearchOption.AllDirectories).Single();
+            Assert.Contains($"锁:ZT02.Inbound.File.{job}(XmlOrder)获取到了分布式锁", File.ReadAllText(log));
             Assert.DoesNotContain("apikey=", File.ReadAllText(log));
         }
 

@@ -216,7 +216,8 @@ namespace ZALRAZO.Tests
         {
             UseSettings();
             SeedOrders();
-            var impl = Interface("ZT03_ORDER_REJECT", "ZT03_ORDER.xml", Standin + "/wms/reject/zt03/order", new RobotMsgSetting { WebhookUrl = Standin + "/robot/zt03" });
+            var robot = new RobotMsgSetting { WebhookUrl = Standin + "/robot/zt03", AtPhones = new() { "13800000001", "13800000002" } };
+            var impl = Interface("ZT03_ORDER_REJECT", "ZT03_ORDER.xml", Standin + "/wms/reject/zt03/order", robot);
             if (!MemoryCacheManager.Cacher.TryGetValue("Outbound.Http", out Dictionary<string, OutboundHttpConfigImpl> cache))
             {
                 cache = MemoryCacheManager.Cacher.Set("Outbound.Http", new Dictionary<string, OutboundHttpConfigImpl>());
@@ -230,7 +231,16 @@ namespace ZALRAZO.Tests
             Assert.Equal("E|rejected", Flag("zt03_wh2.ZT03_ORDER", "B1"));
             Assert.Equal("N|", Flag("zt03_wh2.ZT03_ORDER", "B2"));
             Assert.True(ZalrazoFixture.WaitFor(() => _fx.Kept("/robot/zt03").Count == 1));
-            Assert.Contains("rejected", _fx.Kept("/robot/zt03")[0]["body"].ToString());
+            JObject Message() => JObject.Parse(_fx.Kept("/robot/zt03")[0]["body"].ToString());
+            Assert.Contains("rejected", (string)Message()["text"]["content"]);
+            Assert.Contains("\nName:", (string)Message()["text"]["content"]);
+            Assert.Equal(robot.AtPhones, Message()["at"]["atMobiles"].Select(p => (string)p));
+
+            // Line breaks and backslashes of the content stay JSON.
+            _fx.ClearKept();
+            RobotMsgHelper.SendTextMsg(robot, "C:\\in\r\nrejected");
+            Assert.True(ZalrazoFixture.WaitFor(() => _fx.Kept("/robot/zt03").Count == 1));
+            Assert.Equal("接口平台消息通知\r\nC:\\in\r\nrejected", (string)Message()["text"]["content"]);
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System.Web;
+
 namespace ZALRAZO.Models.MsgRobot
 {
     /// <summary>
@@ -30,8 +32,8 @@ namespace ZALRAZO.Models.MsgRobot
             get
             {
                 // Double quotes would end the JSON string early, so they become single quotes;
-                // backslashes and newlines are not escaped.
-                string mContent = Content.Replace("\"", "'");
+                // backslashes and newlines are escaped.
+                string mContent = HttpUtility.JavaScriptStringEncode(Content.Replace("\"", "'"));
 
                 // WeChat Work always gets a text message, whatever MsgType is set.
                 if (Setting.IsWeChat)
@@ -50,11 +52,10 @@ namespace ZALRAZO.Models.MsgRobot
                         case RobotMsgType.para:
                             break;
                         case RobotMsgType.link:
-                            // Title, PicUrl and MessageUrl go in without escaping, so quotes in
-                            // them break the JSON.
+                            // Title is escaped; PicUrl and MessageUrl go in as they are.
                             return
                               "{\"msgtype\":\"link\",\"link\":{\"text\":\"" + mContent +
-                              "\",\"title\":\"" + Title + "\",\"picUrl\":\"" + PicUrl + "\",\"messageUrl\":\"" + MessageUrl +
+                              "\",\"title\":\"" + HttpUtility.JavaScriptStringEncode(Title) + "\",\"picUrl\":\"" + PicUrl + "\",\"messageUrl\":\"" + MessageUrl +
                               "\",\"isAtAll\":\"" + Setting.IsAtAll.ToString() + "\"}}";
                         default:
                             break;

@@ -41,11 +41,11 @@ namespace ZALRAZO.Models.MsgRobot
         {
             get
             {
-                // Wraps the whole phone list in one pair of quotes, so ["1","2"] gives "1,2", not
-                // "1","2"; null or empty lists give an empty string.
+                // Quotes each phone separately, so ["1","2"] gives "1","2", ready to sit inside a
+                // JSON array; null or empty lists give an empty string.
                 string strAtPhones = AtPhones == null || !AtPhones.Any()
                     ? string.Empty
-                    : "\"" + string.Join(",", AtPhones) + "\"";
+                    : "\"" + string.Join("\",\"", AtPhones) + "\"";
                 // Only WeChat Work puts "@all" into the mobile list; DingTalk signals at-all
                 // through its isAtAll flag instead.
                 return IsWeChat && IsAtAll ? string.IsNullOrEmpty(strAtPhones) ? "\"@all\"" : "\"@all\"," + strAtPhones
