@@ -1509,7 +1509,8 @@ where T1 : FieldMappingDtoItem
     /// </summary>
     /// <param name="mappingDto"></param>
     /// <param name="data"></param>
-    public static ApiResultDto<List<object>> FieldMapping(InboundFieldMappingMiddlewareDtoItem mappingDto, List<object> data)
+    /// <param name="ttid"></param>
+    public static ApiResultDto<List<object>> FieldMapping(InboundFieldMappingMiddlewareDtoItem mappingDto, List<object> data, string ttid)
     {
         if (mappingDto == null)
         {
@@ -1531,9 +1532,9 @@ where T1 : FieldMappingDtoItem
             return ApiResultDto<List<object>>.CreateFailResult("要转换的属性为空,无需转换");
         }
         var category = mappingDto.Category;
-        // The cache holds all tables under one key, as category, then source code, then target
-        // code. The call blocks until the cache replies.
-        var dicAll = RedisCacheHelper.GetAsync<Dictionary<string, Dictionary<string, string>>>("ZALRAZO:Inbound:Mapping").Result;
+        // The cache holds each tenant's tables under one key, as category, then source code, then
+        // target code. The call blocks until the cache replies.
+        var dicAll = RedisCacheHelper.GetAsync<Dictionary<string, Dictionary<string, string>>>("ZALRAZO:Inbound:Mapping:" + ttid).Result;
         if (dicAll.IsEmpty())
         {
             return ApiResultDto<List<object>>.CreateFailResult("配置文件Mapping.xml未加载,请检查");

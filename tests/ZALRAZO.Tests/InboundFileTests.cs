@@ -17,6 +17,7 @@ using ZALRAZO.Middleware.Inbound.File;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Enums;
 using ZALRAZO.Models.Inbound.File;
+using ZALRAZO.Workflow.Inbound;
 using ZALRAZO.Workflow.Inbound.File;
 
 namespace ZALRAZO.Tests
@@ -174,6 +175,83 @@ namespace ZALRAZO.Tests
             Assert.True(File.Exists(old));
             Assert.Empty(_fx.Kept("/ZT02/XmlOrder"));
             File.Delete(old);
+        }
+
+        /// <summary>
+        /// The shipped XmlOrder interface run in this process, its OpenApiUrl on the stand-in's rejecting
+        /// path: the file is posted, rejected and moved to the error folder, and the run fails.
+        /// </summary>
+        [Fact]
+        public void FileRejectedByTheOpenApiFailsTheRun()
+        {
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            var urls = AppSettingUtility.Instance.Urls;
+            AppSettingUtility.Instance.Urls = urls with { TMSUrl = $"http://127.0.0.1:{ZalrazoFixture.StandinPort}/tms" };
+            try
+            {
+                var impl = new InboundFileConfigImpl
+                {
+                    FileConfig = new InboundFileConfig
+                    {
+                        TTID = "ZT02",
+                        Method = "RejectOrder",
+                        ApiKey = "ZT02",
+                        MappingXmlStr = File.ReadAllText(Path.Combine(Inbound, "Mapping", "XmlOrder.xml")).Replace("ZT02/XmlOrder", "ZT02/reject"),
+                        DtoJsonStr = File.ReadAllText(Path.Combine(Inbound, "Dto", "Order.json")),
+                        UpDownloadFileAdapterDto = new UpDownloadFileAdapterDto { Type = UpDownloadFileAdapterTypeEnum.FTP, Server = "127.0.0.1", Port = 2121, User = "zalrazo", Pwd = "zalrazo" }
+                    }
+                };
+                impl.InitMiddleware();
+                MemoryCacheManager.Cacher.Set("Inbound.File", new Dictionary<string, InboundFileConfigImpl> { { impl.FileConfig.CacheId, impl } });
+                var file = Path.Combine(impl.FileConfig.Mapping.LocalDir, $"{DateTime.Now.Ticks}.xml");
+                File.WriteAllText(file, Content("Xml", 1));
+                _fx.ClearKept();
+                var request = new InboundFileRequest { TTID = "ZT02", Interface = "RejectOrder" };
+
+                Assert.False(new InboundFileWorkflow().StartWork(request, new LogFactory().GetInboundFileLogger(request)).Success);
+
+                Assert.Equal(2, _fx.Kept("/ZT02/reject").Count);
+                Assert.True(ZalrazoFixture.WaitFor(() => File.Exists(Path.Combine(impl.FileConfig.Mapping.LocalErrDir, Path.GetFileName(file)))));
+            }
+            finally
+            {
+                AppSettingUtility.Instance.Urls = urls;
+            }
+        }
+
+        /// <summary>
+        /// A tenant loaded in this process whose FileApiSetting has a RobotMsg and whose first group has
+        /// its own: the first group's Api alerts its group's robot, the second group's Api the setting's.
+        /// </summary>
+        [Fact]
+        public void RobotMsgOfTheSettingAndOfAGroupReachTheirOwnApis()
+        {
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            var dir = Path.Combine(AppContext.BaseDirectory, "Config", "ZT98");
+            Directory.CreateDirectory(Path.Combine(dir, "Inbound", "Mapping"));
+            Directory.CreateDirectory(Path.Combine(dir, "Inbound", "Dto"));
+            File.Copy(Path.Combine(Inbound, "Mapping", "XmlOrder.xml"), Path.Combine(dir, "Inbound", "Mapping", "XmlOrder.xml"), true);
+            File.Copy(Path.Combine(Inbound, "Dto", "Order.json"), Path.Combine(dir, "Inbound", "Dto", "Order.json"), true);
+            string Group(string name, string robot) => $"<FileApiGroup Name=\"{name}\">{robot}<DownloadAdapter Type=\"FTP\" Server=\"127.0.0.1\" Port=\"2121\" />" +
+                $"<Apis><Api Method=\"{name}Order\" MappingXml=\"XmlOrder\" DtoJson=\"Order\" /></Apis></FileApiGroup>";
+            File.WriteAllText(Path.Combine(dir, "Inbound", "InboundSetting.xml"), "<InboundSetting><FileApiSetting ApiKey=\"ZT98\"><RobotMsg WebhookUrl=\"http://127.0.0.1/robot/setting\" />" +
+                Group("A", "<RobotMsg WebhookUrl=\"http://127.0.0.1/robot/a\" />") + Group("B", "") + "</FileApiSetting></InboundSetting>");
+            string Robot(string method) => MemoryCacheManager.Cacher.TryGetValue("Inbound.File", out Dictionary<string, InboundFileConfigImpl> impls)
+                && impls.TryGetValue($"ZT98.Inbound.File.{method}", out var impl) ? impl.FileConfig.RobotMsgSetting?.WebhookUrl ?? "none" : null;
+            try
+            {
+                new InboundConfigHelper().LoadConfigAsync(new LogFactory().GetLoggerEx("Test.InboundConfig"));
+
+                Assert.True(ZalrazoFixture.WaitFor(() => Robot("BOrder") != null));
+                Assert.Equal("http://127.0.0.1/robot/a", Robot("AOrder"));
+                Assert.Equal("http://127.0.0.1/robot/setting", Robot("BOrder"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using CSRedis;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Xunit;
@@ -11,6 +15,9 @@ using ZALRAZO.Extensions;
 using ZALRAZO.Middleware.Inbound;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Inbound;
+using ZALRAZO.Models.Inbound.Http;
+using ZALRAZO.Workflow.Inbound;
+using ZALRAZO.Workflow.Inbound.Http;
 
 namespace ZALRAZO.Tests
 {
@@ -138,6 +145,77 @@ namespace ZALRAZO.Tests
             Assert.Equal(new[] { "CUST-0001", "ZZ" }, mapped.Result.Select(d => (string)((JObject)d)["o"]!["customer"]).ToArray());
             Assert.Contains("Nope", new FieldMappingMiddleware().Change(Dto("customer", "Nope"), "ZT01", "ZT01KEY", data, logger).Msg);
             Assert.False(new FieldMappingMiddleware().Change(Dto("missing", "Customer"), "ZT01", "ZT01KEY", data, logger).Success);
+        }
+
+        /// <summary>
+        /// A second tenant with its own Mapping.xml, loaded in this process: each tenant maps with its own tables.
+        /// </summary>
+        [Fact]
+        public void EachTenantMapsWithItsOwnTables()
+        {
+            RedisHelper.Initialization(new CSRedisClient("127.0.0.1:6379,defaultDatabase=0"));
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            var dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Config", "ZT97", "Inbound")).FullName;
+            File.WriteAllText(Path.Combine(dir, "Mapping.xml"), "<Mapping><Customer><C1>ZT97-0001</C1></Customer></Mapping>");
+            var logger = new LogFactory().GetLoggerEx("Test.FieldMapping");
+            InboundFieldMappingMiddlewareDto dto = new() { Mappings = new() { new() { PName = "customer", Category = "Customer" } } };
+            string Mapped(string ttid) => (string)((JObject)new FieldMappingMiddleware().Change(dto, ttid, "", new List<object> { JObject.Parse("{\"customer\":\"C1\"}") }, logger).Result?[0])?["customer"];
+            try
+            {
+                new InboundConfigHelper().LoadConfigAsync(logger);
+
+                Assert.True(ZalrazoFixture.WaitFor(() => Mapped("ZT97") == "ZT97-0001"));
+                Assert.Equal("CUST-0001", Mapped("ZT01"));
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(dir)!, true);
+                RedisHelper.Del("ZALRAZO:Inbound:Mapping:ZT97");
+            }
+        }
+
+        /// <summary>
+        /// StartWorkSoap in this process, the urls pointed at the stand-in: a JSON text payload with the
+        /// interface given, and a payload without the interface, which is then found by key and method;
+        /// both reach the open API.
+        /// </summary>
+        [Fact]
+        public void SoapWorkTakesJsonTextAndFindsTheInterfaceWhenNoneIsGiven()
+        {
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            var urls = AppSettingUtility.Instance.Urls;
+            AppSettingUtility.Instance.Urls = urls with
+            {
+                TMSUrl = $"http://127.0.0.1:{ZalrazoFixture.StandinPort}/tms",
+                AOMSUrl = $"http://127.0.0.1:{ZalrazoFixture.StandinPort}/aoms"
+            };
+            try
+            {
+                var inbound = Path.Combine(ZalrazoFixture.AppDir, "Config", "ZT01", "Inbound");
+                var impl = new InboundHttpConfigImpl
+                {
+                    InboundHttpConfig = new InboundHttpConfig
+                    {
+                        TTID = "ZT01", ApiKey = "ZT01KEY", Method = "Shipment", MethodParamName = "Method",
+                        MappingXmlStr = File.ReadAllText(Path.Combine(inbound, "Mapping", "Shipment.xml")),
+                        DtoJsonStr = File.ReadAllText(Path.Combine(inbound, "Dto", "Shipment.json"))
+                    }
+                };
+                impl.InitMiddleware();
+                MemoryCacheManager.Cacher.Set("Inbound.Http", new Dictionary<string, InboundHttpConfigImpl> { { impl.InboundHttpConfig.CacheId, impl } });
+                _fx.ClearKept();
+
+                InboundHttpWorkflow.StartWorkSoap("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S7\"}}", impl, "Shipment", new LogFactory());
+                InboundHttpWorkflow.StartWorkSoap(JObject.Parse("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S8\"}}"), null, "Shipment", new LogFactory());
+
+                Assert.Equal(new[] { "S7", "S8" }, KeptBodies(ShipmentApi).Select(k => (string)k["shipment"]!["shipNo"]).ToArray());
+            }
+            finally
+            {
+                AppSettingUtility.Instance.Urls = urls;
+            }
         }
 
         [Fact]

@@ -14,6 +14,7 @@ using ZALRAZO.Middleware.Outbound.Db;
 using ZALRAZO.Models;
 using ZALRAZO.Models.Outbound;
 using ZALRAZO.Models.Outbound.Db;
+using ZALRAZO.Models.Workflow.Outbound;
 using ZALRAZO.Models.Workflow.Outbound.Db;
 using ZALRAZO.Workflow.Outbound.Db;
 using Microsoft.Extensions.Caching.Memory;
@@ -140,6 +141,25 @@ namespace ZALRAZO.Tests
             string Robot() => _fx.Kept("/robot/zt04").Select(k => (string)JObject.Parse((string)k["body"])["text"]["content"]).FirstOrDefault(c => c.Contains(res.Msg));
             ZalrazoFixture.WaitFor(() => Robot() != null);
             Assert.NotNull(Robot());
+        }
+
+        /// <summary>
+        /// The shipped ZT04 settings loaded in this process: DbOrder sets no TimeOutSecond, so it gets
+        /// the 30 minutes that Http interfaces get, in milliseconds.
+        /// </summary>
+        [Fact]
+        public void InterfaceWithoutTimeOutSecondGetsThirtyMinutes()
+        {
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            MemoryCacheManager.Cacher.Remove("Outbound.Db");
+            OutboundDbConfig Loaded(string key) => MemoryCacheManager.Cacher.TryGetValue("Outbound.Db", out Dictionary<string, OutboundDbConfigImpl> impls)
+                && impls.TryGetValue("ZT04.Outbound.Db." + key, out var impl) ? impl.OutboundDbConfig : null;
+
+            new OutboundConfigHelper().LoadConfigAsync(new LogFactory().GetLoggerEx("Test.OutboundConfig"));
+
+            Assert.True(ZalrazoFixture.WaitFor(() => Loaded("DbWhOrder") != null));
+            Assert.Equal(30 * 60 * 1000, Loaded("DbOrder").TimeOutSecond);
         }
 
         [Fact]

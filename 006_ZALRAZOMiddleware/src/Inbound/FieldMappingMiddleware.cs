@@ -29,7 +29,7 @@ namespace ZALRAZO.Middleware.Inbound
                 }
                 foreach (var item in dto.Mappings)
                 {
-                    var result = InboundHelper.FieldMapping(item, data);
+                    var result = InboundHelper.FieldMapping(item, data, ttid);
                     if (!result.Success)
                     {
                         logger.Error($"FieldMapping失败:{result.Msg}");

@@ -321,14 +321,14 @@ namespace ZALRAZO.Workflow.Common
                     sendEmail.Email.FromPwd = nodeSendEmail.GetChildNodeOrAttrValue("FromPwd");
 
                     string portString = nodeSendEmail.GetChildNodeOrAttrValue("Port");
-                    // A blank or non-numeric Port falls back to 21.
+                    // A blank or non-numeric Port falls back to SMTP's 25.
                     if (portString.IsNotEmptyTrim() && int.TryParse(portString, out int port))
                     {
                         sendEmail.Email.Port = port;
                     }
                     else
                     {
-                        sendEmail.Email.Port = 21;
+                        sendEmail.Email.Port = 25;
                     }
 
                     sendEmail.Email.DisplayName = nodeSendEmail.GetChildNodeOrAttrValue("DisplayName");

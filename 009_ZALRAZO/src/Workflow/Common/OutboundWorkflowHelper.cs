@@ -138,6 +138,10 @@ namespace ZALRAZO.Workflow.Common
 
             // Defaults are applied after parsing so any step left null or IsNull takes the
             // default's step; with no default it stays null.
+            if (outdto.RouteApiDto == null || outdto.RouteApiDto.IsNull)
+            {
+                outdto.RouteApiDto = defaultMiddlewareDto?.RouteApiDto;
+            }
             if (outdto.PrepareDto == null || outdto.PrepareDto.IsNull)
             {
                 outdto.PrepareDto = defaultMiddlewareDto?.PrepareDto;

@@ -51,7 +51,7 @@ public  class InboundConfigHelper
                     var ttid = dir.Name;
                     string configPath = FileHelper.CombineRuntimePath(item, "Inbound");
                     //加载Mapping映射文件
-                    LoadFieldMappingConfig(configPath, logger);
+                    LoadFieldMappingConfig(ttid, configPath, logger);
                     // A tenant without InboundSetting.xml still has its Mapping.xml loaded above,
                     // but gets no Http or File groups.
                     string settingPath = FileHelper.GetFileByEnv(FileHelper.CombineRuntimePath(configPath, "InboundSetting.xml"));
@@ -315,7 +315,7 @@ public  class InboundConfigHelper
             }
             if (httpApiSetting.SelectSingleNode("RobotMsg") != null)
             {
-                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiSetting.ParentNode);
+                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiSetting);
             }
             #endregion
 
@@ -353,9 +353,11 @@ public  class InboundConfigHelper
                     {
                         throw new Exception("配置文件" + settingPath + "中ApiGroup:" + dto.GroupName + "节点,缺少Apis!");
                     }
+                    // A group's own RobotMsg applies to that group only.
+                    var groupRobotMsgSetting = robotMsgSetting;
                     if (httpApiGroupNode.SelectSingleNode("RobotMsg") != null)
                     {
-                        robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiSetting.ParentNode);
+                        groupRobotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiGroupNode);
                     }
 
 
@@ -377,15 +379,15 @@ public  class InboundConfigHelper
                     dto.UpDownloadFileAdapterDto = new UpDownloadFileAdapterDto();
                     dto.UpDownloadFileAdapterDto.Server = ftpConfigNode.GetChildNodeOrAttrValue("Server");
                     dto.UpDownloadFileAdapterDto.OssBucket = ftpConfigNode.GetChildNodeOrAttrValue("OssBucket");
-                    // A missing or non-numeric Port falls back to 21. That default is used for
-                    // every adapter type, not only FTP.
+                    // A missing or non-numeric Port falls back to 22 for SFTP and to 21 for every
+                    // other adapter type.
                     if (int.TryParse(ftpConfigNode.GetChildNodeOrAttrValue("Port"), out int port))
                     {
                         dto.UpDownloadFileAdapterDto.Port = port;
                     }
                     else
                     {
-                        dto.UpDownloadFileAdapterDto.Port = 21;
+                        dto.UpDownloadFileAdapterDto.Port = ftpConfigNode.GetAttributValue("Type").CompareEx("sftp", true) ? 22 : 21;
                     }
                     dto.UpDownloadFileAdapterDto.User = ftpConfigNode.GetChildNodeOrAttrValue("User");
                     dto.UpDownloadFileAdapterDto.Pwd = ftpConfigNode.GetChildNodeOrAttrValue("Pwd");
@@ -498,9 +500,9 @@ public  class InboundConfigHelper
                             // A RobotMsg setting from the group or the setting node is only a
                             // fallback. It is used only when InitMiddleware left the config
                             // without one.
-                            if (impl.FileConfig.RobotMsgSetting is null && robotMsgSetting is not null)
+                            if (impl.FileConfig.RobotMsgSetting is null && groupRobotMsgSetting is not null)
                             {
-                                impl.FileConfig.RobotMsgSetting = robotMsgSetting;
+                                impl.FileConfig.RobotMsgSetting = groupRobotMsgSetting;
                             }
 
                             // Keyed by CacheId, so a later Api with the same key replaces the
@@ -534,7 +536,7 @@ public  class InboundConfigHelper
     /// <summary>
     /// 转换配置
     /// </summary>
-    private void LoadFieldMappingConfig(string basePath, LoggerEx logger)
+    private void LoadFieldMappingConfig(string ttid, string basePath, LoggerEx logger)
     {
         try
         {
@@ -606,9 +608,9 @@ public  class InboundConfigHelper
                         }
                     }
                 }
-                // All tables for this tenant are written under one fixed key, and -1 is passed as
-                // the expiry argument.
-                RedisCacheHelper.Set("ZALRAZO:Inbound:Mapping", dics, -1);
+                // All tables for this tenant are written under the tenant's own key, and -1 is
+                // passed as the expiry argument.
+                RedisCacheHelper.Set("ZALRAZO:Inbound:Mapping:" + ttid, dics, -1);
             }
             else
             {

@@ -70,10 +70,17 @@ namespace ZALRAZO.Models.Workflow.Outbound
 
                         // Each loader parses the same setting file again on its own. An exception
                         // thrown by one of them, such as an invalid XML root, skips the remaining
-                        // loaders and all remaining tenants.
-                        this.LoadHttpConfig(ttid, settingpath, basepath, logger);
-                        this.LoadFileConfig(ttid, settingpath, basepath, logger);
-                        this.LoadDbConfig(ttid, settingpath, basepath, logger);
+                        // loaders of this tenant only.
+                        try
+                        {
+                            this.LoadHttpConfig(ttid, settingpath, basepath, logger);
+                            this.LoadFileConfig(ttid, settingpath, basepath, logger);
+                            this.LoadDbConfig(ttid, settingpath, basepath, logger);
+                        }
+                        catch (Exception e)
+                        {
+                            logger.Error(e, $"加载配置文件{settingpath}失败,自动下一个!");
+                        }
                     }
 
                     logger.Info($"加载配置文件(Outbound)结束.");
@@ -207,9 +214,7 @@ namespace ZALRAZO.Models.Workflow.Outbound
 
                 if (config.ApiKey.IsEmptyTrim())
                 {
-                    // config.Key is assigned only further down, so this message and the TimeOut
-                    // message print an empty interface name; the catch log still names the node.
-                    throw new Exception($"接口{config.Key}的配置缺少ApiKey设置!");
+                    throw new Exception($"接口{node.Name}的配置缺少ApiKey设置!");
                 }
 
                 var timeOutSecond = node.GetChildNodeOrAttrValue("TimeOutSecond");
@@ -498,11 +503,11 @@ namespace ZALRAZO.Models.Workflow.Outbound
                     timeOutSecond = node.ParentNode.GetChildNodeOrAttrValue("TimeOutSecond");
                 }
 
-                // The fallback 1800000 is then multiplied by 1000 like any configured value. For
-                // example, a configured 30 gives 30000 ms.
+                // The fallback of 1800 seconds (30 minutes) is then multiplied by 1000 like any
+                // configured value. For example, a configured 30 gives 30000 ms.
                 if (!int.TryParse(timeOutSecond, out var tm))
                 {
-                    tm = 1800000;
+                    tm = (int) TimeSpan.FromMinutes(30).TotalSeconds;
                 }
 
                 config.TimeOutSecond = tm * 1000; //为的是保持时间单位是毫秒

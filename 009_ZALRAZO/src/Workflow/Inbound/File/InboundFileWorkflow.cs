@@ -337,8 +337,8 @@ namespace ZALRAZO.Workflow.Inbound.File
                 sw.Stop();
                 logger.Info($"结束RequestOpenApi,共耗时{sw.ElapsedMilliseconds}ms");
 
-                // A failed API call only raises an alert. It still falls through to FllowWork and
-                // returns success for this file, so it counts toward the run's overall success.
+                // A failed API call raises an alert. It still falls through to FllowWork and then
+                // returns a fail result for this file.
                 if (requestOpenResult.Success == false)
                 {
                     logger.Debug($"{"RequestOpenApi失败" + requestOpenResult.Msg}");
@@ -348,6 +348,10 @@ namespace ZALRAZO.Workflow.Inbound.File
                 //成功或者失败的处理
                 FllowWork(request, impl, fileContent, logger, config, dataList, requestOpenResult.ToApiResultDtoStr());
 
+                if (requestOpenResult.Success == false)
+                {
+                    return ApiResultDtoStr.CreateFailResult("文件" + fileContent.FilePath + "RequestOpenApi失败," + requestOpenResult.Msg).LogError(logger);
+                }
                 return ApiResultDtoStr.CreateSuccessResult("文件" + fileContent.FilePath + "处理完成,自动下一个").LogDebug(logger);
             }
             catch (Exception ex)

@@ -141,7 +141,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                 if (useDefaultLogger)
                 {
                     logger.Info($"确定了接口,后续的日志记录在{config.LogKey}文件夹中!");
-                    logger = logFactory.GetLoggerEx(config.LogKey, logger.TransactionId, logger.TTID, logger.UserId);
+                    logger = logFactory.GetLoggerEx(config.LogKey, logger.TransactionId, config.TTID, logger.UserId);
                 }
                 // The SOAP result shaper is always used here, whatever result middleware the
                 // interface has configured.
@@ -161,14 +161,17 @@ namespace ZALRAZO.Workflow.Inbound.Http
         {
             return Task.Run(() =>
             {
-                var logger = logFactory.GetInboundHttpLogger(impl.InboundHttpConfig.TTID, method);
+                var logger = logFactory.GetInboundHttpLogger(impl?.InboundHttpConfig.TTID, method);
                 try
                 {
-                    if (dto == null || StringExtension.IsEmptyTrim(dto.ApiKey) || method.IsEmptyTrim())
+                    // A string payload is JSON text, so its key is read from the parsed text.
+                    string apiKey = dto is string ? (string)JToken.Parse(dto)["ApiKey"] : (string)dto?.ApiKey;
+                    if (dto == null || StringExtension.IsEmptyTrim(apiKey) || method.IsEmptyTrim())
                     {
                         throw new Exception("参数不正确!");
                     }
-                    if (dto.ApiKey != impl.InboundHttpConfig.ApiKey)
+                    // Without an interface the key is checked by the matching below.
+                    if (impl != null && apiKey != impl.InboundHttpConfig.ApiKey)
                     {
                         throw new Exception("参数ApiKey不正确!");
                     }
@@ -190,10 +193,9 @@ namespace ZALRAZO.Workflow.Inbound.Http
                     }
 
                     var request = new InboundHttpRequest();
-                    request.ApiKey = dto.ApiKey;
+                    request.ApiKey = apiKey;
                     // A blank key on the payload falls back to the configured key. Since blank
-                    // keys were already rejected above, this only matters if reading ApiKey gives
-                    // a different value the second time.
+                    // keys were already rejected above, this does not happen.
                     if (request.ApiKey.IsEmptyTrim())
                     {
                         request.ApiKey = impl.InboundHttpConfig.ApiKey;
@@ -230,7 +232,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
                     var config = impl.InboundHttpConfig;
                     // This writes the caller's key onto the shared configuration object, so the
                     // value stays on that object after this call ends.
-                    config.ApiKey = dto.ApiKey;
+                    config.ApiKey = apiKey;
                     if (impl.FieldMappingMiddleware != null)
                     {
                         var fmr = impl.FieldMappingMiddleware.Change(config.MiddlewareDto.FieldMappingDto, config.TTID, config.ApiKey, data, logger, method);
