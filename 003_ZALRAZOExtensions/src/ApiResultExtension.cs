@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using ZALRAZO.Models.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ZALRAZO.Extensions
 {
@@ -124,12 +125,20 @@ namespace ZALRAZO.Extensions
                 return ApiResultDtoStr.CreateFailResult("ActionResult不能为空!");
             }
 
-            // The content is read as JSON of ApiResultDto<List<ApiResultSCM>>, whatever content
-            // type the result carries.
+            // The content is read as JSON of ApiResultDto<List<ApiResultSCM>>; an XML body (Xml
+            // and XmlSoap, as ToXmlStrEx writes it under "Response") is first turned back into
+            // that JSON, where a single Result element comes back as an object, not a list.
             if (res is ContentResult contentResult)
             {
-                var apiResults = JsonConvert.DeserializeObject<ApiResultDto<List<ApiResultSCM>>>(contentResult.Content);
-                if (contentResult.StatusCode == 1)
+                var content = contentResult.Content;
+                if (content.IsNotEmptyTrim() && content.TrimStart().StartsWith('<'))
+                {
+                    var jo = (JObject)JObject.Parse(content.XML2Json())["Response"];
+                    if (jo["Result"] is JObject one) jo["Result"] = new JArray(one);
+                    content = jo.ToString();
+                }
+                var apiResults = JsonConvert.DeserializeObject<ApiResultDto<List<ApiResultSCM>>>(content);
+                if (contentResult.StatusCode == 200 && apiResults.Success)
                 {
                     var r = ApiResultDtoStr.CreateSuccessResult("");
                     r.Msg = apiResults.Msg;

@@ -79,8 +79,7 @@ namespace ZALRAZO.Extensions
                 return defaultValue;
             }
 
-            decimal.TryParse(result, out defaultValue);
-            return defaultValue;
+            return decimal.TryParse(result, out decimal value) ? value : defaultValue;
         }
 
         /// <summary>

@@ -54,10 +54,10 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static string ToUnixTimeStamp(this DateTime date)
         {
-            // ConvertTimeToUtc treats this unspecified-kind value as local time, so the epoch is
-            // local midnight on 1970-01-01 expressed in UTC.
-            DateTime dt = TimeZoneInfo.ConvertTimeToUtc(new DateTime(1970, 1, 1)); // 当地时区
-            string timeStamp = date.Subtract(dt).Ticks.ToString();
+            // The date is taken to UTC (an unspecified-kind value counts as local time) and
+            // measured from the UTC epoch 1970-01-01.
+            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            string timeStamp = date.ToUniversalTime().Subtract(dt).Ticks.ToString();
             // Ticks are 100 ns, so dropping the last seven digits truncates to whole seconds:
             // 17000000000000000 ticks gives "1700000000".
             return timeStamp.Substring(0, timeStamp.Length - 7);

@@ -14,8 +14,8 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static string ToString2(this decimal x)
         {
-            // Going through double drops trailing zeros: 2.50m gives "2.5".
-            return Convert.ToDouble(x).ToString();
+            // The format drops trailing zeros and keeps every digit: 2.50m gives "2.5".
+            return x.ToString("0.############################");
         }
     }
 }

@@ -86,9 +86,8 @@ namespace ZALRAZO.Extensions
                         // The pattern "../" is a regex, so the dot matches any character; only the
                         // first match is removed.
                         string name2 = new Regex("../").Replace(name, string.Empty, 1);
-                        // The recursive call uses the default case-insensitive lookup, not the
-                        // caller's isIgnoreCase.
-                        return jo2.GetStringValue(name2);
+                        // The recursive call keeps the caller's isIgnoreCase.
+                        return jo2.GetStringValue(name2, isIgnoreCase);
                     }
                 }
             }
@@ -115,14 +114,14 @@ namespace ZALRAZO.Extensions
             foreach (JToken chiJT in JTokens)
             {
                 string value;
-                // A JValue is rendered as text, while a container goes through Value<string>();
+                // A JValue is rendered as text, while a container gives its compact JSON text;
                 // values that are blank after trimming are dropped.
                 if (chiJT is JValue)
                 {
                     value = chiJT.ToString();
                 } else
                 {
-                    value = chiJT.Value<string>();
+                    value = chiJT.ToString(Newtonsoft.Json.Formatting.None);
                 }
                 if (value.IsNotEmptyTrim())
                 {
@@ -163,7 +162,7 @@ namespace ZALRAZO.Extensions
                     value = chiJT.ToString();
                 } else
                 {
-                    value = chiJT.Value<string>();
+                    value = chiJT.ToString(Newtonsoft.Json.Formatting.None);
                 }
                 if (value.IsNotEmptyTrim())
                 {
@@ -203,10 +202,8 @@ namespace ZALRAZO.Extensions
         {
             string valStr = jo.GetStringValue(columnName, isIgnoreCase);
             if (valStr.IsEmpty()) { return defaultValue; }
-            // TryParse sets its out value to zero on failure, so text that does not parse returns
-            // 0, not the caller's default.
-            decimal.TryParse(valStr, out defaultValue);
-            return defaultValue;
+            // Text that does not parse returns the caller's default.
+            return decimal.TryParse(valStr, out decimal value) ? value : defaultValue;
         }
         /// <summary>
         /// JObject扩展,获取属性值
@@ -242,7 +239,7 @@ namespace ZALRAZO.Extensions
             string valStr = jo.GetStringValue(columnName, isIgnoreCase);
             if (valStr.IsEmpty()) { return defaultValue; }
             // The mappings 0/1 and y/Y/n/N are exact and case-sensitive; any other text is left
-            // for bool.TryParse, and failed parsing returns false, not the default.
+            // for bool.TryParse, and failed parsing returns the default.
             valStr = valStr == "0" ? "false" : valStr;
             valStr = valStr == "1" ? "true" : valStr;
             valStr = valStr == "y" ? "true" : valStr;
@@ -250,8 +247,7 @@ namespace ZALRAZO.Extensions
             valStr = valStr == "N" ? "false" : valStr;
             valStr = valStr == "n" ? "false" : valStr;
             valStr = valStr.IsEmptyTrim() ? "false" : valStr;
-            bool.TryParse(valStr, out defaultValue);
-            return defaultValue;
+            return bool.TryParse(valStr, out bool value) ? value : defaultValue;
         }
 
         /// <summary>
@@ -348,14 +344,15 @@ namespace ZALRAZO.Extensions
                     }
                     break;
                 case JTokenType.Array:
-                    // For arrays the value is appended, then blank entries are removed; the loop
-                    // walks backwards so that removing one does not skip the next.
+                    // For arrays the value is appended, then blank entries are removed (object
+                    // entries are kept); the loop walks backwards so that removing one does not
+                    // skip the next.
                     JArray jRule = jp.Value as JArray;
                     jRule.Add(new JValue(value.ConvertValueEx(typeof(string), isConvertYN, dataFormat)));
                     for (int i = jRule.Count - 1; i >= 0; i--)
                     {
                         JToken jtOther = jRule[i];
-                        if (jtOther.Value<string>().IsEmptyTrim())
+                        if (jtOther.ToString().IsEmptyTrim())
                         {
                             jRule.Remove(jtOther);
                         }
@@ -805,12 +802,12 @@ namespace ZALRAZO.Extensions
                 }
                 else if (item.Value is JArray)
                 {
-                    SortedDictionary<string, object>[] v = new SortedDictionary<string, object>[item.Value.Count()];
+                    object[] v = new object[item.Value.Count()];
                     for (int i = 0; i < item.Value.Count(); i++)
                     {
-                        // Array elements that are not objects become null entries, since the cast
-                        // yields null and KeySort has nothing to sort.
-                        v[i] = KeySort(item.Value[i] as JObject);
+                        // Object elements are sorted; other elements, such as numbers or strings,
+                        // are kept as they are.
+                        v[i] = item.Value[i] is JObject jo ? KeySort(jo) : item.Value[i];
                     }
                     dict.Add(item.Key, v);
                 }

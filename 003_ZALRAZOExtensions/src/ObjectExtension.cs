@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
@@ -11,9 +12,9 @@ namespace ZALRAZO.Extensions
     public static class ObjectExtension
     {
         /// <summary>
-        /// Copies arrays and generic types by element, ICloneable types through Clone, and anything
-        /// else field by field via reflection. A null input gives null. The type needs a public
-        /// parameterless constructor, and a cycle between objects never ends.
+        /// Copies arrays and generic lists and dictionaries by element, ICloneable types through
+        /// Clone, and anything else field by field via reflection. A null input gives null. The
+        /// type needs a public parameterless constructor, and a cycle between objects never ends.
         /// </summary>
         public static T DeepCopy<T>(this T en) where T : class
         {
@@ -27,8 +28,8 @@ namespace ZALRAZO.Extensions
             // 2. 如果是数组类型，那么要对于是泛型数组
             if (type.IsArray)
                 return DeepCopyGenericType(en);
-            // 3. 如果是泛型类型
-            if (type.IsGenericType)
+            // 3. 如果是泛型集合(IList/IDictionary),其他泛型类型按下面的反射复制
+            if (type.IsGenericType && (en is IList || en is IDictionary))
                 return DeepCopyGenericType(en);
             // 4. 如果实现了ICloneable接口
             if (en is ICloneable)
@@ -37,9 +38,11 @@ namespace ZALRAZO.Extensions
             var newEn = Activator.CreateInstance(type);
             // 复制所有字段
             var bindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            // DeclaredOnly limits the copy to members declared on the runtime type itself, so
-            // fields inherited from a base class keep their default values in the copy.
-            var members = type.GetMembers(bindingFlags).Where(mt => mt.MemberType == MemberTypes.Field || mt.MemberType == MemberTypes.Property);
+            // DeclaredOnly gives the members declared on one type, so the runtime type and each of
+            // its base types are read in turn, and inherited (also private) fields are copied too.
+            var members = new List<MemberInfo>();
+            for (var t = type; t != null; t = t.BaseType)
+                members.AddRange(t.GetMembers(bindingFlags).Where(mt => mt.MemberType == MemberTypes.Field || mt.MemberType == MemberTypes.Property));
             foreach (var mi in members)
             {
                 if (mi.MemberType == MemberTypes.Field)
@@ -81,10 +84,9 @@ namespace ZALRAZO.Extensions
                 var srcGenericAsArray = srcGeneric as Array;
                 if (srcGenericAsArray != null)
                 {
-                    // An empty array gives null, not an empty array, so callers must handle null
-                    // for empty input.
+                    // An empty array gives an empty array of the same type.
                     if (srcGenericAsArray.Length <= 0)
-                        return null;
+                        return srcGenericAsArray.Clone() as T;
                     // 如果是数组
                     var newGenericArray = Array.CreateInstance(srcGenericAsArray.GetType().GetElementType(), srcGenericAsArray.Length);
                     for (int i = 0; i < srcGenericAsArray.Length; i++)
@@ -99,9 +101,10 @@ namespace ZALRAZO.Extensions
                 var srcGenericAsIList = srcGeneric as IList;
                 if (srcGenericAsIList != null)
                 {
-                    // Empty lists also give null, and the same applies to dictionaries below.
+                    // Empty lists give a new empty list of the same type, and the same applies to
+                    // dictionaries below.
                     if (srcGenericAsIList.Count <= 0)
-                        return null;
+                        return Activator.CreateInstance(srcGenericAsIList.GetType()) as T;
                     // The new list is created from the runtime type, so a list type without a
                     // parameterless constructor falls to the catch and gives null.
                     var newGenericInstance = Activator.CreateInstance(srcGenericAsIList.GetType()) as IList;
@@ -118,7 +121,7 @@ namespace ZALRAZO.Extensions
                 if (srcGenericAsIDictionary != null)
                 {
                     if (srcGenericAsIDictionary.Count <= 0)
-                        return null;
+                        return Activator.CreateInstance(srcGenericAsIDictionary.GetType()) as T;
                     var newGenericInstance = Activator.CreateInstance(srcGenericAsIDictionary.GetType()) as IDictionary;
                     if (newGenericInstance != null)
                     {
@@ -130,8 +133,8 @@ namespace ZALRAZO.Extensions
                         return newGenericInstance as T;
                     }
                 }
-                // Generic types that are neither IList nor IDictionary, for example a generic
-                // class or a HashSet, end here and are not copied at all.
+                // DeepCopy sends only arrays, lists and dictionaries here, so this is not reached
+                // from it.
                 return null;
             }
             catch

@@ -99,7 +99,7 @@ namespace ZALRAZO.Extensions
                     throw new Exception("需要执行的sql语句不能为空!");
                 // Parameters are added as given, so their names and placeholder style must suit
                 // the provider.
-                var cmd = conn.GetDbCmd(sql);
+                using var cmd = conn.GetDbCmd(sql);
                 cmd.CommandTimeout = timeoutSeconds;
                 // Passing null explicitly for paras throws here. Leaving the argument out gives an
                 // empty array.
@@ -175,7 +175,7 @@ namespace ZALRAZO.Extensions
                     throw new Exception("数据库连接对象不能为Null");
                 if (sql.IsEmptyTrim())
                     throw new Exception("需要执行的sql语句不能为空!");
-                var cmd = conn.GetDbCmd(sql);
+                using var cmd = conn.GetDbCmd(sql);
                 cmd.CommandTimeout = timeoutSeconds;
                 foreach (var p in paras)
                     cmd.Parameters.Add(p);

@@ -106,12 +106,13 @@ namespace ZALRAZO.Extensions
         public static XElement RemoveAllNamespaces(this XElement xmlDocument)
         {
             // A leaf element keeps its text and its attributes as they are, attribute namespaces
-            // and xmlns declarations included.
+            // and prefixed xmlns declarations included; a default xmlns declaration is dropped,
+            // since it would clash with the leaf's new namespace-less name.
             if (!xmlDocument.HasElements)
             {
                 XElement xElement = new XElement(xmlDocument.Name.LocalName);
                 xElement.Value = xmlDocument.Value;
-                foreach (XAttribute attribute in xmlDocument.Attributes())
+                foreach (XAttribute attribute in xmlDocument.Attributes().Where(a => a.Name != "xmlns"))
                 {
                     xElement.Add(attribute);
                 }

@@ -9,8 +9,11 @@ using Xunit;
 using ZALRAZO.Common;
 using ZALRAZO.Extensions;
 using ZALRAZO.Middleware.Inbound;
+using ZALRAZO.Middleware.Inbound.Http;
 using ZALRAZO.Models;
+using ZALRAZO.Models.Enums;
 using ZALRAZO.Models.Inbound;
+using ZALRAZO.Models.Inbound.Http;
 
 namespace ZALRAZO.Tests
 {
@@ -149,6 +152,22 @@ namespace ZALRAZO.Tests
             Assert.Equal("ok;fine", ok.Msg);
             Assert.False(Combine("{\"resultCode\":0,\"msg\":\"ok\"}", "{\"resultCode\":5,\"msg\":\"rejected\"}").Success);
             Assert.False(Combine().Success);
+        }
+
+        [Fact]
+        public void XmlRepliesReadBackAsTheSoapResultAndDefaultNamespacesAreStripped()
+        {
+            var logger = new LogFactory().GetLoggerEx("Test.SoapResult");
+            var request = new InboundHttpRequest { ContentType = ContentTypeEnum.XmlApplication, StrContentType = "application/xml" };
+            ApiResultDtoStr Reply(params string[] replies) => new ResultMiddleware()
+                .ToResult(request, null, null, ApiResultDto<List<string>>.CreateSuccessResult(replies.ToList()), logger).ToApiResultDtoStr();
+            var one = Reply("{\"resultCode\":0,\"msg\":\"ok\",\"data\":\"A1\"}");
+            Assert.Equal((true, "ok", "A1"), (one.Success, one.Msg, one.Result));
+            Assert.Equal("A1;A2", Reply("{\"resultCode\":0,\"data\":\"A1\"}", "{\"resultCode\":0,\"data\":\"A2\"}").Result);
+            Assert.False(Reply("{\"resultCode\":5,\"msg\":\"rejected\"}").Success);
+
+            Assert.Contains("<Hello>x</Hello>", XmlDocumentExtHelper.RemoveAllNamespaces(
+                "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><Hello xmlns=\"http://tempuri.org/\">x</Hello></s:Body></s:Envelope>"));
         }
     }
 }

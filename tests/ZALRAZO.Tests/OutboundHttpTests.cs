@@ -208,6 +208,10 @@ namespace ZALRAZO.Tests
             Assert.False(OutboundHelper.CheckApiResult(ContentTypeEnum.Json, "{\"msg\":\"no flag\"}").Success);
             Assert.True(OutboundHelper.CheckApiResult(ContentTypeEnum.XmlApplication, "<r><resultCode>0</resultCode></r>", "resultCode", "0").Success);
             Assert.False(OutboundHelper.CheckApiResult(ContentTypeEnum.XmlApplication, "<r><Flag>false</Flag><msg>no</msg></r>").Success);
+            Assert.Equal("{\"id\":1}", OutboundHelper.CheckApiResult(ContentTypeEnum.Json, "{\"success\":true,\"data\":{\"id\":1}}", DataNodeName: "data").Result);
+            Assert.True(SFQiaoUpdateFlagMiddleware.CheckJsonResult(
+                "{\"apiResultData\":{\"success\":true,\"msgData\":{\"waybillNoInfoList\":[{\"waybillNo\":\"SF1\"}]}}}", out var waybillNo, out _));
+            Assert.Equal("SF1", waybillNo);
         }
 
         [Fact]
@@ -252,6 +256,16 @@ namespace ZALRAZO.Tests
             Assert.False(new SAPWebServiceParameterMiddleware().MakeHttpRequestParameter(request, Config("ZT03", new() { { "UserName", "u" } }, new()), data, Logger).Success);
             Assert.False(new SFQiaoParameterMiddleware().MakeHttpRequestParameter(request, Config("ZT03", new(), new() { { "partnerID", "p" }, { "serviceCode", "s" } }), data, Logger).Success);
             Assert.False(new SCMParameterMiddleware().MakeHttpRequestParameter(request, Config("", new(), new()), data, Logger).Success);
+        }
+
+        [Fact]
+        public void DeepCopyKeepsInheritedGenericAndEmptyMembers()
+        {
+            Assert.Equal("r", ApiResultDtoStr.CreateSuccessResult("r").DeepCopy().Result);
+            Assert.Equal("m", new ApiResultDto<string> { Msg = "m" }.DeepCopy().Msg);
+            Assert.Empty(new int[0].DeepCopy());
+            Assert.Empty(new List<string>().DeepCopy());
+            Assert.Empty(new HttpRequestParameterDto { Parameters = new Dictionary<string, string>() }.DeepCopy().Parameters);
         }
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZALRAZO.Extensions;
 
 namespace ZALRAZO.Tests
 {
@@ -95,6 +98,38 @@ namespace ZALRAZO.Tests
             var text = File.ReadAllText(file);
             Assert.Contains("?logged=request-and-response", text);
             Assert.Contains("返回结果是", text);
+        }
+
+        [Fact]
+        public void JsonHelpersSortArraysOfValuesAndKeepObjectEntries()
+        {
+            Assert.Equal("{\"a\":\"x\",\"b\":[2,1]}", JsonExtension.GetSortStrJson(new { b = new[] { 2, 1 }, a = "x" }));
+            var items = new JProperty("Items", new JArray(new JObject { { "id", 1 } }, ""));
+            items.SetValue("s");
+            Assert.Equal("[{\"id\":1},\"s\"]", items.Value.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        [Fact]
+        public void RowDecimalKeepsItsDefaultAndTimestampsCountFromTheUtcEpoch()
+        {
+            var table = new DataTable();
+            table.Columns.Add("QTY");
+            table.Rows.Add("n/a");
+            Assert.Equal(5m, table.Rows[0].GetDecimalValue("QTY", 5m));
+
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("1704067200", new DateTime(2024, 1, 1, 8, 0, 0, DateTimeKind.Local).ToUnixTimeStamp());
+                Assert.Equal("1704067200", new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToUnixTimeStamp());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }
