@@ -182,7 +182,7 @@ namespace ZALRAZO.Tests
         /// <summary>
         /// StartWorkSoap in this process, the urls pointed at the stand-in: a JSON text payload with the
         /// interface given, and a payload without the interface, which is then found by key and method;
-        /// both reach the open API.
+        /// both reach the open API and succeed.
         /// </summary>
         [Fact]
         public void SoapWorkTakesJsonTextAndFindsTheInterfaceWhenNoneIsGiven()
@@ -211,8 +211,8 @@ namespace ZALRAZO.Tests
                 MemoryCacheManager.Cacher.Set("Inbound.Http", new Dictionary<string, InboundHttpConfigImpl> { { impl.InboundHttpConfig.CacheId, impl } });
                 _fx.ClearKept();
 
-                InboundHttpWorkflow.StartWorkSoap("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S7\"}}", impl, "Shipment", new LogFactory());
-                InboundHttpWorkflow.StartWorkSoap(JObject.Parse("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S8\"}}"), null, "Shipment", new LogFactory());
+                Assert.True(InboundHttpWorkflow.StartWorkSoap("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S7\"}}", impl, "Shipment", new LogFactory()).Success);
+                Assert.True(InboundHttpWorkflow.StartWorkSoap(JObject.Parse("{\"ApiKey\":\"ZT01KEY\",\"shipment\":{\"shipNo\":\"S8\"}}"), null, "Shipment", new LogFactory()).Success);
 
                 Assert.Equal(new[] { "S7", "S8" }, KeptBodies(ShipmentApi).Select(k => (string)k["shipment"]!["shipNo"]).ToArray());
             }
