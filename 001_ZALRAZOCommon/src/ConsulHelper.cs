@@ -136,7 +136,7 @@ namespace ZALRAZO.Common
                 {
                     return ApiResultDto<List<KVPair>>.CreateFailResult($"从consul获取所有配置的结果为空！");
                 }
-                return ApiResultDto<List<KVPair>>.CreateSuccessResult(originResult.Response.ToList());
+                return ApiResultDto<List<KVPair>>.CreateSuccessResult(originResult.Response?.ToList() ?? new List<KVPair>());
             }
             catch (Exception ex)
             {
@@ -315,7 +315,12 @@ namespace ZALRAZO.Common
                 }
                 // Every Consul entry is written into ExportCofig first, and that folder is then
                 // zipped. The timestamp in the file name, down to milliseconds, keeps successive
-                // exports from overwriting each other.
+                // exports from overwriting each other. Files left there by a failed export are
+                // removed first, so they do not reach the zip.
+                if (Directory.Exists(dirPath))
+                {
+                    Directory.Delete(dirPath, true);
+                }
                 var saveRes = GetAllAndSave(consulUri, dirPath);
                 if (!saveRes.Success)
                 {

@@ -6,18 +6,21 @@ namespace ZALRAZO.Common
     public class MemoryCacheManager
     {
         private static MemoryCache _Cache;
+        private static readonly object _LockObj = new object();
         public static MemoryCache Cacher
         {
             get
             {
-                // The null check and assignment are not locked, so concurrent first reads can each
-                // build a separate cache, and only the last one is kept.
+                // The cache is built under a lock, so concurrent first reads all get the same one.
                 if (_Cache != null)
                     return _Cache;
-                _Cache = new MemoryCache(new MemoryCacheOptions()
+                lock (_LockObj)
                 {
-                    ExpirationScanFrequency = TimeSpan.FromHours(10)
-                });
+                    _Cache ??= new MemoryCache(new MemoryCacheOptions()
+                    {
+                        ExpirationScanFrequency = TimeSpan.FromHours(10)
+                    });
+                }
                 return _Cache;
             }
         }

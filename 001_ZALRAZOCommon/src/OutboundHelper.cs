@@ -38,7 +38,7 @@ public static class OutboundHelper
                 throw new Exception("构建数据库连接失败");
             }
             var sqlSource = enTable.Sql;
-            sqlSource = ReplaceSqlParam(request,sqlSource, enTable.ParaFromTable, enTable.DicParam, drParent, logger);
+            sqlSource = ReplaceSqlParam(request,sqlSource, enTable.ParaFromTable, enTable.DicParam, drParent, logger, dbDto.IsOracle);
             logger.Debug($"查询数据的sql是:" + sqlSource);
             var dtSource = conn.GetTableData(sqlSource);
             if (dtSource == null)
@@ -57,14 +57,14 @@ public static class OutboundHelper
         }
     }
 
-    public static string ReplaceSqlParam(WebWorkRequest request,string sql, string strFromTable, Dictionary<string, string> dicPara, DataRow drParent, LoggerEx logger)
+    public static string ReplaceSqlParam(WebWorkRequest request,string sql, string strFromTable, Dictionary<string, string> dicPara, DataRow drParent, LoggerEx logger, bool isOracle = false)
     {
         if (sql.IsEmpty())
         {
             return string.Empty;
         }
 
-        sql = request.ReplaceArg(sql, logger);
+        sql = request.ReplaceArg(sql, logger, isOracle);
 
         if (drParent.IsEmpty() || dicPara.IsEmpty())
         {
@@ -82,7 +82,7 @@ public static class OutboundHelper
             var value = item.Value;
             if (dtParent.Columns.Contains(value))
             {
-                var updateValue = drParent.GetStringValue(value);
+                var updateValue = EscapeSqlValue(drParent.GetStringValue(value), isOracle);
                 sql = sql.Replace(key, updateValue);
             }
         }
@@ -91,25 +91,25 @@ public static class OutboundHelper
     }
     
 
-    public static string ReplaceArg(this WebWorkRequest request, string sql, LoggerEx logger)
+    public static string ReplaceArg(this WebWorkRequest request, string sql, LoggerEx logger, bool isOracle = false)
     {
         if (request == null)
         {
             return sql;
         }
-        sql = sql.Replace("@eventid@", request.EventId, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg1@", request.ExArg1, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg2@", request.ExArg2, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg3@", request.ExArg3, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg4@", request.ExArg4, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg5@", request.ExArg5, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg6@", request.ExArg6, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg7@", request.ExArg7, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg8@", request.ExArg8, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg9@", request.ExArg9, StringComparison.OrdinalIgnoreCase)
-            .Replace("@ExArg10@", request.ExArg10, StringComparison.OrdinalIgnoreCase)
-            .Replace("@UserID@", request.UserID, StringComparison.OrdinalIgnoreCase)
-            .Replace("@Operation@", request.Operation, StringComparison.OrdinalIgnoreCase);
+        sql = sql.Replace("@eventid@", EscapeSqlValue(request.EventId, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg1@", EscapeSqlValue(request.ExArg1, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg2@", EscapeSqlValue(request.ExArg2, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg3@", EscapeSqlValue(request.ExArg3, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg4@", EscapeSqlValue(request.ExArg4, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg5@", EscapeSqlValue(request.ExArg5, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg6@", EscapeSqlValue(request.ExArg6, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg7@", EscapeSqlValue(request.ExArg7, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg8@", EscapeSqlValue(request.ExArg8, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg9@", EscapeSqlValue(request.ExArg9, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@ExArg10@", EscapeSqlValue(request.ExArg10, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@UserID@", EscapeSqlValue(request.UserID, isOracle), StringComparison.OrdinalIgnoreCase)
+            .Replace("@Operation@", EscapeSqlValue(request.Operation, isOracle), StringComparison.OrdinalIgnoreCase);
         var sqlWhere = request.SqlWhere;
         if (sqlWhere.IsNotEmptyTrim())
         {
@@ -118,6 +118,15 @@ public static class OutboundHelper
         sql = sql.Replace("@SqlWhere@", sqlWhere, StringComparison.OrdinalIgnoreCase);
         sql = request.ReplaceLastReadDataTime(sql, logger);
         return sql;
+    }
+
+    /// <summary>
+    /// 值写入SQL的'...'中: 单引号写成两个;MySQL的反斜杠是转义符,也写成两个(Oracle不需要)
+    /// </summary>
+    private static string EscapeSqlValue(string value, bool isOracle)
+    {
+        value = value?.Replace("'", "''");
+        return isOracle ? value : value?.Replace("\\", "\\\\");
     }
 
     public static string ReplaceLastReadDataTime(this WebWorkRequest request, string sql, LoggerEx logger)
@@ -323,7 +332,7 @@ public static class OutboundHelper
             {
                 if (enMapping.SuccessUpdateFlag.UpdateParaFromTable.CompareEx(dr.Table.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enMapping.SuccessUpdateFlag.Sql, enMapping.SuccessUpdateFlag.UpdateParaFromTable, enMapping.SuccessUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enMapping.SuccessUpdateFlag.Sql, enMapping.SuccessUpdateFlag.UpdateParaFromTable, enMapping.SuccessUpdateFlag.DicUpdatePara, dr, logger, conn?.IsOracle == true);
                     if (updateStr.IsNotEmpty())
                     {
                         listUpdateSql.Add(updateStr);
@@ -338,7 +347,7 @@ public static class OutboundHelper
             {
                 if (enMapping.ErrorUpdateFlag.UpdateParaFromTable.CompareEx(dr.Table.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enMapping.ErrorUpdateFlag.Sql, enMapping.ErrorUpdateFlag.UpdateParaFromTable, enMapping.ErrorUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enMapping.ErrorUpdateFlag.Sql, enMapping.ErrorUpdateFlag.UpdateParaFromTable, enMapping.ErrorUpdateFlag.DicUpdatePara, dr, logger, conn?.IsOracle == true);
                     if (updateStr.IsNotEmpty())
                     {
                         listErrorUpdateSql.Add(updateStr);
@@ -369,7 +378,11 @@ public static class OutboundHelper
 
         foreach (Match match in matches)
         {
-            var value = dr.GetStringValue(match.Value);
+            if (!dr.Table.Columns.Contains(match.Value))
+            {
+                continue;
+            }
+            var value = System.Security.SecurityElement.Escape(dr.GetStringValue(match.Value));
             strSource = strSource.Replace($"@{match.Value}@", value);
         }
 
@@ -578,21 +591,19 @@ public static class OutboundHelper
                 switch (col.DataType.Name)
                 {
                     case "Decimal":
-                    case "Float":
+                    case "Single":
                     case "Double":
+                    case "Int64":
                         strValue = dr.GetDecimalValue(col.ColumnName).ToString();
                         break;
-                    case "Int":
-                    case "Int64":
+                    case "Int32":
                         var intValue = dr.GetintValue(col.ColumnName);
                         strValue = intValue.ToString();
                         break;
                     case "String":
                     default:
                         var str = dr.GetStringValue(col.ColumnName);
-                        str = str.Replace("\"", string.Empty, StringComparison.OrdinalIgnoreCase);
-                        str = str.Replace("\\", string.Empty, StringComparison.OrdinalIgnoreCase);
-                        strValue = $"\"{str}\"";
+                        strValue = Newtonsoft.Json.JsonConvert.ToString(str);
                         break;
                 }
                 sbJson.Append(strValue);
@@ -668,7 +679,7 @@ public static class OutboundHelper
             {
                 if (enMapping.SuccessUpdateFlag.UpdateParaFromTable.CompareEx(dr.Table.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enMapping.SuccessUpdateFlag.Sql, enMapping.SuccessUpdateFlag.UpdateParaFromTable, enMapping.SuccessUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enMapping.SuccessUpdateFlag.Sql, enMapping.SuccessUpdateFlag.UpdateParaFromTable, enMapping.SuccessUpdateFlag.DicUpdatePara, dr, logger, conn?.IsOracle == true);
                     if (updateStr.IsNotEmpty())
                     {
                         listUpdateSql.Add(updateStr);
@@ -683,7 +694,7 @@ public static class OutboundHelper
             {
                 if (enMapping.ErrorUpdateFlag.UpdateParaFromTable.CompareEx(dr.Table.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enMapping.ErrorUpdateFlag.Sql, enMapping.ErrorUpdateFlag.UpdateParaFromTable, enMapping.ErrorUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enMapping.ErrorUpdateFlag.Sql, enMapping.ErrorUpdateFlag.UpdateParaFromTable, enMapping.ErrorUpdateFlag.DicUpdatePara, dr, logger, conn?.IsOracle == true);
                     if (updateStr.IsNotEmpty())
                     {
                         listErrorUpdateSql.Add(updateStr);
@@ -1006,7 +1017,7 @@ public static class OutboundHelper
             {
                 if (enTable.SuccessUpdateFlag.UpdateParaFromTable.CompareEx(enTable.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enTable.SuccessUpdateFlag.Sql, enTable.SuccessUpdateFlag.UpdateParaFromTable, enTable.SuccessUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enTable.SuccessUpdateFlag.Sql, enTable.SuccessUpdateFlag.UpdateParaFromTable, enTable.SuccessUpdateFlag.DicUpdatePara, dr, logger, connSource.IsOracle);
                     if (updateStr.IsNotEmpty())
                     {
                         singleItem.SuccessUpdateSql ??= new List<string>();
@@ -1018,7 +1029,7 @@ public static class OutboundHelper
             {
                 if (enTable.ErrorUpdateFlag.UpdateParaFromTable.CompareEx(enTable.TableName))
                 {
-                    var updateStr = ReplaceSqlParam(request, enTable.ErrorUpdateFlag.Sql, enTable.ErrorUpdateFlag.UpdateParaFromTable, enTable.ErrorUpdateFlag.DicUpdatePara, dr, logger);
+                    var updateStr = ReplaceSqlParam(request, enTable.ErrorUpdateFlag.Sql, enTable.ErrorUpdateFlag.UpdateParaFromTable, enTable.ErrorUpdateFlag.DicUpdatePara, dr, logger, connSource.IsOracle);
                     if (updateStr.IsNotEmpty())
                     {
                         singleItem.ErrorUpdateSql ??= new List<string>();
@@ -1030,7 +1041,7 @@ public static class OutboundHelper
             #region 存在性检查
             if (enTable?.CheckExists != null && enTable.CheckExists.Sql.IsNotEmptyTrim())
             {
-                var checkExistsSql = ReplaceSqlParam(request, enTable.CheckExists.Sql, enTable.TableName, enTable.CheckExists.DicUpdatePara, dr, logger);
+                var checkExistsSql = ReplaceSqlParam(request, enTable.CheckExists.Sql, enTable.TableName, enTable.CheckExists.DicUpdatePara, dr, logger, config.TargetDb.IsOracle);
                 if (checkExistsSql.IsNotEmpty())
                 {
                     singleItem.CheckExistsSql =checkExistsSql;
@@ -1051,14 +1062,14 @@ public static class OutboundHelper
         sqlInsert.Append(" ( ");
 
         string joinColumn = string.Join(",", dr.Table.Columns.Cast<DataColumn>()
-            .Where(col => !col.ColumnName.CompareEx(enTable.TargetSchemaCloumnName) && !col.ColumnName.StartsWith("TEMP", StringComparison.OrdinalIgnoreCase))
+            .Where(col => !col.ColumnName.CompareEx(enTable.TargetSchemaCloumnName) && !col.ColumnName.StartsWith("TEMP_", StringComparison.OrdinalIgnoreCase))
             .Select(col => col.ColumnName).ToArray());
         sqlInsert.Append(joinColumn);
         sqlInsert.Append($" )  VALUES( ");
         var isFirst = true;
         foreach (DataColumn col in dr.Table.Columns)
         {
-            if (col.ColumnName.IsEmpty() || col.ColumnName.ToUpper() == enTable.TargetSchemaCloumnName || col.ColumnName.ToUpper().StartsWith("TEMP_"))
+            if (col.ColumnName.IsEmpty() || col.ColumnName.CompareEx(enTable.TargetSchemaCloumnName) || col.ColumnName.ToUpper().StartsWith("TEMP_"))
             {
                 //属性列跳过
                 continue;
@@ -1070,7 +1081,7 @@ public static class OutboundHelper
             isFirst = false;
             if (col.DataType == typeof(string))
             {
-                sqlInsert.AppendFormat("'{0}'", dr.GetStringValue(col.ColumnName)?.Replace("'", "''"));
+                sqlInsert.AppendFormat("'{0}'", EscapeSqlValue(dr.GetStringValue(col.ColumnName), isOracle));
             }
             else if (col.DataType == typeof(DateTime))
             {
@@ -1081,7 +1092,7 @@ public static class OutboundHelper
                 }
                 else
                 {
-                    sqlInsert.AppendFormat("'{0}'", dr.GetStringValue(col.ColumnName));
+                    sqlInsert.AppendFormat("'{0}'", value?.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
             }
             else if (col.DataType == typeof(TimeSpan))
@@ -1102,7 +1113,7 @@ public static class OutboundHelper
             }
             else
             {
-                sqlInsert.Append(dr.GetStringValue(col.ColumnName));
+                sqlInsert.Append(GetOtherSqlValue(dr, col, isOracle));
             }
         }
         sqlInsert.Append($" ) ");
@@ -1144,7 +1155,7 @@ public static class OutboundHelper
             var col = dr.Table.Columns[columnName];
             if (col.DataType == typeof(string))
             {
-                sqlUpdate.Append($"{col.ColumnName}='{dr.GetStringValue(col.ColumnName)?.Replace("'", "''")}'");
+                sqlUpdate.Append($"{col.ColumnName}='{EscapeSqlValue(dr.GetStringValue(col.ColumnName), isOracle)}'");
 
             }
             else if (col.DataType == typeof(DateTime))
@@ -1152,16 +1163,16 @@ public static class OutboundHelper
                 var value = dr.GetDateTimeValue(col.ColumnName);
                 if (isOracle)
                 {
-                    sqlUpdate.Append($@"{col.ColumnName}=to_date('{dr.GetStringValue(col.ColumnName)}','yyyy-MM-dd HH24:mi:ss')");
+                    sqlUpdate.Append($@"{col.ColumnName}=to_date('{value?.ToString("yyyy-MM-dd HH:mm:ss")}','yyyy-MM-dd HH24:mi:ss')");
                 }
                 else
                 {
-                    sqlUpdate.Append($"{col.ColumnName}='{dr.GetStringValue(col.ColumnName)}'");
+                    sqlUpdate.Append($"{col.ColumnName}='{value?.ToString("yyyy-MM-dd HH:mm:ss")}'");
                 }
             }
             else if (col.DataType == typeof(TimeSpan))
             {
-                sqlUpdate.Append("''");
+                sqlUpdate.Append($"{col.ColumnName}=''");
             }
             else if (col.DataType == typeof(decimal))
             {
@@ -1177,7 +1188,7 @@ public static class OutboundHelper
             }
             else
             {
-                sqlUpdate.Append($"{col.ColumnName}={dr.GetStringValue(col.ColumnName)}");
+                sqlUpdate.Append($"{col.ColumnName}={GetOtherSqlValue(dr, col, isOracle)}");
             }
         }
         sqlUpdate.Append(" WHERE ");
@@ -1192,7 +1203,7 @@ public static class OutboundHelper
             var col = dr.Table.Columns[cloName];
             if (col.DataType == typeof(string))
             {
-                sqlUpdate.Append($"{col.ColumnName}='{dr.GetStringValue(col.ColumnName)?.Replace("'", "''")}'");
+                sqlUpdate.Append($"{col.ColumnName}='{EscapeSqlValue(dr.GetStringValue(col.ColumnName), isOracle)}'");
 
             }
             else if (col.DataType == typeof(DateTime))
@@ -1200,17 +1211,17 @@ public static class OutboundHelper
                 var value = dr.GetDateTimeValue(col.ColumnName);
                 if (isOracle)
                 {
-                    sqlUpdate.Append($"{col.ColumnName}=to_date('{dr.GetStringValue(col.ColumnName)}','yyyy-MM-dd HH24:mi:ss')");
+                    sqlUpdate.Append($"{col.ColumnName}=to_date('{value?.ToString("yyyy-MM-dd HH:mm:ss")}','yyyy-MM-dd HH24:mi:ss')");
                 }
                 else
                 {
-                    sqlUpdate.Append($"{col.ColumnName}='{dr.GetStringValue(col.ColumnName)}'");
+                    sqlUpdate.Append($"{col.ColumnName}='{value?.ToString("yyyy-MM-dd HH:mm:ss")}'");
                 }
 
             }
             else if (col.DataType == typeof(TimeSpan))
             {
-                sqlUpdate.Append("''");
+                sqlUpdate.Append($"{col.ColumnName}=''");
             }
             else if (col.DataType == typeof(decimal))
             {
@@ -1226,12 +1237,29 @@ public static class OutboundHelper
             }
             else
             {
-                sqlUpdate.Append($"{col.ColumnName}={dr.GetStringValue(col.ColumnName)}");
+                sqlUpdate.Append($"{col.ColumnName}={GetOtherSqlValue(dr, col, isOracle)}");
             }
 
         }
         sqlUpdate.Append(Environment.NewLine);
         return sqlUpdate.ToString();
+    }
+
+    /// <summary>
+    /// 上面未列出类型的列值: 空值为NULL,bool为1/0,数字(及byte[])照旧原样,其余(如Guid)按字符串加引号
+    /// </summary>
+    private static string GetOtherSqlValue(DataRow dr, DataColumn col, bool isOracle)
+    {
+        if (dr.IsNull(col))
+        {
+            return "NULL";
+        }
+        if (col.DataType == typeof(bool))
+        {
+            return dr.GetBoolValue(col.ColumnName) ? "1" : "0";
+        }
+        var value = dr.GetStringValue(col.ColumnName);
+        return col.DataType.IsPrimitive || col.DataType == typeof(byte[]) ? value : $"'{EscapeSqlValue(value, isOracle)}'";
     }
 
     public static string GetTargetSchemaAndTableName(OutboundDbMappingTable enTable, DataRow dr)

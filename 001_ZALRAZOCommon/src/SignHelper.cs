@@ -135,7 +135,7 @@ namespace ZALRAZO.Common
             }
             else
             {
-                result = Encoding.UTF8.GetString(sign);
+                result = Convert.ToHexString(sign);
             }
             return result;
         }
@@ -329,7 +329,7 @@ namespace ZALRAZO.Common
             }
             catch
             {
-                return pToEncrypt;
+                throw;
             }
         }
         #endregion
@@ -350,7 +350,7 @@ namespace ZALRAZO.Common
             byte[] byEnc = Convert.FromBase64String(data);
             DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider();
             cryptoProvider.Mode = CipherMode.ECB;
-            string result = new StreamReader(new CryptoStream(new MemoryStream(byEnc), cryptoProvider.CreateDecryptor(byKey, byIV), CryptoStreamMode.Read)).ReadToEnd();
+            string result = new StreamReader(new CryptoStream(new MemoryStream(byEnc), cryptoProvider.CreateDecryptor(byKey, byIV), CryptoStreamMode.Read), encoding).ReadToEnd();
             return result;
         }
 

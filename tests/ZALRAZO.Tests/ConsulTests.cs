@@ -155,6 +155,30 @@ namespace ZALRAZO.Tests
         }
 
         [Fact]
+        public void ExportAfterAFailedOneHoldsOnlyTheKeysStillThere()
+        {
+            const string gone = "ZT05/rule/gone.txt";
+            try
+            {
+                Put(gone, "x");
+                Put("ZT05/rule/empty.txt", "");
+                Assert.False(ConsulHelper.GetDowloadFile(ConsulUri).Success);
+                ConsulHelper.Delete(ConsulUri, gone);
+                ConsulHelper.Delete(ConsulUri, "ZT05/rule/empty.txt");
+
+                var export = ConsulHelper.GetDowloadFile(ConsulUri);
+                Assert.True(export.Success);
+                using var zip = ZipFile.OpenRead(export.Result.FullName);
+                Assert.DoesNotContain(zip.Entries, e => e.FullName.Replace('\\', '/') == gone);
+            }
+            finally
+            {
+                ConsulHelper.Delete(ConsulUri, gone);
+                ConsulHelper.Delete(ConsulUri, "ZT05/rule/empty.txt");
+            }
+        }
+
+        [Fact]
         public void HostIpPortGetsTheDefaultPortOnlyWithoutOne()
         {
             foreach (var (given, expected) in new[] { ("127.0.0.1:20636", "127.0.0.1:20636"), ("127.0.0.1", "127.0.0.1:20032") })

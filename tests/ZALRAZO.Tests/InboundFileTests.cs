@@ -115,6 +115,41 @@ namespace ZALRAZO.Tests
             Assert.True(ZalrazoFixture.WaitFor(() => Directory.GetFiles(Path.Combine(ZalrazoFixture.AppDir, "ftpfiles", "ZT02", "SftpJsonOrder_bak"), $"{stamp}_*").Length == 2, 100));
         }
 
+        /// <summary>
+        /// The SFTP adapter on a folder holding a subfolder, a readable file and one it cannot read:
+        /// only the two files are listed, and the unreadable one stays on the server.
+        /// </summary>
+        [Fact]
+        public void SftpDownloadListsOnlyFilesAndKeepsOneItCouldNotRead()
+        {
+            var stamp = DateTime.Now.Ticks;
+            var dir = $"/tmp/zalrazo-sftp/ZT02/adapter{stamp}";
+            var local = Path.Combine(Path.GetTempPath(), $"zt02-sftp-{stamp}");
+            using var sftp = new SftpClient("127.0.0.1", 2222, "zalrazo", "zalrazo");
+            sftp.Connect();
+            sftp.CreateDirectory(dir);
+            sftp.CreateDirectory(dir + "/sub");
+            sftp.WriteAllText(dir + "/a.txt", "a");
+            sftp.WriteAllText(dir + "/b.txt", "b");
+            sftp.ChangePermissions(dir + "/b.txt", 0);
+            var memory = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+            var config = new NLog.Config.LoggingConfiguration();
+            config.AddRuleForAllLevels(memory);
+            var logger = new LogFactory { Configuration = config }.GetLoggerEx("Test.ZT02.Sftp");
+
+            new ZALRAZO.Common.Ftp.SftpUpDownloadFileAdapter().DownLoadFile(logger,
+                new UpDownloadFileAdapterDto { Type = UpDownloadFileAdapterTypeEnum.SFTP, Server = "127.0.0.1", Port = 2222, User = "zalrazo", Pwd = "zalrazo" }, dir, "", local);
+
+            Assert.Contains(memory.Logs, l => l.StartsWith("获取到[2]个文件"));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(local, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(local, "b.txt")));
+            Assert.Equal(new[] { "b.txt", "sub" }, sftp.ListDirectory(dir).Select(f => f.Name).Where(n => !n.StartsWith(".")).OrderBy(n => n));
+            sftp.DeleteFile(dir + "/b.txt");
+            sftp.DeleteDirectory(dir + "/sub");
+            sftp.DeleteDirectory(dir);
+            Directory.Delete(local, true);
+        }
+
         [Fact]
         public void FileApiWithoutTtidOrInterfaceGetsTheErrorReply()
         {

@@ -173,6 +173,27 @@ namespace ZALRAZO.Tests
         }
 
         [Fact]
+        public void InsertSqlHasAValueForEachColumnOfAnyType()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("ORDER_NO", typeof(string));
+            dt.Columns.Add("TEMPERATURE", typeof(int));
+            dt.Columns.Add("schema_name", typeof(string));
+            dt.Columns.Add("ID", typeof(Guid));
+            dt.Columns.Add("DONE", typeof(bool));
+            dt.Columns.Add("BATCH", typeof(long));
+            dt.Columns.Add("PATH", typeof(string));
+            dt.Columns.Add("DUE", typeof(DateTime));
+            var id = Guid.NewGuid();
+            var dr = dt.Rows.Add("O1", 5, "zt04_tgt", id, true, DBNull.Value, @"C:\in\", new DateTime(2024, 1, 2, 3, 4, 5));
+            var table = new OutboundDbMappingTable { TargetTableName = "T", TargetSchemaCloumnName = "Schema_Name" };
+
+            Assert.Equal($" INSERT INTO  zt04_tgt.T ( ORDER_NO,TEMPERATURE,ID,DONE,BATCH,PATH,DUE )  VALUES( 'O1',5,'{id}',1,NULL,'C:\\\\in\\\\','2024-01-02 03:04:05' ) ",
+                OutboundHelper.GetInsertSql(table, dr).TrimEnd('\r', '\n'));
+            Assert.Contains(@",'C:\in\',", OutboundHelper.GetInsertSql(table, dr, true));
+        }
+
+        [Fact]
         public void RowSqlChecksTheTargetAndFlagsTheSource()
         {
             ResetOrders();

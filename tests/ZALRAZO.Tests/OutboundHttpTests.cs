@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -196,6 +197,50 @@ namespace ZALRAZO.Tests
             Assert.Equal(new[] { "S1", "S2" }, json["Lines"].Select(l => l["SKU"].ToString()));
             Assert.Equal("UPDATE ZT03_ORDER SET SEND_FLAG='Y', SEND_MSG='@msg@' WHERE ORDER_NO='A1'", Assert.Single(one.SuccessUpdateSql));
             Assert.Equal("UPDATE ZT03_ORDER SET SEND_FLAG='E', SEND_MSG='@msg@' WHERE ORDER_NO='A1'", Assert.Single(one.ErrorUpdateSql));
+        }
+
+        [Fact]
+        public void SqlPlaceholderValuesStayInsideTheirQuotes()
+        {
+            var request = new OutboundHttpRequest { TTID = "ZT03", ExArg1 = "O'Neil", ExArg2 = @"C:\" };
+            Assert.Equal(@"CUSTOMER='O''Neil' AND DIR='C:\\'", request.ReplaceArg("CUSTOMER='@ExArg1@' AND DIR='@ExArg2@'", Logger));
+            Assert.Equal(@"DIR='C:\'", request.ReplaceArg("DIR='@ExArg2@'", Logger, true));
+
+            var dt = new DataTable("ZT03_ORDER");
+            dt.Columns.Add("ORDER_NO");
+            var dr = dt.Rows.Add("O'1");
+            Assert.Equal("x='O''1'", OutboundHelper.ReplaceSqlParam(request, "x='@ORDER_NO@'", "ZT03_ORDER", new Dictionary<string, string> { { "@ORDER_NO@", "ORDER_NO" } }, dr, Logger));
+        }
+
+        [Fact]
+        public void RowValuesKeepTheirJsonTypeAndXmlText()
+        {
+            var dt = new DataTable("T");
+            dt.Columns.Add("QTY", typeof(int));
+            dt.Columns.Add("BATCH", typeof(long));
+            dt.Columns.Add("NAME", typeof(string));
+            var dr = dt.Rows.Add(5, 3000000000L, "A&B <1>");
+            var mapping = new OutboundMapping { DicTables = new Dictionary<string, OutboundMappingTable> { { "T", new OutboundMappingTable { TableName = "T" } } } };
+            var json = new StringBuilder("{");
+            OutboundHelper.MakeJsonByDr(new OutboundHttpRequest(), dr, mapping, null, json, out _, out _, Logger);
+            Assert.Equal("{\"QTY\":5,\"BATCH\":3000000000,\"NAME\":\"A&B <1>\"", json.ToString());
+
+            Assert.Equal("<n>A&amp;B &lt;1&gt;</n>", OutboundHelper.ReplaceGlobalByTemplate("<n>@NAME@</n>", dr));
+            Assert.Equal("<a>x@y.com</a><n>5</n><b>z@y.com</b>", OutboundHelper.ReplaceGlobalByTemplate("<a>x@y.com</a><n>@QTY@</n><b>z@y.com</b>", dr));
+        }
+
+        [Fact]
+        public void SignAndDesGiveUsableResultsOrFail()
+        {
+            using var rsa = RSA.Create(1024);
+            var sign = SignHelper.RSAPkcs8Sign("data", Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), Convert.ToBase64String(rsa.ExportPkcs8PrivateKey()));
+            Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes("data"), Convert.FromHexString(sign), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+
+            Assert.ThrowsAny<Exception>(() => SignHelper.DesEncrypt("data", "key", Encoding.UTF8));
+
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var gbk = Encoding.GetEncoding("GBK");
+            Assert.Equal("订单", SignHelper.DesDecrypt(SignHelper.DesEncrypt("订单", "12345678", gbk, isReturnBase64: true), "12345678", gbk));
         }
 
         [Fact]

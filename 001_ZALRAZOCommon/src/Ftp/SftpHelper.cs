@@ -170,8 +170,8 @@ namespace ZALRAZO.Common.Ftp
         }
 
         /// <summary>
-        /// Returns null when listing fails and an empty list for an empty directory. Every entry
-        /// name is returned; there is no filter on entry type.
+        /// Returns null when listing fails and an empty list for an empty directory. Folders
+        /// (with "." and "..") are left out.
         /// </summary>
         public List<string> GetFileList(string remotePath, string fileSuffix = "")
         {
@@ -184,6 +184,10 @@ namespace ZALRAZO.Common.Ftp
                 List<string> list = new List<string>();
                 foreach (var item in items)
                 {
+                    if (item.IsDirectory)
+                    {
+                        continue;
+                    }
                     string fileName = item.Name;
                     if (fileSuffix.IsEmptyTrim())
                     {

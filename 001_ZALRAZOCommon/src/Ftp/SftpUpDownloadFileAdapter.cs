@@ -70,18 +70,23 @@ namespace ZALRAZO.Common.Ftp
                             bool exists = File.Exists(localPath);
                             // An existing local file is never overwritten. The server copy is
                             // still deleted or backed up below, so a rerun clears files that were
-                            // already fetched.
+                            // already fetched. A failed download leaves the server copy in place
+                            // and removes any partly written local file.
                             if (!exists)
                             {
                                 logger.Info("开始下载文件[{0}]", fileName);
-                                sftp.Get(Path.Combine(ftpDir, fileName), FileHelper.CombineRuntimePath(localDir, fileName));
+                                if (!sftp.Get(ftpDir + "/" + fileName, FileHelper.CombineRuntimePath(localDir, fileName)))
+                                {
+                                    File.Delete(localPath);
+                                    throw new Exception($"下载文件[{fileName}]失败");
+                                }
                             }
 
                             logger.Info("本地目录下存在此文件(" + (localPath) + ")，开始执行移动操作");
                             bool deleted = false;
                             if (ftpBakDir.IsEmptyTrim())
                             {
-                                deleted = sftp.Delete(Path.Combine(ftpDir, fileName));
+                                deleted = sftp.Delete(ftpDir + "/" + fileName);
                             }
                             else
                             {
@@ -95,14 +100,14 @@ namespace ZALRAZO.Common.Ftp
                                     {
                                         sftp.CreateDir(ftpBakDir);
                                     }
-                                    string bakPath = FileHelper.CombineRuntimePath(ftpBakDir, fileName);
+                                    string bakPath = ftpBakDir + "/" + fileName;
                                     if (sftp.IsExists(bakPath))
                                     {
                                         sftp.Delete(bakPath);
                                     }
 
-                                    deleted = sftp.Move(Path.Combine(ftpDir, fileName)
-                                        , FileHelper.CombineRuntimePath(ftpBakDir, fileName));
+                                    deleted = sftp.Move(ftpDir + "/" + fileName
+                                        , bakPath);
                                 }
                                 catch (Exception ex)
                                 {
@@ -194,7 +199,7 @@ namespace ZALRAZO.Common.Ftp
                     {
                         // Put opens and closes its own session for each file, so each file is a
                         // separate connection.
-                        if (!sftp.Put(path, Path.Combine(ftpDir, Path.GetFileName(path))))
+                        if (!sftp.Put(path, ftpDir + "/" + Path.GetFileName(path)))
                         {
                             logger.Error("文件[{0}]上传失败.", path);
                             continue;
@@ -246,7 +251,7 @@ namespace ZALRAZO.Common.Ftp
 
                 if (File.Exists(localPath))
                 {
-                    if (sftp.Put(localPath, Path.Combine(ftpDir, Path.GetFileName(localPath))))
+                    if (sftp.Put(localPath, ftpDir + "/" + Path.GetFileName(localPath)))
                     {
                         logger.Error("文件[{0}]上传成功.", localPath);
                         result = true;
