@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Renci.SshNet;
@@ -169,8 +168,7 @@ namespace ZALRAZO.Tests
         [Fact]
         public void MalformedFileGoesToTheErrorFolderWithMailAndRobotAndExpiredFileWaits()
         {
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var setting = XDocument.Load(Path.Combine(Inbound, "InboundSetting.xml"));
             var alerts = setting.Root!.Element("RobotMsg")!.ToString().Replace("127.0.0.1:20040", $"127.0.0.1:{ZalrazoFixture.StandinPort}")
                 + setting.Descendants("SendEmailMiddleware").First();
@@ -220,8 +218,7 @@ namespace ZALRAZO.Tests
         [Fact]
         public void FileRejectedByTheOpenApiFailsTheRun()
         {
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var urls = AppSettingUtility.Instance.Urls;
             AppSettingUtility.Instance.Urls = urls with { TMSUrl = $"http://127.0.0.1:{ZalrazoFixture.StandinPort}/tms" };
             try
@@ -263,8 +260,7 @@ namespace ZALRAZO.Tests
         [Fact]
         public void RobotMsgOfTheSettingAndOfAGroupReachTheirOwnApis()
         {
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var dir = Path.Combine(AppContext.BaseDirectory, "Config", "ZT98");
             Directory.CreateDirectory(Path.Combine(dir, "Inbound", "Mapping"));
             Directory.CreateDirectory(Path.Combine(dir, "Inbound", "Dto"));

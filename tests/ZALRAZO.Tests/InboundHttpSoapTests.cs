@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using System.Xml.Schema;
 using CSRedis;
 using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Xunit;
@@ -158,8 +157,7 @@ namespace ZALRAZO.Tests
         public void EachTenantMapsWithItsOwnTables()
         {
             RedisHelper.Initialization(new CSRedisClient("127.0.0.1:6379,defaultDatabase=0"));
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Config", "ZT97", "Inbound")).FullName;
             File.WriteAllText(Path.Combine(dir, "Mapping.xml"), "<Mapping><Customer><C1>ZT97-0001</C1></Customer></Mapping>");
             var logger = new LogFactory().GetLoggerEx("Test.FieldMapping");
@@ -187,8 +185,7 @@ namespace ZALRAZO.Tests
         [Fact]
         public void SoapWorkTakesJsonTextAndFindsTheInterfaceWhenNoneIsGiven()
         {
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var urls = AppSettingUtility.Instance.Urls;
             AppSettingUtility.Instance.Urls = urls with
             {

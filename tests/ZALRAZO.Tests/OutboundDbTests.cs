@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Xunit;
@@ -124,8 +123,7 @@ namespace ZALRAZO.Tests
         {
             ResetOrders(", ('O4', -1, 'refused')");
             ZalrazoFixture.Execute("UPDATE zt04_src.ZT04_ORDER SET FLAG = 'Y' WHERE ORDER_NO <> 'O4'");
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             var impl = Interface("DbOrder");
             MemoryCacheManager.Cacher.Set("Outbound.Db", new Dictionary<string, OutboundDbConfigImpl> { { impl.OutboundDbConfig.CacheId, impl } });
             _fx.ClearKept();
@@ -150,8 +148,7 @@ namespace ZALRAZO.Tests
         [Fact]
         public void InterfaceWithoutTimeOutSecondGetsThirtyMinutes()
         {
-            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
-                .AddJsonFile(Path.Combine(ZalrazoFixture.AppDir, "appsettings.json")).Build());
+            ZalrazoFixture.LoadSettings();
             MemoryCacheManager.Cacher.Remove("Outbound.Db");
             OutboundDbConfig Loaded(string key) => MemoryCacheManager.Cacher.TryGetValue("Outbound.Db", out Dictionary<string, OutboundDbConfigImpl> impls)
                 && impls.TryGetValue("ZT04.Outbound.Db." + key, out var impl) ? impl.OutboundDbConfig : null;

@@ -5,9 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using Microsoft.Extensions.Configuration;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZALRAZO.Common;
+using ZALRAZO.Models;
 
 namespace ZALRAZO.Tests
 {
@@ -78,6 +81,15 @@ namespace ZALRAZO.Tests
                 }
             }
             throw new Exception("ZALRAZO did not start");
+        }
+
+        /// <summary>
+        /// The program's appsettings.json for the classes called in this process, unless settings are already set.
+        /// </summary>
+        public static void LoadSettings()
+        {
+            AppSettingUtility.Instance ??= AppSettingHelper.Load(new ConfigurationBuilder()
+                .AddJsonFile(Path.Combine(AppDir, "appsettings.json")).Build());
         }
 
         /// <summary>

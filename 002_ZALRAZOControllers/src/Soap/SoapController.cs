@@ -337,7 +337,7 @@ namespace ZALRAZO.Controllers.Soap
             // gives "Item". The whole path joined by "_" names the type, "OrderArg_Lines_Item", so
             // nested objects with the same property name under other parents get types of their own.
             var parentName = parentPath.Replace("[0]", string.Empty).Split('.').Last();
-            var typeName = parentPath.Replace("[0]", string.Empty).Replace('.', '_');
+            var typeName = TypeName(parentPath);
 
             var list = new List<string>();
 
@@ -391,6 +391,11 @@ namespace ZALRAZO.Controllers.Soap
                 GetComplexTypeNew(sb, jt, tempPath);
             }
         }
+
+        /// <summary>
+        /// The complex type name of a sample path: without "[0]", its segments joined by "_".
+        /// </summary>
+        private static string TypeName(string path) => path.Replace("[0]", string.Empty).Replace('.', '_');
 
         #region  根据json类型，获取子节点的定义
         /// <summary>
@@ -455,7 +460,7 @@ namespace ZALRAZO.Controllers.Soap
                         else
                         {
                             var jpTemp = (ja.First ?? ja).GetParentJPropertyEx();
-                            var name = jpTemp.Path.Replace("[0]", string.Empty).Replace('.', '_');
+                            var name = TypeName(jpTemp.Path);
                             // The element name and the ArrayOf suffix both come from the property
                             // that owns the array, matching the ArrayOf type that
                             // GetComplexTypeNew writes for that path.
@@ -466,7 +471,7 @@ namespace ZALRAZO.Controllers.Soap
                 case JTokenType.Object:
                 case JTokenType.Property:
                     {
-                        sb.Append($"<xsd:element name='{jpChild.Name}' type='tns:{jpChild.Path.Replace("[0]", string.Empty).Replace('.', '_')}' maxOccurs='1' minOccurs='0' nillable='true' />");
+                        sb.Append($"<xsd:element name='{jpChild.Name}' type='tns:{TypeName(jpChild.Path)}' maxOccurs='1' minOccurs='0' nillable='true' />");
                     }
                     break;
             }
