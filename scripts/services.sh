@@ -17,7 +17,7 @@ CREATE USER IF NOT EXISTS 'zalrazo'@'127.0.0.1' IDENTIFIED BY 'zalrazo';
 GRANT ALL PRIVILEGES ON *.* TO 'zalrazo'@'localhost';
 GRANT ALL PRIVILEGES ON *.* TO 'zalrazo'@'127.0.0.1';
 SQL
-mysql -uroot zalrazo < 009_ZALRAZO/Sql/schema.mysql.sql
+mysql -uroot zalrazo < ZALRAZO/Sql/schema.mysql.sql
 redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 --dir /tmp >/dev/null
 # Inbound file job (9): FTP (python3-pyftpdlib, user zalrazo/zalrazo, root /tmp/zalrazo-ftp),
 # SMTP (python3-aiosmtpd, each mail a file in /tmp/zalrazo-mail/new) and SFTP (a second sshd,

@@ -1,5 +1,5 @@
 // Stand-in for the Consul .NET client library (namespace Consul), written from this project's
-// callers (001_ZALRAZOCommon/src/ConsulHelper.cs); only the members those callers use. It speaks
+// callers (ZALRAZO/Common/ConsulHelper.cs); only the members those callers use. It speaks
 // Consul's HTTP API (/v1/kv, /v1/agent/service) over HttpClient with Newtonsoft.Json.
 using Newtonsoft.Json;
 

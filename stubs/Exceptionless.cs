@@ -1,5 +1,5 @@
 // Stand-in for the Exceptionless client library (namespace Exceptionless), written from this
-// project's callers (002_ZALRAZOControllers/src/Common/ApplicationBuilderExtension.cs); only the
+// project's callers (ZALRAZO/Controllers/Common/ApplicationBuilderExtension.cs); only the
 // members those callers use. It only records the storage folder and creates it.
 using System;
 using System.IO;

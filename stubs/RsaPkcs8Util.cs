@@ -1,5 +1,5 @@
 // Stand-in for the XC.RSAUtil library (RsaPkcs8Util), written from this project's callers
-// (001_ZALRAZOCommon/src/SignHelper.cs); only the members those callers use. Built on
+// (ZALRAZO/Common/SignHelper.cs); only the members those callers use. Built on
 // System.Security.Cryptography.RSA; keys are PEM or bare base64 (public: X.509
 // SubjectPublicKeyInfo, private: PKCS#8).
 using System;

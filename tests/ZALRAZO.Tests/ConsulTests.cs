@@ -36,7 +36,7 @@ namespace ZALRAZO.Tests
         public void ConfigCentreRegistersPutsPullsAndZips()
         {
             var env = new Dictionary<string, string> { { "ConsulUrl", ConsulUri.ToString() } };
-            var shipped = File.ReadAllText(Path.Combine(ZalrazoFixture.Root, "009_ZALRAZO", "Config", PingKey));
+            var shipped = File.ReadAllText(Path.Combine(ZalrazoFixture.Root, "ZALRAZO", "Config", PingKey));
             var app = ZalrazoFixture.StartApp(Port, env);
             try
             {

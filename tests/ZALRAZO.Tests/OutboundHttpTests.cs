@@ -86,7 +86,7 @@ namespace ZALRAZO.Tests
             {
                 TTID = "ZT03", Key = key, ApiKey = "ZT03", Url = url, IsPost = true, ContentType = ContentTypeEnum.Json, TimeOutSecond = 30,
                 HttpRequestDto = new HttpRequestDto(), HttpMiddlewareDto = new OutboundHttpMiddlewareDto(), RobotMsgSetting = robot,
-                MappingXml = File.ReadAllText(Path.Combine(ZalrazoFixture.Root, "009_ZALRAZO", "Config", "ZT03", "Outbound", "Http", mapping))
+                MappingXml = File.ReadAllText(Path.Combine(ZalrazoFixture.Root, "ZALRAZO", "Config", "ZT03", "Outbound", "Http", mapping))
             };
             var impl = new OutboundHttpConfigImpl { OutboundHttpConfig = config };
             impl.InitMiddleware();

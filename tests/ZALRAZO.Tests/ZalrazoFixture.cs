@@ -25,7 +25,7 @@ namespace ZALRAZO.Tests
         public const string Db = "server=127.0.0.1;port=3306;database=zalrazo;user=zalrazo;password=zalrazo;SslMode=None;AllowPublicKeyRetrieval=true";
 
         public static readonly string Root = FindRoot();
-        public static readonly string AppDir = Path.Combine(Root, "009_ZALRAZO", "bin",
+        public static readonly string AppDir = Path.Combine(Root, "ZALRAZO", "bin",
             new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name, "net10.0");
 
         private readonly Process _standin;
@@ -142,7 +142,7 @@ namespace ZALRAZO.Tests
         private static string FindRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "009_ZALRAZO")))
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "ZALRAZO")))
             {
                 dir = dir.Parent;
             }
