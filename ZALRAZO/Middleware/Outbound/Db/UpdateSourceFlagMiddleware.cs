@@ -26,19 +26,19 @@ namespace ZALRAZO.Middleware.Outbound.Db
                 {
                     throw new ArgumentException("数据库连接不能是Null");
                 }
-                var successSqls = resInsertOrUpdate.Success ? data.SuccessUpdateSql : data.ErrorUpdateSql;
-                if (successSqls.IsEmpty())
+                var updateSqls = resInsertOrUpdate.Success ? data.SuccessUpdateSql : data.ErrorUpdateSql;
+                if (updateSqls.IsEmpty())
                 {
                     return ApiResultDtoStr.CreateSuccessResult("配置的更新语句为空,无需UpdateSourceFlag!").LogInfo(logger);
                 }
                 string msg = (resInsertOrUpdate.Msg ?? string.Empty).Replace("'", "''");
                 string responseData = (resInsertOrUpdate.Result ?? string.Empty).Replace("'", "''");
-                for (int i = 0; i < successSqls.Count; i++)
+                for (int i = 0; i < updateSqls.Count; i++)
                 {
-                    successSqls[i] = successSqls[i].Replace("@msg@", msg, StringComparison.OrdinalIgnoreCase).Replace("@ResponseData@", responseData, StringComparison.OrdinalIgnoreCase);
+                    updateSqls[i] = updateSqls[i].Replace("@msg@", msg, StringComparison.OrdinalIgnoreCase).Replace("@ResponseData@", responseData, StringComparison.OrdinalIgnoreCase);
                 }
 
-                sql = successSqls.Join(";");
+                sql = updateSqls.Join(";");
                 logger.Debug($"执行目标中间表的Inrert或者Update返回是否成功:{resInsertOrUpdate.Success},配置的更新语句是:{sql}");
 
                 var connection = DbHelper.GetDbConnection(data.SourceDb);
@@ -49,7 +49,7 @@ namespace ZALRAZO.Middleware.Outbound.Db
                 }
                 else
                 {
-                    var flags = connection.ExecListSql(successSqls);
+                    var flags = connection.ExecListSql(updateSqls);
                     if (flags.All(flag => flag))
                     {
                         logger.Info($"UpdateSourceFlag结果:执行sql语句成功");
