@@ -74,7 +74,7 @@ namespace ZALRAZO.Middleware.Inbound.File
                         {
                             apiResultScms.Add(new ApiResultSCM()
                             {
-                                resultCode = 5,
+                                resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                                 transactionId = request.TransactionId,
                                 msg = $"请求OpenApi时发生错误:openApi返回结果为空!"
                             });
@@ -90,7 +90,7 @@ namespace ZALRAZO.Middleware.Inbound.File
                     {
                         apiResultScms.Add(new ApiResultSCM()
                         {
-                            resultCode = 5,
+                            resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                             transactionId = request.TransactionId,
                             msg = ex.Message
                         });

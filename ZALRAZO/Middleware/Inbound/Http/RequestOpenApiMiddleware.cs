@@ -65,7 +65,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                         {
                             outList.Add(JsonConvert.SerializeObject(new ApiResultSCM()
                             {
-                                resultCode = 5,
+                                resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                                 transactionId = logger.TransactionId,
                                 msg = $"请求OpenApi时发生错误:openApi返回结果为空!"
                             }));
@@ -76,7 +76,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                     {
                         outList.Add(JsonConvert.SerializeObject(new ApiResultSCM()
                         {
-                            resultCode = 5,
+                            resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                             transactionId = logger.TransactionId,
                             msg = ex.Message
                         }));
