@@ -48,10 +48,10 @@ namespace ZALRAZO.Middleware.Inbound.Http
                 {
                     return ApiResultDto<List<object>>.CreateFailResult("获取Token返回结果为空!");
                 }
-                var ttInput = JsonConvert.DeserializeObject<ApiResultSCM>(outStr);
+                var tokenResult = JsonConvert.DeserializeObject<ApiResultSCM>(outStr);
                 // Any resultCode other than 0 fails the whole batch, and the raw reply is kept in
                 // the message.
-                if (ttInput.resultCode != 0)
+                if (tokenResult.resultCode != 0)
                 {
                     return ApiResultDto<List<object>>.CreateFailResult($"获取Token失败,{outStr}!");
                 }
@@ -59,7 +59,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                 {
                     // Each record must be a JToken; the request's TransactionId is used, falling
                     // back to the logger's when blank.
-                    InboundHelper.SetScmToken(item as JToken, ttInput, config.ApiKey,
+                    InboundHelper.SetScmToken(item as JToken, tokenResult, config.ApiKey,
                         request.TransactionId.IsEmptyTrim() ? logger.TransactionId : request.TransactionId);
                 }
                 return ApiResultDto<List<object>>.CreateSuccessResult(data);
