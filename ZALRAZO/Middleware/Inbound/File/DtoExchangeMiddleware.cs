@@ -55,13 +55,13 @@ namespace ZALRAZO.Middleware.Inbound.File
                         // JToken.Parse also throws on invalid JSON, and that exception is caught
                         // in the same way.
                         JToken jtoken = JToken.Parse(fileContent.Content);
-                        List<object> lstDtos2 = InboundHelper.JsonToDto(config.Mapping.XmlJsonMapping, jtoken, config.DtoJsonStr, logger);
-                        if (lstDtos2.IsEmpty())
+                        List<object> lstDtosJson = InboundHelper.JsonToDto(config.Mapping.XmlJsonMapping, jtoken, config.DtoJsonStr, logger);
+                        if (lstDtosJson.IsEmpty())
                         {
                             return ApiResultDto<List<object>>.CreateFailResult($"(json)未解析出Dto对象!");
                         }
 
-                        return ApiResultDto<List<object>>.CreateSuccessResult(lstDtos2);
+                        return ApiResultDto<List<object>>.CreateSuccessResult(lstDtosJson);
                     case FileTypeEnum.Txt:
                         List<object> lstDtosTxt = InboundHelper.TxtToDto(config.Mapping.TxtMapping, fileContent, config.DtoJsonStr, logger);
                         if (lstDtosTxt.IsEmpty())
@@ -70,12 +70,12 @@ namespace ZALRAZO.Middleware.Inbound.File
                         }
                         return ApiResultDto<List<object>>.CreateSuccessResult(lstDtosTxt);
                     case FileTypeEnum.Edi_X12:
-                        List<object> ediDtosTxt = InboundHelper.EdiToDto(config.Mapping.EdiMapping, fileContent, config.DtoJsonStr, logger);
-                        if (ediDtosTxt.IsEmpty())
+                        List<object> ediDtos = InboundHelper.EdiToDto(config.Mapping.EdiMapping, fileContent, config.DtoJsonStr, logger);
+                        if (ediDtos.IsEmpty())
                         {
                             return ApiResultDto<List<object>>.CreateFailResult($"(txt)未解析出Dto对象!");
                         }
-                        return ApiResultDto<List<object>>.CreateSuccessResult(ediDtosTxt);
+                        return ApiResultDto<List<object>>.CreateSuccessResult(ediDtos);
                     default:
                         // A FileType with no branch here throws and ends up as a failed result.
                         throw new NotImplementedException();
