@@ -122,16 +122,16 @@ namespace ZALRAZO.Middleware.Inbound.Http
                 }
 
 
-                Dictionary<string, string> value = new Dictionary<string, string>();
-                value.Add("application/json", postData);
+                Dictionary<string, string> body = new Dictionary<string, string>();
+                body.Add("application/json", postData);
 
                 logger.Info("调用OpenApi的Url:\r\n" + config.InboundMapping.OpenApiUrl + "\r\n参数:\r\n" + postData);
 
                 logger.Info("开始调用OpenApi");
 
                 // 16 minutes, matching the per-thread budget used for the group wait.
-                var timeOutTick = 60000 * 16;
-                string resultApi = RestSharpHelper.GetResponseStr(config.InboundMapping.OpenApiUrl, timeOutTick, Method.POST, value, dicHeader, true);
+                var timeOut = 60000 * 16;
+                string resultApi = RestSharpHelper.GetResponseStr(config.InboundMapping.OpenApiUrl, timeOut, Method.POST, body, dicHeader, true);
 
                 logger.Info("结束调用OpenApi,返回值是:" + resultApi);
 
