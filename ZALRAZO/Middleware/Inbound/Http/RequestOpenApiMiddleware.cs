@@ -57,7 +57,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                             $"\r\n参数:\r\n{inputStr}");
                         logger.Info($"开始调用OpenApi");
                         var outStr = RestSharpHelper.GetResponseStr(
-                                config.InboundMapping.OpenApiUrl, 96000 * 10, Method.POST, body, header, true);
+                                config.InboundMapping.OpenApiUrl, 960000, Method.POST, body, header, true);
                         logger.Debug($"结束调用OpenApi,返回值是:{outStr}");
                         // An empty reply is replaced by a resultCode 5 entry, so every record
                         // still has one reply.
@@ -65,7 +65,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                         {
                             outList.Add(JsonConvert.SerializeObject(new ApiResultSCM()
                             {
-                                resultCode = 5,
+                                resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                                 transactionId = logger.TransactionId,
                                 msg = $"请求OpenApi时发生错误:openApi返回结果为空!"
                             }));
@@ -76,7 +76,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                     {
                         outList.Add(JsonConvert.SerializeObject(new ApiResultSCM()
                         {
-                            resultCode = 5,
+                            resultCode = (int)ApiResultEnumSCM.ProgramBusinessAbnormal,
                             transactionId = logger.TransactionId,
                             msg = ex.Message
                         }));
