@@ -32,9 +32,8 @@ namespace ZALRAZO.Middleware.Outbound.Http
                 {
                     throw new ArgumentNullException("验证请求失败:参数不能为空!");
                 }
-                // The cast to DbDtoBase reads the base DbType member, so both the null check and
-                // the blank check must pass before a connection is built.
-                if (config == null || config.OutboundMapping?.MidddleDb?.DbType == null || ((DbDtoBase)config.OutboundMapping.MidddleDb).DbType.IsEmptyTrim() || config.OutboundMapping.MidddleDb.ConnectionString.IsEmptyTrim())
+                // Both the null check and the blank check must pass before a connection is built.
+                if (config == null || config.OutboundMapping?.MidddleDb?.DbType == null || config.OutboundMapping.MidddleDb.DbType.IsEmptyTrim() || config.OutboundMapping.MidddleDb.ConnectionString.IsEmptyTrim())
                 {
                     throw new ArgumentException("配置中的MidddleDb相关不正确!");
                 }
@@ -72,7 +71,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
             //连接数据库
             DbDto dbTms = new DbDto()
             {
-                DbType = ((Models.DbDtoBase)config.OutboundMapping.MidddleDb).DbType,
+                DbType = config.OutboundMapping.MidddleDb.DbType,
                 ConnectionString = config.OutboundMapping.MidddleDb.ConnectionString
             };
 
