@@ -69,14 +69,14 @@ namespace ZALRAZO.Middleware.Outbound.Http
 
 
             //连接数据库
-            DbDto dbTms = new DbDto()
+            DbDto dbMiddle = new DbDto()
             {
                 DbType = config.OutboundMapping.MidddleDb.DbType,
                 ConnectionString = config.OutboundMapping.MidddleDb.ConnectionString
             };
 
             // A freshly constructed object is never null, so this guard cannot fire here.
-            if (dbTms == null)
+            if (dbMiddle == null)
             {
                 throw new Exception("构建数据库连接时失败!");
             }
@@ -87,7 +87,7 @@ namespace ZALRAZO.Middleware.Outbound.Http
             var outboundTable = config.OutboundMapping.DicTables.First().Value;
 
             //获取要传出的数据
-            var dataTable = ZALRAZO.Common.OutboundHelper.GetOutboundData(request, outboundTable, dbTms, logger);
+            var dataTable = ZALRAZO.Common.OutboundHelper.GetOutboundData(request, outboundTable, dbMiddle, logger);
 
             // With no rows nothing is added to the result, so callers get a success result holding
             // an empty dictionary.
@@ -110,12 +110,12 @@ namespace ZALRAZO.Middleware.Outbound.Http
             {
                 case ContentTypeEnum.XmlApplication:
                 case ContentTypeEnum.XMLwithCDATA:
-                    ZALRAZO.Common.OutboundHelper.CreateXmlString(request, dbTms, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
+                    ZALRAZO.Common.OutboundHelper.CreateXmlString(request, dbMiddle, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
                     break;
                 case ContentTypeEnum.Json:
                 case ContentTypeEnum.B2bJson:
                 default:
-                    ZALRAZO.Common.OutboundHelper.CreateJsonString(request, dbTms, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
+                    ZALRAZO.Common.OutboundHelper.CreateJsonString(request, dbMiddle, config.OutboundMapping, outboundDataList, outboundTable, dataTable, logger);
                     break;
             }
 
