@@ -43,7 +43,7 @@ namespace ZALRAZO.Models
                 // A stored code of zero on a failed result is reported as Fail, so a failure built
                 // without an explicit code never reads as the zero value. Once Success is true the
                 // stored value is returned unchanged.
-                if ((int) _ResultCode == 0 && !Success)
+                if (_ResultCode == ResultCodeEnum.Success && !Success)
                     return ResultCodeEnum.Fail;
                 return _ResultCode;
             }
