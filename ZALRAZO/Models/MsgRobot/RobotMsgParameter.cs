@@ -33,13 +33,13 @@ namespace ZALRAZO.Models.MsgRobot
             {
                 // Double quotes would end the JSON string early, so they become single quotes;
                 // backslashes and newlines are escaped.
-                string mContent = HttpUtility.JavaScriptStringEncode(Content.Replace("\"", "'"));
+                string escapedContent = HttpUtility.JavaScriptStringEncode(Content.Replace("\"", "'"));
 
                 // WeChat Work always gets a text message, whatever MsgType is set.
                 if (Setting.IsWeChat)
                 {
                     return
-                   "{\"msgtype\":\"text\",\"text\":{\"content\":\"" + mContent +
+                   "{\"msgtype\":\"text\",\"text\":{\"content\":\"" + escapedContent +
                    "\",\"mentioned_list\":[" + Setting.StrAtUserIds +
                    "],\"mentioned_mobile_list\":[" + Setting.StrAtPhones + "]}}";
                 }
@@ -54,7 +54,7 @@ namespace ZALRAZO.Models.MsgRobot
                         case RobotMsgType.link:
                             // Title is escaped; PicUrl and MessageUrl go in as they are.
                             return
-                              "{\"msgtype\":\"link\",\"link\":{\"text\":\"" + mContent +
+                              "{\"msgtype\":\"link\",\"link\":{\"text\":\"" + escapedContent +
                               "\",\"title\":\"" + HttpUtility.JavaScriptStringEncode(Title) + "\",\"picUrl\":\"" + PicUrl + "\",\"messageUrl\":\"" + MessageUrl +
                               "\",\"isAtAll\":\"" + Setting.IsAtAll.ToString() + "\"}}";
                         default:
@@ -62,7 +62,7 @@ namespace ZALRAZO.Models.MsgRobot
                     }
                     // isAtAll is sent as the string "True" or "False", not as a JSON boolean.
                     return
-                   "{\"msgtype\":\"text\",\"text\":{\"content\":\"" + mContent + "\"}," +
+                   "{\"msgtype\":\"text\",\"text\":{\"content\":\"" + escapedContent + "\"}," +
                     "\"at\":{\"atMobiles\":[" + Setting.StrAtPhones + "],\"isAtAll\":\"" + Setting.IsAtAll.ToString() + "\"}}";
                 }
             }
