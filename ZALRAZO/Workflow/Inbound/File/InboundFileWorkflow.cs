@@ -77,10 +77,10 @@ namespace ZALRAZO.Workflow.Inbound.File
                 {
                     // Each batch starts only after the previous one has finished, so at most tc
                     // files are processed at the same time.
-                    var gds = fileContentResults.Skip(i * tc).Take(tc);
+                    var batch = fileContentResults.Skip(i * tc).Take(tc);
                     var tasks = new List<Task>();
                     //进行并行任务
-                    foreach (var fileContent in gds)
+                    foreach (var fileContent in batch)
                     {
                         var t = Task.Run(() =>
                         {
@@ -111,20 +111,20 @@ namespace ZALRAZO.Workflow.Inbound.File
                 // Messages and results from all files are HTML-decoded and joined with ";" into a
                 // single string each. Blank entries are dropped, so the order matches neither the
                 // files nor the batches.
-                var r = listApiResult
+                var msgStr = listApiResult
                     .Where(s => s.Msg.IsNotEmptyTrim())
                     .Select(s => s.Msg.HtmlDecode())
                     .Join(";");
-                var r2 = listApiResult
+                var resultStr = listApiResult
                     .Where(s => s.Result.IsNotEmptyTrim())
                     .Select(s => s.Result.HtmlDecode())
                     .Join(";");
                 if (success == false)
                 {
-                    return ZALRAZO.Models.ApiResultDtoStr.CreateFailMsgAndResult(r2, r);
+                    return ZALRAZO.Models.ApiResultDtoStr.CreateFailMsgAndResult(resultStr, msgStr);
                 }
 
-                return ZALRAZO.Models.ApiResultDtoStr.CreateSuccessResult(r2, r);
+                return ZALRAZO.Models.ApiResultDtoStr.CreateSuccessResult(resultStr, msgStr);
             }
             catch (Exception e)
             {
@@ -208,7 +208,7 @@ namespace ZALRAZO.Workflow.Inbound.File
             try
             {
                 var config = impl.FileConfig;
-                var originalFile = config.Mapping;
+                var mapping = config.Mapping;
                 logger.Info("开始处理报文" + fileContent.FilePath);
 
                 //如果是占有的文件,就先跳过
@@ -219,14 +219,14 @@ namespace ZALRAZO.Workflow.Inbound.File
                 }
 
                 //如果超期了,就过期处理.
-                if (originalFile.FileExpireDays != 0)
+                if (mapping.FileExpireDays != 0)
                 {
                     var createTime = fileContent.CreateTime;
-                    if (createTime.AddDays(originalFile.FileExpireDays) < DateTime.Now)
+                    if (createTime.AddDays(mapping.FileExpireDays) < DateTime.Now)
                     {
                         return RobotMsgHelper.SendTextMsg(ApiResultDtoStr
                             .CreateFailResult(
-                                $"文件{fileContent.FilePath}不在设置的过期时间{originalFile.FileExpireDays}之内,跳过该文件!")
+                                $"文件{fileContent.FilePath}不在设置的过期时间{mapping.FileExpireDays}之内,跳过该文件!")
                             .LogError(logger), config.RobotMsgSetting, logger);
                     }
                 }
@@ -341,7 +341,7 @@ namespace ZALRAZO.Workflow.Inbound.File
                 // returns a fail result for this file.
                 if (requestOpenResult.Success == false)
                 {
-                    logger.Debug($"{"RequestOpenApi失败" + requestOpenResult.Msg}");
+                    logger.Debug("RequestOpenApi失败" + requestOpenResult.Msg);
                     RobotMsgHelper.SendTextMsg(config.RobotMsgSetting, "RequestOpenApi失败" + requestOpenResult.Msg, logger, "");
                 }
 
