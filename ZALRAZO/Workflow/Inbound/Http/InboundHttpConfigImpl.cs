@@ -102,14 +102,14 @@ namespace ZALRAZO.Workflow.Inbound.Http
         private void LoadMappingConfig()
         {
             //加载映射
-            var xmlNodeLoader = new XmlDocument();
-            xmlNodeLoader.LoadXmlStr(InboundHttpConfig.MappingXmlStr, true, "");
+            var xmlDocument = new XmlDocument();
+            xmlDocument.LoadXmlStr(InboundHttpConfig.MappingXmlStr, true, "");
             // A "Mappings" element is used if present; otherwise the document root acts as the
             // mapping node, so either layout is accepted.
-            var getXmlNode = xmlNodeLoader.SelectSingleNodeEx("Mappings", null);
-            if (getXmlNode == null)
+            var mappingNode = xmlDocument.SelectSingleNodeEx("Mappings", null);
+            if (mappingNode == null)
             {
-                getXmlNode = xmlNodeLoader.DocumentElement;
+                mappingNode = xmlDocument.DocumentElement;
             }
 
             //mapping
@@ -119,7 +119,7 @@ namespace ZALRAZO.Workflow.Inbound.Http
             InboundHttpConfig.InboundMapping = mapping;
 
             //配置映射
-            mapping.OpenApiUrl = getXmlNode.GetChildNodeOrAttrValue("OpenApiUrl", true);
+            mapping.OpenApiUrl = mappingNode.GetChildNodeOrAttrValue("OpenApiUrl", true);
             // An address made only of whitespace counts as missing, and every API must name the
             // OpenAPI it forwards to.
             if (mapping.OpenApiUrl.IsEmptyTrim())
@@ -128,10 +128,10 @@ namespace ZALRAZO.Workflow.Inbound.Http
             }
 
             //绑定中间件
-            InboundHttpConfig.MiddlewareDto = InboundWorkflowHelper.GetInboundHttpMiddlewareDto(getXmlNode, InboundHttpConfig.MiddlewareDto);
+            InboundHttpConfig.MiddlewareDto = InboundWorkflowHelper.GetInboundHttpMiddlewareDto(mappingNode, InboundHttpConfig.MiddlewareDto);
 
             //xmlJson映射
-            mapping.XmlJsonMapping = InboundWorkflowHelper.LoadXmlJsonMapping(getXmlNode);
+            mapping.XmlJsonMapping = InboundWorkflowHelper.LoadXmlJsonMapping(mappingNode);
         }
         #endregion
     }
