@@ -507,12 +507,12 @@ namespace ZALRAZO.Workflow.Inbound.Http
                 // request without a length gets an empty Body.
                 if (httpRequest.ContentLength.HasValue && httpRequest.ContentLength > 0 && httpRequest.Body != null && httpRequest.Body.CanRead)
                 {
-                    using (var stert = new StreamReader(httpRequest.Body, Encoding.UTF8))
+                    using (var reader = new StreamReader(httpRequest.Body, Encoding.UTF8))
                     {
                         // The whole body is read as UTF-8 and HTML-decoded before any matching or
                         // middleware sees it.
-                        request.Body = stert.ReadToEndAsync().Result?.HtmlDecode();
-                        stert.Close();
+                        request.Body = reader.ReadToEndAsync().Result?.HtmlDecode();
+                        reader.Close();
                     }
                 }
                 return ApiResultDto<InboundHttpRequest>.CreateSuccessResult(request);
