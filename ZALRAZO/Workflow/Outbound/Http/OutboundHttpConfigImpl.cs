@@ -110,17 +110,17 @@ namespace ZALRAZO.Workflow.Outbound.Http
         /// </summary>
         private void LoadMappingConfig()
         {
-            var docSql = new XmlDocument();
-            docSql.LoadXmlStr(this.OutboundHttpConfig.MappingXml, true, "");
-            if (docSql == null || !docSql.HasChildNodes)
+            var xmlDoc = new XmlDocument();
+            xmlDoc.LoadXmlStr(this.OutboundHttpConfig.MappingXml, true, "");
+            if (xmlDoc == null || !xmlDoc.HasChildNodes)
                 throw new Exception($"配置文件{this.OutboundHttpConfig.MappingXmlPath}不是合法的xml或者内容为空!");
 
             //需要考虑两种情况，1指定 Mappings节点查询，2就是第一节点查询
-            var mappingsNode = docSql.SelectSingleNodeEx("Mappings");
+            var mappingsNode = xmlDoc.SelectSingleNodeEx("Mappings");
             // Falls back to the root element so a file whose root is not named Mappings is still
             // accepted.
             if (mappingsNode == null)
-                mappingsNode = docSql.DocumentElement;
+                mappingsNode = xmlDoc.DocumentElement;
             // The root must have children; an empty root fails here rather than later with a
             // missing Tables error.
             if (mappingsNode == null || !mappingsNode.HasChildNodes)
