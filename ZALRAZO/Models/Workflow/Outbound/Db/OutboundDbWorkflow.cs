@@ -42,7 +42,6 @@ namespace ZALRAZO.Models.Workflow.Outbound.Db
                     return ApiResultDtoStr.CreateFailResult(matchConfigRes.Msg + ",退出执行!");
                 }
                 var preparedConfig = matchConfigRes.Result;
-                preparedConfig = matchConfigRes.Result;
                 config = matchConfigRes.Result.OutboundDbConfig;
                 //开始定义中间件
                 System.Data.DataSet dsPrepareParam = null;
@@ -68,7 +67,7 @@ namespace ZALRAZO.Models.Workflow.Outbound.Db
                 logger.Info(string.Format("结束GetSourceDataMiddleware,共耗时{0}ms", sw_Begin.ElapsedMilliseconds));
                 if (!getResult.Success)
                 {
-                    var msg = getResult.Msg + ",退出执行!"; ;
+                    var msg = getResult.Msg + ",退出执行!";
                     logger.Error(msg);
                     RobotMsgHelper.SendTextMsg(config.RobotMsgSetting, msg, logger, request.Interface);
                     return ApiResultDtoStr.CreateFailResult(msg);
