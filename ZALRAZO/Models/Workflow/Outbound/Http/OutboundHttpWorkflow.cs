@@ -196,22 +196,22 @@ namespace ZALRAZO.Models.Workflow.Outbound.Http
 
                 // Number of batches rounded up: 120 records with threadCount 50 give 2 full
                 // divisions plus 1 for the remainder, so 3 batches of 50, 50 and 20.
-                int c = listResult.Count / threadCount;
+                int batchCount = listResult.Count / threadCount;
 
                 if (listResult.Count % threadCount != 0)
                 {
-                    c++;
+                    batchCount++;
                 }
 
-                logger.Debug($"共有{listResult.Count}个数据,切分{c}份,每份{threadCount}个线程!");
-                for (int i = 0; i < c; i++)
+                logger.Debug($"共有{listResult.Count}个数据,切分{batchCount}份,每份{threadCount}个线程!");
+                for (int i = 0; i < batchCount; i++)
                 {
                     // Batches run one after another; only the records inside one batch are sent in
                     // parallel, one task per record.
-                    var res = listResult.Skip(i * threadCount).Take(threadCount);
+                    var batch = listResult.Skip(i * threadCount).Take(threadCount);
 
                     List<Task> listThread = new List<Task>();
-                    foreach (var data in res)
+                    foreach (var data in batch)
                     {
                         var task = Task.Run(() =>
                         {
@@ -227,19 +227,19 @@ namespace ZALRAZO.Models.Workflow.Outbound.Http
                         listThread.Add(task);
                     }
 
-                    TimeSpan timeOutSpan1 = TimeSpan.FromHours(2);
+                    TimeSpan timeOut = TimeSpan.FromHours(2);
                     // Batch timeout is threadCount × TimeOutSecond, capped at two hours; with 50
                     // and 30 seconds the batch waits 1500 seconds, and with 50 and 200 seconds the
                     // product 10000 exceeds 7200, so the cap applies.
-                    if (threadCount * config.TimeOutSecond < timeOutSpan1.TotalSeconds)
+                    if (threadCount * config.TimeOutSecond < timeOut.TotalSeconds)
                     {
-                        timeOutSpan1 = TimeSpan.FromSeconds(threadCount * config.TimeOutSecond);
+                        timeOut = TimeSpan.FromSeconds(threadCount * config.TimeOutSecond);
                     }
 
                     // A batch that does not finish within the timeout throws, which fails the
                     // whole group, but tasks still running are not cancelled and may go on to send
                     // or mark records.
-                    if (!Task.WaitAll(listThread.ToArray(), timeOutSpan1))
+                    if (!Task.WaitAll(listThread.ToArray(), timeOut))
                     {
                         throw new Exception($"仓库{groupId}第{i}组线程Request失败!");
                     }
