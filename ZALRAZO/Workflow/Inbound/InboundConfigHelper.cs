@@ -292,16 +292,16 @@ public  class InboundConfigHelper
 
             XmlDocument xml = new XmlDocument();
             xml.LoadFromFile(settingPath);
-            XmlNode httpApiSetting = xml.SelectSingleNodeEx("//FileApiSetting");
-            if (httpApiSetting is null || !httpApiSetting.HasChildNodes)
+            XmlNode fileApiSetting = xml.SelectSingleNodeEx("//FileApiSetting");
+            if (fileApiSetting is null || !fileApiSetting.HasChildNodes)
             {
                 logger.Info("Outbound-File配置文件" + settingPath + "中缺少FileApiSetting节点,跳过!");
                 return;
             }
-            string defaultApiKey = httpApiSetting.GetChildNodeOrAttrValue("ApiKey");
+            string defaultApiKey = fileApiSetting.GetChildNodeOrAttrValue("ApiKey");
 
-            var httpApiGroupNodes = httpApiSetting.SelectNodesEx("FileApiGroup");
-            if (httpApiGroupNodes.IsEmpty())
+            var fileApiGroupNodes = fileApiSetting.SelectNodesEx("FileApiGroup");
+            if (fileApiGroupNodes.IsEmpty())
             {
                 logger.Info("配置文件" + settingPath + "中缺少FileApiGroup节点!");
                 return;
@@ -309,19 +309,19 @@ public  class InboundConfigHelper
 
             #region 消息机器人的配置
             RobotMsgSetting robotMsgSetting = null;
-            if (httpApiSetting.ParentNode.SelectSingleNode("RobotMsg") != null)
+            if (fileApiSetting.ParentNode.SelectSingleNode("RobotMsg") != null)
             {
-                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiSetting.ParentNode);
+                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(fileApiSetting.ParentNode);
             }
-            if (httpApiSetting.SelectSingleNode("RobotMsg") != null)
+            if (fileApiSetting.SelectSingleNode("RobotMsg") != null)
             {
-                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiSetting);
+                robotMsgSetting = WorkflowHelper.GetMsgRobotSetting(fileApiSetting);
             }
             #endregion
 
             
 
-            foreach (var httpApiGroupNode in httpApiGroupNodes)
+            foreach (var fileApiGroupNode in fileApiGroupNodes)
             {
                 // A failure in one group is logged and only that group is skipped. An exception
                 // partway through the Api list leaves the Apis before it cached and drops the rest
@@ -330,8 +330,8 @@ public  class InboundConfigHelper
                 {
                     InboundFileConfig dto = new InboundFileConfig();
                     dto.TTID = ttid;
-                    dto.GroupName = httpApiGroupNode.GetChildNodeOrAttrValue("Name");
-                    dto.ApiKey = httpApiGroupNode.GetChildNodeOrAttrValue("ApiKey");
+                    dto.GroupName = fileApiGroupNode.GetChildNodeOrAttrValue("Name");
+                    dto.ApiKey = fileApiGroupNode.GetChildNodeOrAttrValue("ApiKey");
                     // The group's ApiKey overrides the key on FileApiSetting. If both are blank,
                     // the group is rejected.
                     if (dto.ApiKey.IsEmptyTrim())
@@ -344,10 +344,10 @@ public  class InboundConfigHelper
                     }
                     // Apis may be wrapped in an Apis element or placed directly under the group.
                     // The wrapped form is used when both are present.
-                    var apiNodes = httpApiGroupNode.SelectNodesEx("Apis/Api");
+                    var apiNodes = fileApiGroupNode.SelectNodesEx("Apis/Api");
                     if (apiNodes.IsEmpty())
                     {
-                        apiNodes = httpApiGroupNode.SelectNodesEx("Api");
+                        apiNodes = fileApiGroupNode.SelectNodesEx("Api");
                     }
                     if (apiNodes.IsEmpty())
                     {
@@ -355,9 +355,9 @@ public  class InboundConfigHelper
                     }
                     // A group's own RobotMsg applies to that group only.
                     var groupRobotMsgSetting = robotMsgSetting;
-                    if (httpApiGroupNode.SelectSingleNode("RobotMsg") != null)
+                    if (fileApiGroupNode.SelectSingleNode("RobotMsg") != null)
                     {
-                        groupRobotMsgSetting = WorkflowHelper.GetMsgRobotSetting(httpApiGroupNode);
+                        groupRobotMsgSetting = WorkflowHelper.GetMsgRobotSetting(fileApiGroupNode);
                     }
 
 
@@ -365,10 +365,10 @@ public  class InboundConfigHelper
                     //<MiddlewareSetting  IsEnableCustomMiddleware="false">
                     //    <MiddlewareQueue Name="1" TypeAndAssemblyName=""/>
                     //</MiddlewareSetting>
-                    dto.MiddlewareDto = InboundWorkflowHelper.GetInboundFileMiddlewareDto(httpApiGroupNode);
+                    dto.MiddlewareDto = InboundWorkflowHelper.GetInboundFileMiddlewareDto(fileApiGroupNode);
 
                     //获取当前api组的上传下载适配器
-                    var ftpConfigNode = httpApiGroupNode.SelectSingleNodeEx("DownloadAdapter");
+                    var ftpConfigNode = fileApiGroupNode.SelectSingleNodeEx("DownloadAdapter");
                     // The adapter node needs at least one attribute. A node that has only child
                     // elements is rejected here, even though the values below can come from child
                     // nodes.
