@@ -62,7 +62,7 @@ namespace ZALRAZO.Workflow.Inbound.File
                 // A thread count of zero or below would make the division fail or loop forever, so
                 // it falls back to 50 files per batch.
                 if (tc <= 0)
-                    tc = 50;
+                    tc = Consts.MaxThreadCount;
                 // Ceiling division: with 120 files and tc = 50, times is 2 with remainder 20, so
                 // it becomes 3 batches of 50, 50 and 20.
                 var times = fileContentResults.Count / tc;

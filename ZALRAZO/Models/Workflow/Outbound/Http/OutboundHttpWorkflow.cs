@@ -191,7 +191,7 @@ namespace ZALRAZO.Models.Workflow.Outbound.Http
                 // the division below from dividing by zero.
                 if (threadCount <= 0)
                 {
-                    threadCount = 50;
+                    threadCount = Consts.MaxThreadCount;
                 }
 
                 // Number of batches rounded up: 120 records with threadCount 50 give 2 full
