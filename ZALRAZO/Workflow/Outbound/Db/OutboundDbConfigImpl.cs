@@ -266,13 +266,13 @@ namespace ZALRAZO.Workflow.Outbound.Db
                 var xNodeCheckExists = xNodeTable.SelectSingleNodeEx("CheckExists");
                 if (xNodeCheckExists != null)
                 {
-                    var CheckExistsSql = xNodeCheckExists.GetChildNodeValue(true);
+                    var checkExistsSql = xNodeCheckExists.GetChildNodeValue(true);
                     // An existence check whose SQL is blank or only whitespace is ignored, so
                     // CheckExists stays unset.
-                    if (CheckExistsSql.IsNotEmptyTrim())
+                    if (checkExistsSql.IsNotEmptyTrim())
                     {
                         outTable.CheckExists = new OutboundUpdateFlag();
-                        outTable.CheckExists.Sql = CheckExistsSql;
+                        outTable.CheckExists.Sql = checkExistsSql;
                         var xNodeParaCheckExists = xNodeCheckExists.SelectSingleNodeEx("Parameters");
                         if (xNodeParaCheckExists != null && xNodeParaCheckExists.HasChildNodes)
                         {
