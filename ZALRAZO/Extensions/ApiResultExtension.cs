@@ -68,7 +68,7 @@ namespace ZALRAZO.Extensions
         public static IActionResult ToActionResult<T>(this ApiResultDto<T> resultDto, ContentTypeEnum contentType)
         {
             IActionResult result;
-            // Xml and XmlSoap share the same XML body with status 200 and differ only in content
+            // XmlApplication and XmlText share the same XML body with status 200 and differ only in content
             // type; every other value falls back to JSON.
             switch (contentType)
             {
@@ -104,13 +104,13 @@ namespace ZALRAZO.Extensions
 
             // Null elements are dropped first; each remaining element is serialized to its own
             // JSON string, so the list keeps one entry per non-null item.
-            var bbb = res.Result.Where(d => d != null).Select(d => Newtonsoft.Json.JsonConvert.SerializeObject(d)).ToList(); //去掉null数据元素
+            var jsonItems = res.Result.Where(d => d != null).Select(d => Newtonsoft.Json.JsonConvert.SerializeObject(d)).ToList(); //去掉null数据元素
             return new ApiResultDto<List<string>>()
             {
                 Msg = res.Msg,
                 ResultCode = res.ResultCode,
                 Success = res.Success,
-                Result = bbb
+                Result = jsonItems
             };
         }
 
@@ -125,8 +125,8 @@ namespace ZALRAZO.Extensions
                 return ApiResultDtoStr.CreateFailResult("ActionResult不能为空!");
             }
 
-            // The content is read as JSON of ApiResultDto<List<ApiResultSCM>>; an XML body (Xml
-            // and XmlSoap, as ToXmlStrEx writes it under "Response") is first turned back into
+            // The content is read as JSON of ApiResultDto<List<ApiResultSCM>>; an XML body (XmlApplication
+            // and XmlText, as ToXmlStrEx writes it under "Response") is first turned back into
             // that JSON, where a single Result element comes back as an object, not a list.
             if (res is ContentResult contentResult)
             {
@@ -164,25 +164,25 @@ namespace ZALRAZO.Extensions
                 }
                 else if (jsonResult.Value is ApiResultDto<List<ApiResultSCM>> results)
                 {
-                    ApiResultDtoStr a = null;
+                    ApiResultDtoStr dtoStr = null;
                     if (results.Success)
                     {
-                        a = ApiResultDtoStr.CreateSuccessResult("");
-                        a.Msg = results.Msg;
+                        dtoStr = ApiResultDtoStr.CreateSuccessResult("");
+                        dtoStr.Msg = results.Msg;
                     }
                     else
                     {
-                        a = ApiResultDtoStr.CreateFailResult(results.Msg);
+                        dtoStr = ApiResultDtoStr.CreateFailResult(results.Msg);
                     }
 
                     // ResultCode is copied in both the success and the failure branch.
-                    a.ResultCode = results.ResultCode;
+                    dtoStr.ResultCode = results.ResultCode;
                     if (results.Result.IsNotEmpty())
                     {
-                        a.Result = results.Result.Select(d => d.data).Join(";");
+                        dtoStr.Result = results.Result.Select(d => d.data).Join(";");
                     }
 
-                    return a;
+                    return dtoStr;
                 }
             }
 
