@@ -36,7 +36,7 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static XmlDocument Body2XmlDoc(this InboundHttpRequest request)
         {
-            // Xml, text/xml (SOAP) and FormXml bodies are parsed as XML.
+            // XmlApplication, XmlText (SOAP) and FormXml bodies are parsed as XML.
             if (request?.Body == null || request.Body.IsEmptyTrim() ||
                 (request.ContentType != ContentTypeEnum.XmlApplication && request.ContentType != ContentTypeEnum.XmlText && request.ContentType != ContentTypeEnum.FormXml))
             {
@@ -66,7 +66,7 @@ namespace ZALRAZO.Extensions
         public static ContentTypeEnum GetContentType(this string strContentType)
         {
             // Rules are checked in order and the first match wins. Anything unmatched falls back
-            // to Json, so this never yields FormXml, Text or Page.
+            // to Json, so this never yields FormXml, Text or TextHtml.
             if (strContentType.CompareEx("xml") || strContentType.ContainsEx("application/xml", StringComparison.OrdinalIgnoreCase))
             {
                 return ContentTypeEnum.XmlApplication;
@@ -92,7 +92,7 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static string ContentTypeStringEx(this ContentTypeEnum contentType)
         {
-            // Xml and FormXml share one header value, and unlisted values get the JSON header.
+            // XmlApplication and FormXml share one header value, and unlisted values get the JSON header.
             switch (contentType)
             {
                 case ContentTypeEnum.XmlApplication:
@@ -123,7 +123,7 @@ namespace ZALRAZO.Extensions
         public static string ToParameterNameEx(this ContentTypeEnum contentType, string defaultParameterName = "Data")
         {
             // For body kinds, the header string itself is used as the name. For example, Json
-            // gives "application/json;charset=UTF-8", while Form and KeyValue get
+            // gives "application/json;charset=UTF-8", while Formdata and FormUrlencoded get
             // defaultParameterName.
             if (contentType.IsParameterBodyEx())
             {
@@ -139,7 +139,7 @@ namespace ZALRAZO.Extensions
         /// <returns></returns>
         public static bool IsParameterBodyEx(this ContentTypeEnum contentType)
         {
-            // Form, KeyValue and any unlisted value are treated as non-body kinds.
+            // Formdata, FormUrlencoded, XmlText and any unlisted value are treated as non-body kinds.
             switch (contentType)
             {
                 case ContentTypeEnum.Json:
