@@ -347,14 +347,14 @@ namespace ZALRAZO.Extensions
                     // For arrays the value is appended, then blank entries are removed (object
                     // entries are kept); the loop walks backwards so that removing one does not
                     // skip the next.
-                    JArray jRule = jp.Value as JArray;
-                    jRule.Add(new JValue(value.ConvertValueEx(typeof(string), isConvertYN, dataFormat)));
-                    for (int i = jRule.Count - 1; i >= 0; i--)
+                    JArray jArray = jp.Value as JArray;
+                    jArray.Add(new JValue(value.ConvertValueEx(typeof(string), isConvertYN, dataFormat)));
+                    for (int i = jArray.Count - 1; i >= 0; i--)
                     {
-                        JToken jtOther = jRule[i];
+                        JToken jtOther = jArray[i];
                         if (jtOther.ToString().IsEmptyTrim())
                         {
-                            jRule.Remove(jtOther);
+                            jArray.Remove(jtOther);
                         }
                     }
                     break;
@@ -532,15 +532,15 @@ namespace ZALRAZO.Extensions
             {
                 jp.Value = string.Empty;
             }
-            else if (int.TryParse(val, out int intt))
+            else if (int.TryParse(val, out _))
             {
                 jp.Value = 0;
             }
-            else if (decimal.TryParse(val, out decimal deciaml))
+            else if (decimal.TryParse(val, out _))
             {
                 jp.Value = decimal.Zero;
             }
-            else if (DateTime.TryParse(val, out DateTime dd))
+            else if (DateTime.TryParse(val, out _))
             {
                 jp.Value = default(DateTime);
             }
@@ -566,7 +566,7 @@ namespace ZALRAZO.Extensions
             // property or object returns itself; a value climbs through its parents.
             if (jt is JArray jr)
             {
-                return jr[0] as JToken;
+                return jr[0];
             }
             else if (jt is JProperty jp)
             {
@@ -580,7 +580,7 @@ namespace ZALRAZO.Extensions
             {
                 return jt.Parent.GetParentJObjectEx();
             }
-            return jt.Root as JToken;
+            return jt.Root;
         }
 
         /// <summary>
