@@ -192,15 +192,15 @@ namespace ZALRAZO.Extensions
             }
             // The part count is rounded up. For example 25000 characters with a limit of 10000
             // gives 3 parts, the last holding 5000 characters.
-            int t = message.Length / MaxMsgLength;
+            int partCount = message.Length / MaxMsgLength;
             if (message.Length % MaxMsgLength > 0)
             {
-                t++;
+                partCount++;
             }
-            for (int i = 0; i < t; i++)
+            for (int i = 0; i < partCount; i++)
             {
                 string temp;
-                if (i == t - 1)
+                if (i == partCount - 1)
                 {
                     // The last part takes the rest of the message, so it may be shorter than the
                     // limit.
@@ -212,7 +212,7 @@ namespace ZALRAZO.Extensions
                 }
                 // Each part is prefixed with the total count and its own index, counting from 1,
                 // so the parts can be reassembled in order.
-                temp = $"由于日志比内容较多,切分为{t}份,当前第{i + 1}份,内容为:{temp}";
+                temp = $"由于日志比内容较多,切分为{partCount}份,当前第{i + 1}份,内容为:{temp}";
                 action.Invoke(temp);
             }
         }
