@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Linq;
 using MySql.Data.MySqlClient;
 using Oracle.ManagedDataAccess.Client;
+using ZALRAZO.Common;
 
 namespace ZALRAZO.Extensions
 {
@@ -128,7 +129,7 @@ namespace ZALRAZO.Extensions
         /// <param name="timeoutSeconds">SQL超时时长(单位:秒) default:30</param>
         /// <param name="paras">SQL参数</param>
         /// <returns></returns>
-        public static List<bool> ExecListSql(this IDbConnection conn, List<string> listSql, int OnceExecSqlCount = 1000, int timeoutSeconds = 30, params DbParameter[] paras)
+        public static List<bool> ExecListSql(this IDbConnection conn, List<string> listSql, int OnceExecSqlCount = Consts.OnceExecSqlCount, int timeoutSeconds = 30, params DbParameter[] paras)
         {
             try
             {
