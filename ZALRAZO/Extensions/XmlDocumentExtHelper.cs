@@ -103,16 +103,16 @@ namespace ZALRAZO.Extensions
         /// 移除所有的命名空间和属性
         /// </summary>
         /// <returns></returns>
-        public static XElement RemoveAllNamespaces(this XElement xmlDocument)
+        public static XElement RemoveAllNamespaces(this XElement element)
         {
             // A leaf element keeps its text and its attributes as they are, attribute namespaces
             // and prefixed xmlns declarations included; a default xmlns declaration is dropped,
             // since it would clash with the leaf's new namespace-less name.
-            if (!xmlDocument.HasElements)
+            if (!element.HasElements)
             {
-                XElement xElement = new XElement(xmlDocument.Name.LocalName);
-                xElement.Value = xmlDocument.Value;
-                foreach (XAttribute attribute in xmlDocument.Attributes().Where(a => a.Name != "xmlns"))
+                XElement xElement = new XElement(element.Name.LocalName);
+                xElement.Value = element.Value;
+                foreach (XAttribute attribute in element.Attributes().Where(a => a.Name != "xmlns"))
                 {
                     xElement.Add(attribute);
                 }
@@ -120,7 +120,7 @@ namespace ZALRAZO.Extensions
             }
             // An element with children keeps only its local name and its child elements; its
             // attributes and any text mixed between children are lost.
-            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
+            return new XElement(element.Name.LocalName, element.Elements().Select(el => RemoveAllNamespaces(el)));
         }
     }
 }
