@@ -113,13 +113,13 @@ namespace ZALRAZO.Extensions
                 }
                 else
                 {
-                    var dt = Type.GetTypeCode(typeof(T));
+                    var typeCode = Type.GetTypeCode(typeof(T));
 
                     // TypeCode values SByte through Decimal are the numeric types, so only these
                     // are written unquoted.
-                    if (dt >= TypeCode.SByte && dt <= TypeCode.Decimal)
+                    if (typeCode >= TypeCode.SByte && typeCode <= TypeCode.Decimal)
                     {
-                        val = FormatDbNumber(value, dt);
+                        val = FormatDbNumber(value, typeCode);
                     }
                     else
                     {
