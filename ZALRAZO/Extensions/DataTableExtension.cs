@@ -81,8 +81,8 @@ namespace ZALRAZO.Extensions
             foreach (DataRow dataRow in dt.Rows)
             {
                 var t = new T();
-                var propertys = t.GetType().GetProperties();
-                foreach (var pi in propertys)
+                var properties = t.GetType().GetProperties();
+                foreach (var pi in properties)
                 {
                     tempName = pi.Name;
                     // A property is matched by its own name first, then by its ColumnAttribute

@@ -56,8 +56,8 @@ namespace ZALRAZO.Extensions
         {
             // The date is taken to UTC (an unspecified-kind value counts as local time) and
             // measured from the UTC epoch 1970-01-01.
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            string timeStamp = date.ToUniversalTime().Subtract(dt).Ticks.ToString();
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            string timeStamp = date.ToUniversalTime().Subtract(epoch).Ticks.ToString();
             // Ticks are 100 ns, so dropping the last seven digits truncates to whole seconds:
             // 17000000000000000 ticks gives "1700000000".
             return timeStamp.Substring(0, timeStamp.Length - 7);
