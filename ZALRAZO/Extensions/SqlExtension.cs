@@ -138,13 +138,13 @@ namespace ZALRAZO.Extensions
                 // holds one bool per batch.
                 var listSplitedSql = listSql.Split(OnceExecSqlCount);
                 var rs = new List<bool>();
-                foreach (var ss in listSplitedSql)
+                foreach (var batch in listSplitedSql)
                 {
                     // The statements in one batch are joined with ";" and sent as a single command
                     // text.
-                    var sql = ss.Join(";");
+                    var sql = batch.Join(";");
                     // 如果sql条数大于1,并且数据库是Oracle
-                    if (ss.Count() > 1 && conn is OracleConnection)
+                    if (batch.Count() > 1 && conn is OracleConnection)
                         sql = " BEGIN " + sql + " ; END;";
                     // Each batch uses a fixed 600-second timeout. The timeoutSeconds and paras
                     // arguments are not passed on to it.
