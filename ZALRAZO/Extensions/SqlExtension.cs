@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Linq;
 using MySql.Data.MySqlClient;
 using Oracle.ManagedDataAccess.Client;
+using ZALRAZO.Common;
 
 namespace ZALRAZO.Extensions
 {
@@ -128,7 +129,7 @@ namespace ZALRAZO.Extensions
         /// <param name="timeoutSeconds">SQL超时时长(单位:秒) default:30</param>
         /// <param name="paras">SQL参数</param>
         /// <returns></returns>
-        public static List<bool> ExecListSql(this IDbConnection conn, List<string> listSql, int OnceExecSqlCount = 1000, int timeoutSeconds = 30, params DbParameter[] paras)
+        public static List<bool> ExecListSql(this IDbConnection conn, List<string> listSql, int OnceExecSqlCount = Consts.OnceExecSqlCount, int timeoutSeconds = 30, params DbParameter[] paras)
         {
             try
             {
@@ -137,13 +138,13 @@ namespace ZALRAZO.Extensions
                 // holds one bool per batch.
                 var listSplitedSql = listSql.Split(OnceExecSqlCount);
                 var rs = new List<bool>();
-                foreach (var ss in listSplitedSql)
+                foreach (var batch in listSplitedSql)
                 {
                     // The statements in one batch are joined with ";" and sent as a single command
                     // text.
-                    var sql = ss.Join(";");
+                    var sql = batch.Join(";");
                     // 如果sql条数大于1,并且数据库是Oracle
-                    if (ss.Count() > 1 && conn is OracleConnection)
+                    if (batch.Count() > 1 && conn is OracleConnection)
                         sql = " BEGIN " + sql + " ; END;";
                     // Each batch uses a fixed 600-second timeout. The timeoutSeconds and paras
                     // arguments are not passed on to it.
