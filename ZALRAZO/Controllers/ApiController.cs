@@ -49,12 +49,12 @@ namespace ZALRAZO.Controllers
         {
             try
             {
-                var del = ConsulHelper.GetDowloadFile(new Uri(AppSettingUtility.Instance.Urls.ConsulUrl));
-                if (!del.Success)
+                var downloadResult = ConsulHelper.GetDowloadFile(new Uri(AppSettingUtility.Instance.Urls.ConsulUrl));
+                if (!downloadResult.Success)
                     return null;
 
-                FileStream fileStream = new FileStream(del.Result.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                return new FileStreamResult(fileStream, "application/x-zip-compressed") { FileDownloadName = del.Result.Name };
+                FileStream fileStream = new FileStream(downloadResult.Result.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                return new FileStreamResult(fileStream, "application/x-zip-compressed") { FileDownloadName = downloadResult.Result.Name };
             }
             catch
             {
