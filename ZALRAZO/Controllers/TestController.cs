@@ -79,10 +79,10 @@ from srm.srm_wms_delivery_bill SDB
         [Route("Test/TestLog")]
         public IActionResult TestLog()
         {
-            var aa = _LF.GetLoggerEx("Api.cccc", "", "", "ZALRAZO");
+            var logger = _LF.GetLoggerEx("Api.cccc", "", "", "ZALRAZO");
             for (int i = 0; i < 2; i++)
             {
-                aa.Error(new Exception("测试测试"), "我是中国人" + i.ToString());
+                logger.Error(new Exception("测试测试"), "我是中国人" + i.ToString());
             }
 
             return Ok();
