@@ -159,10 +159,10 @@ namespace ZALRAZO.Controllers.Common
                 namespaceManager.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
                 // Matching needs the NLog schema namespace bound to a prefix; an nlog.config
                 // written without that default namespace yields no matches.
-                var solrLogNodes = doc.SelectNodesEx("//n:target[@xsi:type='Database']", namespaceManager);
-                for (var i = solrLogNodes.Count - 1; i >= 0; i--)
+                var dbTargetNodes = doc.SelectNodesEx("//n:target[@xsi:type='Database']", namespaceManager);
+                for (var i = dbTargetNodes.Count - 1; i >= 0; i--)
                 {
-                    if (solrLogNodes[i] is XmlElement ele)
+                    if (dbTargetNodes[i] is XmlElement ele)
                     {
                         ele.SetAttribute("dbProvider", AppSettingUtility.Instance.Db.DbProvider);
                         ele.SetAttribute("connectionString", AppSettingUtility.Instance.Db.LogConnectionString);
