@@ -28,7 +28,7 @@ namespace ZALRAZO.Controllers.Common
 
         public Task InvokeAsync(HttpContext context, RequestDelegate next)
         {
-            LoggerEx _logger = null;
+            LoggerEx logger = null;
             try
             {
 
@@ -59,7 +59,7 @@ namespace ZALRAZO.Controllers.Common
                 if (request.ContentLength == null || request.ContentLength < 1 || request.Body == null || !request.Body.CanRead)
                     return next(context);
 
-                _logger = context.RequestServices.GetService<NLog.LogFactory>().GetLoggerEx("Global.SoapMiddleware", "", "", "ZALRAZO");
+                logger = context.RequestServices.GetService<NLog.LogFactory>().GetLoggerEx("Global.SoapMiddleware", "", "", "ZALRAZO");
 
                 // Buffering lets the body be read here and rewound, so it can still be read again
                 // later.
@@ -109,7 +109,7 @@ namespace ZALRAZO.Controllers.Common
             {
                 // Reached only for failures before the body is processed; the logger is null if it
                 // failed before being created.
-                _logger?.Error(ex,"执行SoapMiddleware发生错误:");
+                logger?.Error(ex,"执行SoapMiddleware发生错误:");
                 return next(context);
             }
         }
