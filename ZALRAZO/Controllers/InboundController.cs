@@ -39,8 +39,7 @@ namespace ZALRAZO.Controllers
             if (apikey.IsNotEmptyTrim())
                 base.Request.Headers["apikey"] = apikey;
 
-            IActionResult ar = InboundHttpWorkflow.StartWorkApiSync(base.Request, _LogFactory).Result;
-            return ar;
+            return InboundHttpWorkflow.StartWorkApiSync(base.Request, _LogFactory).Result;
         }
         /// <summary>
         /// 接口交互地址
