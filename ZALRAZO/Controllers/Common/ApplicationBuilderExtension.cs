@@ -247,10 +247,10 @@ namespace ZALRAZO.Controllers.Common
         private static void ReloadConsulConfig(LoggerEx logger, Uri consulUri)
         {
             //appsettings拉取
-            var pullAppToConsulResult = ConsulHelper.PullAppSettingsForConsul(consulUri);
-            if (!pullAppToConsulResult.Success)
+            var pullAppSettingsResult = ConsulHelper.PullAppSettingsForConsul(consulUri);
+            if (!pullAppSettingsResult.Success)
             {
-                logger.Error($"从consul拉取Appsetting到本地时未成功,错误消息:{pullAppToConsulResult.Msg}");
+                logger.Error($"从consul拉取Appsetting到本地时未成功,错误消息:{pullAppSettingsResult.Msg}");
             }
             var getResult = ConsulHelper.GetAllAndSave(consulUri);
             if (!getResult.Success)
