@@ -71,13 +71,13 @@ namespace ZALRAZO.Controllers.Soap
                 var request = httpContext.Request;
 
                 // The SOAP operation name, not a type id from the URL, selects the inbound logger.
-                var ttid = operation.Name;
+                var method = operation.Name;
 
                 {
                     //记录请求报文日志
                     if (request.ContentLength is > 0 && request.Body != null && request.Body.CanRead)
                     {
-                        var logger = LogExtension.GetInboundHttpLogger(logFactory, string.Empty, ttid);
+                        var logger = LogExtension.GetInboundHttpLogger(logFactory, string.Empty, method);
                         using var reader = new StreamReader(request.Body, Encoding.UTF8);
                         // The body is rewound before reading, because SoapCore may already have
                         // consumed the stream.
