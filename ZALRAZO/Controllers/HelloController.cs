@@ -40,11 +40,11 @@ namespace ZALRAZO.Controllers
         {
             try
             {
-                string txt = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "build_Version.txt");
+                string versionFilePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "build_Version.txt");
                 //构建版本日期文件存在
-                if (System.IO.File.Exists(txt))
+                if (System.IO.File.Exists(versionFilePath))
                 {
-                    string version = System.IO.File.ReadAllText(txt);
+                    string version = System.IO.File.ReadAllText(versionFilePath);
                     return new ContentResult()
                     {
                         StatusCode = 200,
