@@ -27,7 +27,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的xml!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -459,7 +459,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的Json!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -734,7 +734,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -964,7 +964,7 @@ public static class InboundHelper
         {
             throw new Exception("数据内容不是合法的!");
         }
-        if (mapping == null || mapping == null || mapping.DicChild.IsEmpty())
+        if (mapping == null || mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
