@@ -1320,7 +1320,7 @@ where T1 : FieldMappingDtoItem
                 {
                     // On error, each raw reply is returned with code 5 and the error text, so the
                     // caller still sees every input.
-                    lsTemp.Add(new ApiResultSCM() { resultCode = 5, transactionId = transactionId, msg = ex.Message, data = item });
+                    lsTemp.Add(new ApiResultSCM() { resultCode = ResultCodeEnum.Business.ToInt(), transactionId = transactionId, msg = ex.Message, data = item });
                 }
             }
             return ApiResultDto<List<ApiResultSCM>>.CreateFailMsgAndResult(lsTemp, "GetResult时发生错误:" + ex.Message);
