@@ -313,14 +313,14 @@ public static class OutboundHelper
                 for (int i = 0; i < dtChild.Rows.Count; i++)
                 {
                     var drChild = dtChild.Rows[i];
-                    MakeXmlDocByTemplate(request, elementNew, drChild, enMapping, conn, out var updateSql, out var completedSql, i == dtChild.Rows.Count - 1, logger);
+                    MakeXmlDocByTemplate(request, elementNew, drChild, enMapping, conn, out var updateSql, out var errorUpdateSql, i == dtChild.Rows.Count - 1, logger);
                     if (!updateSql.IsEmpty())
                     {
                         listUpdateSql.AddRange(updateSql);
                     }
-                    if (!completedSql.IsEmpty())
+                    if (!errorUpdateSql.IsEmpty())
                     {
-                        listErrorUpdateSql.AddRange(completedSql);
+                        listErrorUpdateSql.AddRange(errorUpdateSql);
                     }
                 }
             }
@@ -650,15 +650,15 @@ public static class OutboundHelper
                 {
                     sbJson.Append('{');
                     var drChild = dtChild.Rows[i];
-                    MakeJsonByDr(request, drChild, enMapping, conn, sbJson, out var updateSql, out var completedSql, logger);
+                    MakeJsonByDr(request, drChild, enMapping, conn, sbJson, out var updateSql, out var errorUpdateSql, logger);
                     sbJson.Append("},");
                     if (!updateSql.IsEmpty())
                     {
                         listUpdateSql.AddRange(updateSql);
                     }
-                    if (!completedSql.IsEmpty())
+                    if (!errorUpdateSql.IsEmpty())
                     {
-                        listErrorUpdateSql.AddRange(completedSql);
+                        listErrorUpdateSql.AddRange(errorUpdateSql);
                     }
 
                     //移除多余的","符号
