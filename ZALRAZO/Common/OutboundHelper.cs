@@ -1193,14 +1193,14 @@ public static class OutboundHelper
         }
         sqlUpdate.Append(" WHERE ");
         isFirst = true;
-        foreach (var cloName in enTable.KeyColumnName)
+        foreach (var keyColumnName in enTable.KeyColumnName)
         {
             if (!isFirst)
             {
                 sqlUpdate.Append(" AND ");
             }
             isFirst = false;
-            var col = dr.Table.Columns[cloName];
+            var col = dr.Table.Columns[keyColumnName];
             if (col.DataType == typeof(string))
             {
                 sqlUpdate.Append($"{col.ColumnName}='{EscapeSqlValue(dr.GetStringValue(col.ColumnName), isOracle)}'");
@@ -1300,7 +1300,7 @@ public static class OutboundHelper
             {
                 updateSql += $" and SYSID='{sysid.Replace("'", "''")}'";
             }
-            var result = conn.ExecSql(updateSql);
+            conn.ExecSql(updateSql);
             logger.Debug($"更新LAST_READ_TIME成功,sql是:" + updateSql);
 
         }
