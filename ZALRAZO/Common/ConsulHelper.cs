@@ -158,9 +158,6 @@ namespace ZALRAZO.Common
                 {
                     return ApiResultDto<List<ApiResultDtoStr>>.CreateFailResult("Consul的信息不正确！");
                 }
-                var consulClient = GetConsulClient(consulUri);
-                // GetAll creates its own client and repeats the URI check, so the client made just
-                // above is not what does the fetch.
                 var getAllRes = GetAll(consulUri);
                 if (!getAllRes.Success)
                 {
@@ -358,11 +355,10 @@ namespace ZALRAZO.Common
                 }
 
                 var consulClient = GetConsulClient(consulUri);
-                var deleteResult1 = consulClient.KV.Delete(key).Result;
+                var deleteResult = consulClient.KV.Delete(key).Result;
                 // Consul reports true even when the key did not exist, so "success" does not
                 // confirm that anything was actually removed.
-                bool deleteResult = deleteResult1.Response;
-                if (!deleteResult)
+                if (!deleteResult.Response)
                 {
                     return ApiResultDtoStr.CreateFailResult($"删除{key}失败");
                 }
@@ -398,14 +394,14 @@ namespace ZALRAZO.Common
                 {
                     Value = System.Text.Encoding.UTF8.GetBytes(value)
                 };
-                var putResultResult = consulClient.KV.Put(kvPairNeedToPut).Result;
-                if (putResultResult.Response)
+                var putResult = consulClient.KV.Put(kvPairNeedToPut).Result;
+                if (putResult.Response)
                 {
                     return ApiResultDtoStr.CreateSuccessResult("");
                 }
                 else
                 {
-                    return ApiResultDtoStr.CreateFailResult($"推送consul时失败,接收结果是:{Newtonsoft.Json.JsonConvert.SerializeObject(putResultResult)}");
+                    return ApiResultDtoStr.CreateFailResult($"推送consul时失败,接收结果是:{Newtonsoft.Json.JsonConvert.SerializeObject(putResult)}");
                 }
             }
             catch (Exception ex)
@@ -560,7 +556,6 @@ namespace ZALRAZO.Common
                 {
                     return ApiResultDtoStr.CreateFailResult("Consul的信息不正确！");
                 }
-                var consulClient = GetConsulClient(consulUri);
                 string appsettingsKey = "appsettings.json";
                 var getRes = GetKeyValue(consulUri, appsettingsKey);
                 // The global settings instance is replaced only when a non-empty value was
@@ -606,7 +601,7 @@ namespace ZALRAZO.Common
                 // one machine stay distinct. The same ID is used to deregister the service on
                 // shutdown.
                 var selfInfo = new Uri($"{Uri.UriSchemeHttp}://{AppSettingUtility.Instance.HostIpPort}");
-                var appName = AppDomain.CurrentDomain.FriendlyName; ;
+                var appName = AppDomain.CurrentDomain.FriendlyName;
                 var serviceId = $"{appName}-{selfInfo.Host}-{selfInfo.Port}";
                 var registration = new AgentServiceRegistration
                 {
