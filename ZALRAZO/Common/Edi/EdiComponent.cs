@@ -26,9 +26,7 @@ namespace ZALRAZO.Common.Edi
         {
             StringBuilder sb = new StringBuilder(Value.Length + 1);
 
-            string escaped = Value;
-
-            foreach (char c in escaped)
+            foreach (char c in Value)
             {
                 if (c == settings.EscapeCharacter
                     || c == settings.SegmentTerminator
