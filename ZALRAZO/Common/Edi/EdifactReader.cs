@@ -15,7 +15,7 @@ namespace ZALRAZO.Common.Edi
         /// <param name="content">EDIFACT报文内容</param>
         /// <param name="headDetailSplitTag">表头结束的段(该段起为明细部分),NULL时表头止于第一个行分割段</param>
         /// <param name="rowSplitTag">每条明细开始的段</param>
-        /// <param name="structure">报文结构,None时整个报文作为表头</param>
+        /// <param name="structure">报文结构,OnlyHeader时整个报文作为表头</param>
         /// <returns></returns>
         public static EdiSegmentModel GetEDIFileData(string content, SegmentEnum headDetailSplitTag, SegmentEnum rowSplitTag, EdiMessageStructure structure)
         {

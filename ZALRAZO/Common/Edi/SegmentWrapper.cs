@@ -99,8 +99,8 @@ namespace ZALRAZO.Common.Edi
                 var lineCollections = _segments.Items.Skip(start).Take(end - start).ToList();
                 // A sub-line is a start-tag segment whose element 4, component 0 equals "1". Lines
                 // without one are added as they are.
-                var isIncludeSubLine = lineCollections.Where(w => w.Tag == _builderArgs.StartSegment.ToString() && !string.IsNullOrEmpty(w[4, 0]) && w[4, 0] == "1").ToList();
-                if (isIncludeSubLine.Count.Equals(0))
+                var subLineMarkers = lineCollections.Where(w => w.Tag == _builderArgs.StartSegment.ToString() && !string.IsNullOrEmpty(w[4, 0]) && w[4, 0] == "1").ToList();
+                if (subLineMarkers.Count.Equals(0))
                 {
                     result.Details.Add(new EdiSegmentModelItem
                     {
@@ -112,10 +112,10 @@ namespace ZALRAZO.Common.Edi
                 // changes the input as well.
                 var lineModel = _segments.Items[start];
                 int subLineStartIndex = lineCollections.FindIndex(f => f.Tag == _builderArgs.StartSegment.ToString() && !string.IsNullOrEmpty(f[4, 0]) && f[4, 0] == "1");
-                var subLineIndexs = isIncludeSubLine.Select(s => lineCollections.IndexOf(s)).ToList();
+                var subLineIndexs = subLineMarkers.Select(s => lineCollections.IndexOf(s)).ToList();
                 for (int i = 0; i < subLineIndexs.Count; i++)
                 {
-                    int sunStart = subLineIndexs[i];
+                    int subStart = subLineIndexs[i];
                     int subEnd;
                     if (i == subLineIndexs.Count - 1)
                     {
@@ -128,7 +128,7 @@ namespace ZALRAZO.Common.Edi
                     // Each sub-line runs from its own marker to the next marker or to the end of
                     // the line. For example, with markers at 2 and 5 in 8 items, the sub-lines are
                     // 2–4 and 5–7.
-                    var subLineCollections = lineCollections.Skip(sunStart).Take(subEnd - sunStart).ToList();
+                    var subLineCollections = lineCollections.Skip(subStart).Take(subEnd - subStart).ToList();
                     lineModel.SubSegments.Add(subLineCollections);
                 }
                 // Keeps only the segments between the parent line and its first sub-line. If the
@@ -159,7 +159,7 @@ namespace ZALRAZO.Common.Edi
         public SegmentEnum HeadPart { get; set; }
 
         /// <summary>
-        /// Defaults to Normal, so header/detail splitting runs unless None is set explicitly.
+        /// Defaults to IncludeDetail, so header/detail splitting runs unless OnlyHeader is set explicitly.
         /// </summary>
         public EdiMessageStructure Structure { get; set; } = EdiMessageStructure.IncludeDetail;
 
