@@ -122,7 +122,7 @@ namespace ZALRAZO.Common
         {
             return RedisHelper.MSet(list.SelectMany(kv => new object[] { kv.key, kv.value }).ToArray());
         }
-        public static async Task<bool> MsetSync<T>(params (string key, T value)[] list)
+        public static async Task<bool> MsetAsync<T>(params (string key, T value)[] list)
         {
             return await RedisHelper.MSetAsync(list.SelectMany(kv => new object[] { kv.key, kv.value }).ToArray());
         }
@@ -154,7 +154,7 @@ namespace ZALRAZO.Common
         /// </summary>
         /// <param name="keys"></param>
         /// <returns></returns>
-        public static async Task<string[]> MGetSync(params string[] keys)
+        public static async Task<string[]> MGetAsync(params string[] keys)
         {
             return await RedisHelper.MGetAsync(keys);
         }
@@ -165,7 +165,7 @@ namespace ZALRAZO.Common
         /// <typeparam name="T"></typeparam>
         /// <param name="keys"></param>
         /// <returns></returns>
-        public static async Task<T[]> MGetSync<T>(params string[] keys)
+        public static async Task<T[]> MGetAsync<T>(params string[] keys)
         {
             return await RedisHelper.MGetAsync<T>(keys);
         }
