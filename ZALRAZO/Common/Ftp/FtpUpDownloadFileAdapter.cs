@@ -143,13 +143,13 @@ namespace ZALRAZO.Common.Ftp
                 // A missing local folder is not an error; it only logs a count of zero.
                 if (System.IO.Directory.Exists(localDir))
                 {
-                    string[] localFilePath = System.IO.Directory.GetFiles(localDir);
-                    if (localFilePath.Length == 0)
+                    string[] localFiles = System.IO.Directory.GetFiles(localDir);
+                    if (localFiles.Length == 0)
                     {
                         logger.Error($"指定文件夹[{localDir}]下没有要上传的文件.");
                         return;
                     }
-                    foreach (var filePath in localFilePath)
+                    foreach (var filePath in localFiles)
                     {
                         // A file that vanishes between listing and upload throws, which stops the
                         // remaining uploads through the outer catch.

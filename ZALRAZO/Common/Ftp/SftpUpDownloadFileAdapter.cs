@@ -186,16 +186,15 @@ namespace ZALRAZO.Common.Ftp
 
                 if (Directory.Exists(localDir))
                 {
-                    var localPath = Directory.GetFiles(localDir);
-                    int localPathCount = localPath.Count();
+                    var localFiles = Directory.GetFiles(localDir);
 
-                    if (localPathCount == 0)
+                    if (localFiles.Count() == 0)
                     {
                         logger.Error("指定文件夹[{0}]下没有要上传的文件.", localDir);
                         return;
                     }
 
-                    foreach (var path in localPath)
+                    foreach (var path in localFiles)
                     {
                         // Put opens and closes its own session for each file, so each file is a
                         // separate connection.
