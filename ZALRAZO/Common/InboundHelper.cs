@@ -27,7 +27,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的xml!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -459,7 +459,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的Json!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -734,7 +734,7 @@ public static class InboundHelper
             throw new Exception("数据内容不是合法的!");
         }
         if (mapping == null ||
-            mapping == null || mapping.DicChild.IsEmpty())
+            mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -964,7 +964,7 @@ public static class InboundHelper
         {
             throw new Exception("数据内容不是合法的!");
         }
-        if (mapping == null || mapping == null || mapping.DicChild.IsEmpty())
+        if (mapping == null || mapping.DicChild.IsEmpty())
         {
             throw new Exception("Mapping配置错误,缺少Dto配置,请检查!");
         }
@@ -1320,7 +1320,7 @@ where T1 : FieldMappingDtoItem
                 {
                     // On error, each raw reply is returned with code 5 and the error text, so the
                     // caller still sees every input.
-                    lsTemp.Add(new ApiResultSCM() { resultCode = 5, transactionId = transactionId, msg = ex.Message, data = item });
+                    lsTemp.Add(new ApiResultSCM() { resultCode = ResultCodeEnum.Business.ToInt(), transactionId = transactionId, msg = ex.Message, data = item });
                 }
             }
             return ApiResultDto<List<ApiResultSCM>>.CreateFailMsgAndResult(lsTemp, "GetResult时发生错误:" + ex.Message);
