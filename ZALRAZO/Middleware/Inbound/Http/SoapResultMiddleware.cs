@@ -23,15 +23,15 @@ namespace ZALRAZO.Middleware.Inbound.Http
                 // turned to text through ToString.
                 if (!(result is ApiResultDto<List<string>> res))
                 {
-                    var result1 = ApiResultDtoStr.CreateSuccessResult("");
-                    result1.Success = result.Success;
-                    result1.ResultCode = result.ResultCode;
-                    result1.Msg = result.Msg;
+                    var resultStr = ApiResultDtoStr.CreateSuccessResult("");
+                    resultStr.Success = result.Success;
+                    resultStr.ResultCode = result.ResultCode;
+                    resultStr.Msg = result.Msg;
                     if (result.Result != null)
                     {
-                        result1.Result = result.Result.ToString();
+                        resultStr.Result = result.Result.ToString();
                     }
-                    return result1.ToJsonResult();
+                    return resultStr.ToJsonResult();
                 }
                 // Unlike ResultMiddleware, this uses the request's TransactionId and not the
                 // logger's.
