@@ -15,7 +15,7 @@ using ZALRAZO.Common;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Job 14 of shared/JOBS.md: the Consul config centre, against the stand-in's Consul agent
+    /// Job 14 of the README's Jobs: the Consul config centre, against the stand-in's Consul agent
     /// (Config/ZT05: Inbound/Api/Ping/ZT05KEY posts to the OpenApiUrl of Mapping/Ping.xml).
     /// </summary>
     [Collection("app")]

@@ -22,7 +22,7 @@ using ZALRAZO.Workflow.Inbound.File;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Job 9 of shared/JOBS.md (inbound file, with job 12's lock): Config/ZT02/Inbound against the
+    /// Job 9 of the README's Jobs (inbound file, with job 12's lock): Config/ZT02/Inbound against the
     /// FTP, SFTP and SMTP servers that scripts/services.sh starts.
     /// </summary>
     [Collection("app")]

@@ -25,7 +25,7 @@ using ZALRAZO.Workflow.Inbound.Http;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Jobs 7 (inbound HTTP API) and 8 (inbound SOAP) of shared/JOBS.md, on Config/ZT01/Inbound.
+    /// Jobs 7 (inbound HTTP API) and 8 (inbound SOAP) of the README's Jobs, on Config/ZT01/Inbound.
     /// </summary>
     [Collection("app")]
     public class InboundHttpSoapTests

@@ -21,7 +21,7 @@ using Microsoft.Extensions.Caching.Memory;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Job 11 of shared/JOBS.md (outbound DB, with job 12's lock): Config/ZT04/Outbound against
+    /// Job 11 of the README's Jobs (outbound DB, with job 12's lock): Config/ZT04/Outbound against
     /// the zt04_* databases of Sql/schema.mysql.sql.
     /// </summary>
     [Collection("app")]

@@ -26,7 +26,7 @@ using ZALRAZO.Workflow.Outbound.Http;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Job 10 (outbound HTTP) of shared/JOBS.md on Config/ZT03/Outbound: through the started program,
+    /// Job 10 (outbound HTTP) of the README's Jobs on Config/ZT03/Outbound: through the started program,
     /// then the rules it rests on (SQL placeholders and child tables, reply check and flag SQL, the
     /// Parameter steps).
     /// </summary>

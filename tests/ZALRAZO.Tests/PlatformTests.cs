@@ -10,7 +10,7 @@ using ZALRAZO.Extensions;
 namespace ZALRAZO.Tests
 {
     /// <summary>
-    /// Jobs 1 to 6 and 15 of shared/JOBS.md, through the started program.
+    /// Jobs 1 to 6 and 15 of the README's Jobs, through the started program.
     /// </summary>
     [Collection("app")]
     public class PlatformTests
