@@ -66,8 +66,7 @@ namespace ZALRAZO.Middleware.Inbound.File
 
                         logger.Info($"调用OpenApi的Url:\r\n{config.Mapping.OpenApiUrl}\r\n参数:\r\n{str}");
                         logger.Info($"开始调用OpenApi");
-                        // The timeout is 960000 ms, which is 16 minutes.
-                        string result = RestSharpHelper.GetResponseStr(config.Mapping.OpenApiUrl, 960000,
+                        string result = RestSharpHelper.GetResponseStr(config.Mapping.OpenApiUrl, Consts.ConstTimeOut.RequestOpeApiOnceTimeOutMilliSecond,
                             Method.POST, bodyDic, headerDic, isIgnoreServerCertificateValidation: false);
                         logger.Info($"结束调用OpenApi,返回值是:{result}");
                         if (result.IsEmptyTrim())

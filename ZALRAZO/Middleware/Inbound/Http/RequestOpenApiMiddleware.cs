@@ -57,7 +57,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
                             $"\r\n参数:\r\n{inputStr}");
                         logger.Info($"开始调用OpenApi");
                         var outStr = RestSharpHelper.GetResponseStr(
-                                config.InboundMapping.OpenApiUrl, 960000, Method.POST, body, header, true);
+                                config.InboundMapping.OpenApiUrl, Consts.ConstTimeOut.RequestOpeApiOnceTimeOutMilliSecond, Method.POST, body, header, true);
                         logger.Debug($"结束调用OpenApi,返回值是:{outStr}");
                         // An empty reply is replaced by a resultCode 5 entry, so every record
                         // still has one reply.

@@ -73,12 +73,12 @@ namespace ZALRAZO.Middleware.Inbound.Http
                     //等待所有的线程完成
                     var waitTime = TimeSpan.FromHours(2);
                     //直接阻塞主线程
-                    if (threadCount*  960000 < waitTime.TotalMilliseconds)
+                    if (threadCount*  Consts.ConstTimeOut.RequestOpeApiOnceTimeOutMilliSecond < waitTime.TotalMilliseconds)
                     {
-                        // Allows 960000 ms (16 minutes, the per-call timeout) per thread, capped
+                        // Allows the per-call timeout (16 minutes) per thread, capped
                         // at two hours. With 8 threads, 7680000 ms exceeds the 7200000 ms cap, so
                         // the cap applies.
-                        waitTime= TimeSpan.FromMilliseconds(threadCount * 960000);
+                        waitTime= TimeSpan.FromMilliseconds(threadCount * Consts.ConstTimeOut.RequestOpeApiOnceTimeOutMilliSecond);
                     }
                     // A timeout throws, so the whole call fails and results already collected are
                     // discarded.
@@ -129,9 +129,7 @@ namespace ZALRAZO.Middleware.Inbound.Http
 
                 logger.Info("开始调用OpenApi");
 
-                // 16 minutes, matching the per-thread budget used for the group wait.
-                var timeOut = 60000 * 16;
-                string resultApi = RestSharpHelper.GetResponseStr(config.InboundMapping.OpenApiUrl, timeOut, Method.POST, body, dicHeader, true);
+                string resultApi = RestSharpHelper.GetResponseStr(config.InboundMapping.OpenApiUrl, Consts.ConstTimeOut.RequestOpeApiOnceTimeOutMilliSecond, Method.POST, body, dicHeader, true);
 
                 logger.Info("结束调用OpenApi,返回值是:" + resultApi);
 
